@@ -35,7 +35,7 @@ namespace Vocom2SysTrayInterface.Data
 
         /// <summary>
         /// Every string starts non-null, so comparisons and ToString work before a caller assigns
-        /// anything. Variant is set explicitly because Variants has no member with value 0.
+        /// anything. Variant is set explicitly because Variants' value 0 is Unknown.
         /// </summary>
         public DeviceModel()
         {
@@ -162,14 +162,18 @@ namespace Vocom2SysTrayInterface.Data
     }
 
     /// <summary>
-    /// No member is 0, so default(Variants) is an unnamed value. The constructor sets Variant1 to
-    /// avoid it.
+    /// Unknown (0) means no device. The constructor sets Variant1.
     /// </summary>
     public enum Variants
     {
         Variant1 = 1,
         Variant2 = 2,
-        Variant3 = 3
+        Variant3 = 3,
+        Unknown = 0,
+        V1 = Variant1,
+        V2 = Variant2,
+        V3 = Variant3,
+        WLANDongle = 4
     }
 
     /// <summary>
@@ -182,7 +186,11 @@ namespace Vocom2SysTrayInterface.Data
         Low = 2,
         Normal = 3,
         High = 4,
-        Critical_High = 5
+        Critical_High = 5,
+        OK = Normal,
+        LOW = Critical_Low,
+        CHARGING = 6,
+        NOT_CHARGING = 7
     }
 
     public enum eWLANQualities
@@ -192,5 +200,7 @@ namespace Vocom2SysTrayInterface.Data
         Reasonable = 2,
         Good = 3,
         Excellent = 4,
+        UNKNOWN = Unknown,
+        LOW = Weak,
     }
 }

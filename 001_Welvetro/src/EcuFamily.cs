@@ -1,0 +1,86 @@
+/*
+ * The ECU generations the program knows (EMS2.2, EMS2.3, EMS2.4): their names, micros, flash
+ * sizes and folders, and the last one chosen. Each generation is one object, so the lists and the
+ * combo compare them by reference.
+ */
+using System;
+using System.IO;
+
+namespace Welvetro
+{
+    public sealed class EcuFamily
+    {
+        public static readonly EcuFamily Unknown = new EcuFamily(EcuFamilyId.Unknown, "Unknown", "", "", false, false, new int[0]);
+
+        public static readonly EcuFamily[] All =
+        {
+            new EcuFamily(EcuFamilyId.Ems22, "EMS2.2", "MPC5554", "2 MB", true, false, new[] { 0x200000, 0x201000 }),
+            new EcuFamily(EcuFamilyId.Welvetro, "EMS2.3", "NXP MPC5674F", "4 MB", true, true, new[] { 0x400000, 0x408000 }),
+            new EcuFamily(EcuFamilyId.Ems24, "EMS2.4", "NXP MPC5777C", "8.25 MB", true, true, new[] { 0x840000, 0x844000, 0x800000, 0x40000 }),
+        };
+
+        public static EcuFamily Ems22 { get { return ById(EcuFamilyId.Ems22); } }
+
+        public static EcuFamily ById(EcuFamilyId id)
+        {
+            foreach (EcuFamily f in All) if (f.Id == id) return f;
+            return Unknown;
+        }
+
+        public readonly EcuFamilyId Id;
+        public readonly string Name;
+        public readonly string Micro;
+        public readonly string FlashSizeText;
+        public readonly bool ReadImplemented;
+        public readonly bool WriteImplemented;
+        private readonly int[] _sizes;
+
+        private EcuFamily(EcuFamilyId id, string name, string micro, string flashSize, bool read, bool write, int[] sizes)
+        {
+            Id = id; Name = name; Micro = micro; FlashSizeText = flashSize;
+            ReadImplemented = read; WriteImplemented = write; _sizes = sizes;
+        }
+
+        public bool Implemented { get { return ReadImplemented || WriteImplemented; } }
+
+        public bool AcceptsImageSize(int length) { return Array.IndexOf(_sizes, length) >= 0; }
+
+        /// <summary>The program's own folder for settings and logs; created on first use.</summary>
+        public static string RootFolder
+        {
+            get
+            {
+                string d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ECU-Studio");
+                Directory.CreateDirectory(d);
+                return d;
+            }
+        }
+
+        /// <summary>Desktop\HPT-Files\EMS2.x\Reads</summary>
+        public string ReadsFolder { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "HPT-Files", Name, "Reads"); } }
+
+        public string BackupsFolder { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "HPT-Files", Name, "Backups"); } }
+
+        private static string LastPath { get { return Path.Combine(RootFolder, "ecu-type.ini"); } }
+
+        /// <summary>The generation chosen last time; EMS2.3 when none was saved.</summary>
+        public static EcuFamily LoadLastSelected()
+        {
+            try
+            {
+                string name = File.ReadAllText(LastPath).Trim();
+                foreach (EcuFamily f in All) if (f.Name == name) return f;
+            }
+            catch { }
+            return ById(EcuFamilyId.Welvetro);
+        }
+
+        public static void SaveLastSelected(EcuFamily f)
+        {
+            try { File.WriteAllText(LastPath, f.Name); }
+            catch { }
+        }
+
+        public override string ToString() { return Name; }
+    }
+}
