@@ -50,7 +50,18 @@ internal sealed class LicenseResult
 // secret code on this computer, protected for the current Windows user.
 internal static class License
 {
-    const string Url = "https://project-ref.supabase.example";
+    const string DefaultUrl = "https://project-ref.supabase.example";
+    /// <summary>
+    /// The service address: Service/Url in config/licence.ini beside the program, else DefaultUrl.
+    /// </summary>
+    static string Url
+    {
+        get
+        {
+            string url;
+            return Rp1210Setup.ReadIni(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config", "licence.ini")).TryGetValue("Service/Url", out url) ? url : DefaultUrl;
+        }
+    }
     /// <summary>
     /// Activate sends this value both as the apikey header and as the Bearer token.
     /// </summary>

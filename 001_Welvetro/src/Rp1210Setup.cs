@@ -53,7 +53,7 @@ namespace Welvetro
         }
 
         // qualified "[Section]/Key" -> value
-        private static Dictionary<string, string> ReadIni(string path)
+        internal static Dictionary<string, string> ReadIni(string path)
         {
             // Lookups such as "Connection/Driver" also match "[connection]" and "driver" in the
             // file. A missing file gives an empty dictionary rather than an error, so every caller
