@@ -50,6 +50,18 @@ namespace Vocom2SysTray.Controls
             animation.ItemRemoved += AnimationListChanged;
             animation.AnimationStarted += AnimationStarted;
             animation.AnimationStopped += AnimationStopped;
+            // Attached before CreateControl, which raises Load.
+            Load += (sender, e) =>
+            {
+                // Seeds the animated values with the panel's start position and viewport size, so
+                // scroll clamping has defined values.
+                var animatedControl = animation.GetItem(VocomItemsPanel, true);
+                animatedControl.Left.SetValue(0);
+                animatedControl.Top.SetValue(0);
+                animatedControl.Width.SetValue(VocomItemsScrollPanel.Width);
+                animatedControl.Height.SetValue(VocomItemsScrollPanel.Height);
+                CalculateDimensions();
+            };
             // The handle must exist before Graphics.FromHwnd and before any Invoke from
             // CalculateDimensions.
             CreateControl();
@@ -65,17 +77,6 @@ namespace Vocom2SysTray.Controls
             VocomItemsScrollPanel.MouseMove += VocomItemsMouseMove;
             VocomItemsScrollPanel.MouseUp += VocomItemsMouseUp;
             VocomItemsScrollPanel.MouseWheel += VocomItemsMouseWheel;
-            Load += (sender, e) =>
-            {
-                // Seeds the animated values with the panel's start position and viewport size, so
-                // scroll clamping has defined values.
-                var animatedControl = animation.GetItem(VocomItemsPanel, true);
-                animatedControl.Left.SetValue(0);
-                animatedControl.Top.SetValue(0);
-                animatedControl.Width.SetValue(VocomItemsScrollPanel.Width);
-                animatedControl.Height.SetValue(VocomItemsScrollPanel.Height);
-                CalculateDimensions();
-            };
         }
 
         public void UpdateLocalization()
@@ -360,10 +361,10 @@ namespace Vocom2SysTray.Controls
             CalculateDimensions();
             if (!formVisible && ParentForm != null)
                 ParentForm.Visible = false;
-            // Reports the control's top-right corner in screen coordinates, or Point.Empty while
+            // Reports the control's bottom-right corner in screen coordinates, or Point.Empty while
             // hidden.
             if (formVisible)
-                UpdateFormInteraction.SetBottomRightLocation(this.PointToScreen(new Point(Width, 0)));
+                UpdateFormInteraction.SetBottomRightLocation(this.PointToScreen(new Point(Width, Height)));
             else
                 UpdateFormInteraction.SetBottomRightLocation(Point.Empty);
         }

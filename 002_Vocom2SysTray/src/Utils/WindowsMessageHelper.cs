@@ -73,8 +73,9 @@ namespace Vocom2SysTray.Utils
         {
             // Runs once per process, before first use of the class. The same name yields the same
             // ID in every process of the session, so sender and receiver agree without sharing a
-            // number. A return of 0 means registration failed.
-            MessageStopSysTrayAppID = WindowsMessageHelper.RegisterWindowMessage(MessageStopSysTrayApp);
+            // number. A return of 0 means registration failed; outside Windows the call throws and
+            // the ID stays 0 as well.
+            try { MessageStopSysTrayAppID = WindowsMessageHelper.RegisterWindowMessage(MessageStopSysTrayApp); } catch { }
         }
 
         /// <summary>
@@ -85,7 +86,7 @@ namespace Vocom2SysTray.Utils
         public static int RegisterMessage(string _strMsgName)
         {
             // Calling this twice with the same name returns the same ID.
-            return WindowsMessageHelper.RegisterWindowMessage(_strMsgName);
+            try { return WindowsMessageHelper.RegisterWindowMessage(_strMsgName); } catch { return 0; }
         }
 
         /// <summary>
@@ -113,17 +114,22 @@ namespace Vocom2SysTray.Utils
         {
             bool bResult = false;
 
-            // A null class name matches any top-level window whose title equals the string. Only
-            // the first match is used.
-            IntPtr hWindow = WindowsMessageHelper.FindWindow(null, _strWindowTitle);
-
-            if (hWindow != IntPtr.Zero)
+            // Outside Windows the calls throw and the result stays false.
+            try
             {
-                // The call blocks until the target's window procedure returns. The method returns
-                // true only when the window was found and its handler replied 0. A delivered
-                // message with a nonzero reply gives false.
-                bResult = WindowsMessageHelper.SendMessage(hWindow, _nMsgId, _wParam, _lParam) == 0 ? true : false;
+                // A null class name matches any top-level window whose title equals the string. Only
+                // the first match is used.
+                IntPtr hWindow = WindowsMessageHelper.FindWindow(null, _strWindowTitle);
+
+                if (hWindow != IntPtr.Zero)
+                {
+                    // The call blocks until the target's window procedure returns. The method returns
+                    // true only when the window was found and its handler replied 0. A delivered
+                    // message with a nonzero reply gives false.
+                    bResult = WindowsMessageHelper.SendMessage(hWindow, _nMsgId, _wParam, _lParam) == 0 ? true : false;
+                }
             }
+            catch { }
 
             return bResult;
         }
