@@ -101,10 +101,11 @@ namespace Welvetro
             return false;
         }
 
-        // Split a right-to-left message around part numbers, 8-character values, numbers and file paths,
+        // Split a right-to-left message around part numbers, 8-character values, numbers and file paths
+        // (with '\' or '/' as the separator),
         // wrap left-to-right fragments in LEFT-TO-RIGHT EMBEDDING/POP blocks and anchor the matched values
         // with RIGHT-TO-LEFT MARKs.
-        private static readonly Regex Sep = new Regex(@"([A-Z][0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9] ?Rev [0-9A-Z]+|V[0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9]|[0-9][0-9:]+|[\/][^\r\n]+|[A-Za-z]:[\/][^\r\n]+)");
+        private static readonly Regex Sep = new Regex(@"([A-Z][0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9] ?Rev [0-9A-Z]+|V[0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9]|[0-9][0-9:]+|[\\/][^\r\n]+|[A-Za-z]:[\\/][^\r\n]+)");
 
         public static string Bidi(string s)
         {

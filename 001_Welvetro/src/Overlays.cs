@@ -95,7 +95,7 @@ namespace Welvetro {
 
     // The log frame: a rounded recessed panel with a 1px border; the area outside the rounded
     // corners is filled with the parent's colour.
-    internal sealed class LogFrame : PaintPanel {
+    internal class LogFrame : PaintPanel {
         public LogFrame() {
             // The interior shows this BackColor from the standard background pass; OnPaint only
             // overwrites the corners and draws the rim.

@@ -112,7 +112,7 @@ namespace Welvetro
         public void AddResultButton(string englishText, string glyph, Action click)
         {
             if (IsDisposed) return;
-            view.AddResult(glyph, () =>
+            view.AddResult(englishText, glyph, () =>
             {
                 // An exception from a result action is shown in a message box instead of escaping
                 // into the UI thread.

@@ -28,9 +28,9 @@ namespace Welvetro {
         };
 
         // Eight groups of the decoded table.
-        // Each one is { first position, how many }.
+        // Each one is { first position (zero-based), how many }.
         internal static readonly int[][] Groups = new int[][] {
-            new int[] { 1, 3 }, new int[] { 3, 1 }, new int[] { 4, 3 }, new int[] { 7, 1 },
+            new int[] { 0, 3 }, new int[] { 3, 1 }, new int[] { 4, 3 }, new int[] { 7, 1 },
             new int[] { 8, 1 }, new int[] { 9, 1 }, new int[] { 10, 1 }, new int[] { 11, 6 },
         };
 

@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using Welvetro;
+using Xunit;
+
+namespace Tests
+{
+    // Shows a dialog modally and answers it from a timer: each tick closes any other open window
+    // (a notice the dialog raised) and records its text, or else runs the next step.
+    static class Ui
+    {
+        public static DialogResult Drive(Form dialog, List<string> notices, params Action[] steps)
+        {
+            int next = 0;
+            var timer = new Timer { Interval = 150 };
+            timer.Tick += delegate
+            {
+                if (!dialog.Visible) return;
+                Form other = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != dialog && f.Visible && f.Modal);
+                if (other != null) { notices.Add(string.Join(" ", All(other).OfType<Label>().Select(l => l.Text))); other.Close(); }
+                else if (next < steps.Length) { Action a = steps[next++]; dialog.BeginInvoke(a); }
+            };
+            timer.Start();
+            try { return dialog.ShowDialog(); } finally { timer.Dispose(); }
+        }
+
+        public static IEnumerable<Control> All(Control c)
+        {
+            foreach (Control k in c.Controls) { yield return k; foreach (Control d in All(k)) yield return d; }
+        }
+
+        public static T Find<T>(Control c, string text = null) where T : Control
+        {
+            return All(c).OfType<T>().First(k => text == null || k.Text == text);
+        }
+    }
+
+    [Collection("Dialogs")]
+    public class DialogTests
+    {
+        [Fact]
+        public void NoticeBoxReturnsThePressedButton()
+        {
+            using (var box = new NoticeBox("Stop it now?", "ECU-Studio", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2))
+            {
+                Assert.Equal("No", ((Button)box.AcceptButton).Text);
+                Assert.Equal(DialogResult.Yes, Ui.Drive(box, new List<string>(), () => Ui.Find<Button>(box, "Yes").PerformClick()));
+            }
+        }
+
+        [Fact]
+        public void OtherLanguagesShowTheEnglishTextAndKeepWindowsPathsLeftToRight()
+        {
+            try
+            {
+                L.Code = "de";
+                Assert.Equal("Read", L.T("short:Read"));
+                Assert.Equal("Save the read", L.T("Save the read"));
+                L.Code = "ar";
+                Assert.Contains("\u200FC:\\Users\\a.mpc\u200F", L.Bidi("ملف C:\\Users\\a.mpc"));
+            }
+            finally { L.Code = "en"; }
+        }
+    }
+}
