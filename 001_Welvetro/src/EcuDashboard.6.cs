@@ -385,51 +385,57 @@ namespace Welvetro
             // change.
             BenchIdSummary summary = new BenchIdSummary("detecting ...", "", "");
             try { if (!IsDisposed) BeginInvoke((Action)(() => { ShowSummary(summary); ShowDetected(null); })); } catch { }
-            RunOperation("Get ID · auto-detect", () =>
-            {
-                if (transport != null && !(transport is SimTransport)) { try { transport.Dispose(); } catch { } transport = null; }  // any open diagnostic session is closed first
-                Append(""); Append("=== GET ID - wire VOCOM CAN to ECU pins 52 (CAN-H) and 56 (CAN-L). ===");
-                BenchRead probe = new BenchRead { Log = Append };
-                activeBenchRead = probe;
-                // Called from the probe as each field arrives, so every change to the summary is
-                // posted to the UI thread, and none is posted once the form is disposed.
-                probe.InfoField = (field, value) =>     // each field lands the moment its pass succeeds
-                {
-                    try
-                    {
-                        if (IsDisposed) return;
-                        BeginInvoke((Action)(() =>
-                        {
-                            if (field == "VIN") lastVin = value; else if (field == "Chassis number") lastChassis = value;   // real value for the Truck info popup
-                            summary.Add(field, value); ShowSummary(summary);
-                        }));
-                    }
-                    catch { }
-                };
-                // The probe is stored in activeBenchRead before RefreshActions is posted, so the
-                // button state refresh happens after the probe is recorded.
-                try { if (!IsDisposed) BeginInvoke((Action)RefreshActions); } catch { }
-                probe.DeviceId = 16;
-                probe.Channel = 1;
-                probe.AutoDetect = false;
-                probe.BootWaitSeconds = 1;
-                probe.Guided = true;
-                probe.GuidedCycles = 8;
-                probe.GuidedOffSeconds = 4;
-                probe.GuidedOnWindow = 10;
-                probe.FamilyDetected = id =>   // the combo adopts the diagnosed ECU mid-run
-                {
-                    EcuFamily found = EcuFamily.ById(id);
-                    try { if (!IsDisposed) BeginInvoke((Action)(() => { UseDetectedFamily(found); summary.SetFamily(found.Name, found.Micro, found.FlashSizeText); ShowSummary(summary); })); }
-                    catch { }
-                };
-                // Blocks the work body until the run ends; InfoField and FamilyDetected fire
-                // during it, and the completion callback then reports from detected and family.
-                probe.AutoIdentify();
-            }, () => { Append(""); status.Text = L.Bidi(detected ? L.T("Get ID complete") + "  ·  " + family.Name + " " + L.T("detected") : L.T("Get ID: ECU type not recognised")); });
+            RunOperation("Get ID · auto-detect", () => DetectEcu(summary), () => { Append(""); status.Text = L.Bidi(detected ? L.T("Get ID complete") + "  ·  " + family.Name + " " + L.T("detected") : L.T("Get ID: ECU type not recognised")); });
             // Runs after RunOperation returns, so it applies to the operation window that call
             // left in opWin.
             if (opWin != null) opWin.AutoCloseOnSuccess = true;   // success passes close the window themselves; a failure keeps it open with the result behind it
+        }
+
+        /// <summary>
+        /// Get ID's work body: closes an open non-simulated transport and runs the guided
+        /// auto-identify, posting each field and the diagnosed family to the window.
+        /// </summary>
+        private void DetectEcu(BenchIdSummary summary)
+        {
+            if (transport != null && !(transport is SimTransport)) { try { transport.Dispose(); } catch { } transport = null; }  // any open diagnostic session is closed first
+            Append(""); Append("=== GET ID - wire VOCOM CAN to ECU pins 52 (CAN-H) and 56 (CAN-L). ===");
+            BenchRead probe = new BenchRead { Log = Append };
+            activeBenchRead = probe;
+            // Called from the probe as each field arrives, so every change to the summary is
+            // posted to the UI thread, and none is posted once the form is disposed.
+            probe.InfoField = (field, value) =>     // each field lands the moment its pass succeeds
+            {
+                try
+                {
+                    if (IsDisposed) return;
+                    BeginInvoke((Action)(() =>
+                    {
+                        if (field == "VIN") lastVin = value; else if (field == "Chassis number") lastChassis = value;   // real value for the Truck info popup
+                        summary.Add(field, value); ShowSummary(summary);
+                    }));
+                }
+                catch { }
+            };
+            // The probe is stored in activeBenchRead before RefreshActions is posted, so the
+            // button state refresh happens after the probe is recorded.
+            try { if (!IsDisposed) BeginInvoke((Action)RefreshActions); } catch { }
+            probe.DeviceId = 16;
+            probe.Channel = 1;
+            probe.AutoDetect = false;
+            probe.BootWaitSeconds = 1;
+            probe.Guided = true;
+            probe.GuidedCycles = 8;
+            probe.GuidedOffSeconds = 4;
+            probe.GuidedOnWindow = 10;
+            probe.FamilyDetected = id =>   // the combo adopts the diagnosed ECU mid-run
+            {
+                EcuFamily found = EcuFamily.ById(id);
+                try { if (!IsDisposed) BeginInvoke((Action)(() => { UseDetectedFamily(found); summary.SetFamily(found.Name, found.Micro, found.FlashSizeText); ShowSummary(summary); })); }
+                catch { }
+            };
+            // Blocks the work body until the run ends; InfoField and FamilyDetected fire
+            // during it, and the completion callback then reports from detected and family.
+            probe.AutoIdentify();
         }
 
         /// <summary>

@@ -56,10 +56,17 @@ namespace Welvetro
             }
         }
 
-        /// <summary>Desktop\HPT-Files\EMS2.x\Reads</summary>
-        public string ReadsFolder { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "HPT-Files", Name, "Reads"); } }
+        /// <summary>Desktop\HPT-Files\EMS2.x\Reads, created on first use.</summary>
+        public string ReadsFolder { get { return Folder("Reads"); } }
 
-        public string BackupsFolder { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "HPT-Files", Name, "Backups"); } }
+        public string BackupsFolder { get { return Folder("Backups"); } }
+
+        private string Folder(string kind)
+        {
+            string d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "HPT-Files", Name, kind);
+            Directory.CreateDirectory(d);
+            return d;
+        }
 
         private static string LastPath { get { return Path.Combine(RootFolder, "ecu-type.ini"); } }
 

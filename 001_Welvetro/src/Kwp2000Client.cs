@@ -313,5 +313,37 @@ namespace Welvetro
                 throw new Exception("WriteMemoryByAddress failed");
             }
         }
+
+        // The part numbers the ECU reports under the identification DIDs; a DID it refuses
+        // adds nothing.
+        public EcuIdentification Identify()
+        {
+            EcuIdentification id = new EcuIdentification();
+            foreach (ushort did in new ushort[] { 0xF101, 0xF102, 0xF171 })
+            {
+                try { id.Fields.AddRange(EcuPartParser.Parse(did, ReadDataByIdentifier(did))); }
+                catch (Exception) { }
+            }
+            return id;
+        }
+
+        // Unlocks at the given security level, then writes the file's bytes from start on.
+        public void WriteFromFile(uint start, string path, int level)
+        {
+            byte[] data = System.IO.File.ReadAllBytes(path);
+            if (!SecurityAccess((byte)level)) throw new Exception("SecurityAccess refused - nothing was written");
+            for (int o = 0; o < data.Length; o += 0x80)
+            {
+                byte[] chunk = new byte[Math.Min(0x80, data.Length - o)];
+                Array.Copy(data, o, chunk, 0, chunk.Length);
+                WriteMemoryByAddress(start + (uint)o, chunk);
+            }
+        }
+    }
+
+    // What Identify read: the part numbers, as EcuPartParser splits them.
+    public sealed class EcuIdentification
+    {
+        public readonly List<EcuInformationField> Fields = new List<EcuInformationField>();
     }
 }

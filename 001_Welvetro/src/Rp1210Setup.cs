@@ -525,7 +525,7 @@ namespace Welvetro
             return config;
         }
 
-        private static uint Hex(string value)
+        internal static uint Hex(string value)
         {
             // Parses hexadecimal with an optional 0x or 0X prefix, for example "0x7E0" -> 2016.
             return uint.Parse(value.Replace("0x", "").Replace("0X", ""), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
