@@ -78,7 +78,7 @@ namespace Welvetro {
             try { SetProcessDPIAware(); } catch { }
             // Rendering previews must not raise the single-instance window or create the mutex:
             // the person may be using the real program at the same moment.
-            bool preview = args.Length >= 1 && (args[0] == "--preview" || args[0] == "--demo-cycle" || args[0] == "--splash-frames" || args[0] == "--splash-live" || args[0] == "--ui-preview");
+            bool preview = args.Length >= 1 && (args[0] == "--preview" || args[0] == "--demo-cycle" || args[0] == "--splash-frames" || args[0] == "--splash-live" || args[0] == "--ui-preview" || args[0] == "--menu-preview");
             // Starts as true so preview runs, which create no mutex, never reach the
             // duplicate-instance branch.
             bool created = true;
@@ -98,8 +98,7 @@ namespace Welvetro {
                         if (p.Id == me.Id || p.MainWindowHandle == IntPtr.Zero) continue;
                         // 9 is the Win32 restore command, so a minimised copy comes back before it
                         // is brought to the front.
-                        ShowWindow(p.MainWindowHandle, 9);
-                        SetForegroundWindow(p.MainWindowHandle);
+                        try { ShowWindow(p.MainWindowHandle, 9); SetForegroundWindow(p.MainWindowHandle); } catch { }
                         break;
                     }
                     // The duplicate ends here; leaving the using block closes its mutex handle.
