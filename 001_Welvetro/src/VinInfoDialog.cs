@@ -205,6 +205,8 @@ namespace Welvetro {
             };
 
             inputCard.Controls.Add(vin); inputCard.Controls.Add(go); inputCard.Controls.Add(photo); inputCard.Controls.Add(gear);
+            // The photo read and its settings are AI functions: offered only with the "ai" door.
+            photo.Visible = gear.Visible = License.Has("ai");
             // Left to right, the buttons are laid from the right edge inward and the text box
             // fills what is left. With every Dpi.S value taken as its argument and a card width of
             // 1000: go.Left = 1000-160-16 = 824, photo.Left = 824-150-10 = 664, gear.Left =
