@@ -10,13 +10,16 @@ namespace Welvetro
 {
     public sealed class EcuFamily
     {
-        public static readonly EcuFamily Unknown = new EcuFamily(EcuFamilyId.Unknown, "Unknown", "", "", false, false, new int[0]);
+        public static readonly EcuFamily Unknown = new EcuFamily(EcuFamilyId.Unknown, "Unknown", "", "", false, false, new int[0], "");
 
         public static readonly EcuFamily[] All =
         {
-            new EcuFamily(EcuFamilyId.Ems22, "EMS2.2", "MPC5554", "2 MB", true, false, new[] { 0x200000, 0x201000 }),
-            new EcuFamily(EcuFamilyId.Welvetro, "EMS2.3", "NXP MPC5674F", "4 MB", true, true, new[] { 0x400000, 0x408000 }),
-            new EcuFamily(EcuFamilyId.Ems24, "EMS2.4", "NXP MPC5777C", "8.25 MB", true, true, new[] { 0x840000, 0x844000, 0x800000, 0x40000 }),
+            new EcuFamily(EcuFamilyId.Ems22, "EMS2.2", "MPC5554", "2 MB", true, false, new[] { 0x200000, 0x201000 },
+                "66687aadf862bd776c8fc18b8e9f8e20089714856ee233b3902a591d0d5f2925"),
+            new EcuFamily(EcuFamilyId.Welvetro, "EMS2.3", "NXP MPC5674F", "4 MB", true, true, new[] { 0x400000, 0x408000 },
+                "5341e6b2646979a70e57653007a1f310169421ec9bdd9f1a5648f75ade005af1"),
+            new EcuFamily(EcuFamilyId.Ems24, "EMS2.4", "NXP MPC5777C", "8.25 MB", true, true, new[] { 0x840000, 0x844000, 0x800000, 0x40000 },
+                "5341e6b2646979a70e57653007a1f310169421ec9bdd9f1a5648f75ade005af1"),
         };
 
         public static EcuFamily Ems22 { get { return ById(EcuFamilyId.Ems22); } }
@@ -33,12 +36,14 @@ namespace Welvetro
         public readonly string FlashSizeText;
         public readonly bool ReadImplemented;
         public readonly bool WriteImplemented;
+        /// <summary>SHA-256 (hex) of the loader this generation uploads (for EMS2.2: its upload frames end to end).</summary>
+        public readonly string LoaderSha256;
         private readonly int[] _sizes;
 
-        private EcuFamily(EcuFamilyId id, string name, string micro, string flashSize, bool read, bool write, int[] sizes)
+        private EcuFamily(EcuFamilyId id, string name, string micro, string flashSize, bool read, bool write, int[] sizes, string loaderSha256)
         {
             Id = id; Name = name; Micro = micro; FlashSizeText = flashSize;
-            ReadImplemented = read; WriteImplemented = write; _sizes = sizes;
+            ReadImplemented = read; WriteImplemented = write; _sizes = sizes; LoaderSha256 = loaderSha256;
         }
 
         public bool Implemented { get { return ReadImplemented || WriteImplemented; } }
