@@ -26,6 +26,14 @@ namespace Tests
             try { return dialog.ShowDialog(); } finally { timer.Dispose(); }
         }
 
+        // Pumps the UI until done holds, for at most ms.
+        public static void Until(Func<bool> done, int ms = 15000)
+        {
+            int end = Environment.TickCount + ms;
+            while (!done() && Environment.TickCount < end) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+            Assert.True(done());
+        }
+
         public static IEnumerable<Control> All(Control c)
         {
             foreach (Control k in c.Controls) { yield return k; foreach (Control d in All(k)) yield return d; }
