@@ -46,7 +46,7 @@ namespace Tests
                 {
                     d.Show();
                     var boxes = Ui.All(d).OfType<SaveReadDialog.FrameInput>().ToList();
-                    Label status = Ui.All(d).OfType<Label>().First(l => l.Text == "" && l.Parent == d);
+                    var status = (Label)typeof(ActivationDialog).GetField("statusLabel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(d);
                     Ui.Find<Button>(d, "Activate").PerformClick();
                     Assert.Equal("Enter the ID and the secret code.", status.Text);
                     boxes[0].Value = "SHOP-1"; boxes[1].Value = "secret";
