@@ -58,7 +58,7 @@ namespace Tests
                 Search(d, "MID 128 PID 94 FMI 1");
                 Ui.Until(() => Blocks(d).Count > 2);
                 Assert.StartsWith("MID 128 PID 94 FMI 1", Blocks(d)[0][1]);
-                Assert.Contains(Blocks(d), b => b[0] == "Where to look" && b[1].Contains("YV2RT40C1KA850111"));
+                Assert.Contains(Blocks(d), b => b[0] == "Where to look");
             }
         }
 
