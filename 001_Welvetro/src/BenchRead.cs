@@ -99,11 +99,11 @@ namespace Welvetro {
                 }
             }
             Log("  progress: 100%"); Progress(100);
-            int elapsed = (Environment.TickCount - t0) / RelayCheckAfterMs;
+            int elapsed = (Environment.TickCount - t0) / 1000;
             Log("  read finished in " + elapsed + " seconds (" + (elapsed / 60) + "m " + (elapsed % 60) + "s)" + (paddedBlocks > 0 ? "; " + paddedBlocks + " short block(s) padded with FF while the loader was alive - the verify below decides" : ""));
             // the read is verified against the ECU's own sector digests or not trusted
             string verifyErr = VerifyReadByDigest(regions, bufs);
-            int elapsed2 = (Environment.TickCount - t0) / RelayCheckAfterMs;
+            int elapsed2 = (Environment.TickCount - t0) / 1000;
             Log("  total time incl. verify: " + elapsed2 + " s (" + (elapsed2 / 60) + "m " + (elapsed2 % 60) + "s)");
             // When the verify fails, the data goes only to the _UNVERIFIED name and the method
             // throws, so outPath is not written on this path.
@@ -442,6 +442,7 @@ namespace Welvetro {
                 string fileSerial = Regex.Replace(serial, "[^A-Za-z0-9]", "_");
                 // The local time in the name keeps each backup in a file of its own.
                 saved = Path.Combine(backupDir, "pre-write-backup-" + fileSerial + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "_4MB.bin");
+                Directory.CreateDirectory(backupDir);
                 File.WriteAllBytes(saved, backup);
                 // The file is read back and compared byte by byte before any erase. If it differs,
                 // the throw ends the operation with the ECU untouched.

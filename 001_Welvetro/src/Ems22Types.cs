@@ -28,5 +28,7 @@ namespace Welvetro
         public string OutPath { get; set; }
         public short DeviceId;
         public int Channel;
+        /// <summary>The power cycles that catch the boot: OFF for OffSeconds, then OnSeconds of knocking, at most Cycles times.</summary>
+        public int OffSeconds = 4, OnSeconds = 10, Cycles = 8;
     }
 }

@@ -64,6 +64,8 @@ namespace Welvetro
         void Reopen();
         void Close();
         bool TrySend(uint id, byte[] data8);
+        /// <summary>The next frame on id within timeoutMs, or null.</summary>
+        byte[] Receive(uint id, int timeoutMs);
         string Summary();
     }
 
