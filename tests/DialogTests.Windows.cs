@@ -6,10 +6,9 @@ using Xunit;
 
 namespace Tests
 {
-    // Dialogs whose files compile only once the other areas' types exist (TdFormat, BenchRead,
-    // EcuDashboard.DisplayName); left out of the build by Tests.csproj until then.
+    // The save, VIN, area and operation windows, each doing its job through its own code.
     [Collection("Dialogs")]
-    public class PendingDialogTests
+    public class WindowDialogTests
     {
         [Fact]
         public void SaveReadDialogRefusesBadNamesAndReturnsTheChoice()
