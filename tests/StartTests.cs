@@ -37,6 +37,7 @@ namespace Tests
         {
             int port = FreePort();
             Process service = Mono("stubs/LicenceServer/bin/Debug/net48/LicenceServer.exe", port.ToString());
+            service.StandardOutput.ReadLine();
             string config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config");
             Directory.CreateDirectory(config);
             File.WriteAllText(Path.Combine(config, "licence.ini"), "[Service]\nUrl=http://127.0.0.1:" + port + "\n");
