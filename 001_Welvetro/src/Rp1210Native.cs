@@ -4,10 +4,11 @@
  * result unchanged. The four mandatory exports must exist or construction throws. The four
  * optional ones may be absent, in which case their wrappers return -1 or a placeholder string
  * instead of calling. A second constructor wires the same delegates to an IRp1210Fake so tests can
- * run the wrappers without a DLL, and the module handle is the only native state: binding needs it
- * set first, and Dispose frees it once.
+ * run the wrappers without a DLL; a driver file that is a .NET assembly is bound the same way. The
+ * module handle is the only native state: binding needs it set first, and Dispose frees it once.
  */
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -97,6 +98,10 @@ namespace Welvetro
             // The path returned by Rp1210Setup.ResolveDll is the one that is loaded, reported in
             // the error text and stored in LoadedPath.
             dllPath = Rp1210Setup.ResolveDll(dllPath);
+            // A driver that is a .NET assembly (the adapter stand-in in stubs/) is bound through
+            // the fake path below instead of LoadLibrary.
+            IRp1210Fake managed = ManagedDriver(dllPath);
+            if (managed != null) { BindFake(managed); LoadedPath = dllPath; return; }
             // With a full path, this flag makes Windows look for the adapter DLL's own
             // dependencies in that DLL's folder.
             const uint LOAD_WITH_ALTERED_SEARCH_PATH = 0x00000008;
@@ -131,6 +136,22 @@ namespace Welvetro
         {
             if (fake == null) throw new ArgumentNullException("fake");
             LoadedPath = "(fake adapter)";
+            BindFake(fake);
+        }
+
+        // The IRp1210Fake type of a managed driver assembly, or null for a native DLL.
+        static IRp1210Fake ManagedDriver(string path)
+        {
+            try { AssemblyName.GetAssemblyName(path); }
+            catch (BadImageFormatException) { return null; }
+            foreach (Type t in Assembly.LoadFrom(path).GetTypes())
+                if (typeof(IRp1210Fake).IsAssignableFrom(t) && !t.IsInterface && !t.IsAbstract)
+                    return (IRp1210Fake)Activator.CreateInstance(t, true);
+            return null;
+        }
+
+        void BindFake(IRp1210Fake fake)
+        {
             // Only the device id and protocol reach the fake; the window handle, buffer sizes and
             // packetizing flag are dropped.
             _connect = delegate(IntPtr hw, short dev, string proto, int tx, int rx, short pk)
