@@ -109,6 +109,7 @@ namespace Welvetro
             // therefore takes the top strip and root fills the remaining space below it.
             Controls.Add(root);
             Controls.Add(topBar);
+            root.ContextMenuStrip = ActionMenu();
 
             TableLayoutPanel infoColumn = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 1, Margin = Padding.Empty, BackColor = background };
             infoColumn.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));

@@ -298,6 +298,31 @@ namespace Welvetro
             return false;
         }
 
+        // The work window's context menu, drawn with DarkMenuColors: the file actions no tile starts.
+        ContextMenuStrip ActionMenu()
+        {
+            var menu = new ContextMenuStrip { Renderer = new ToolStripProfessionalRenderer(new DarkMenuColors()), ForeColor = Theme.Text };
+            menu.Items.Add(L.T("Verify file vs ECU"), null, delegate { if (family.Id == EcuFamilyId.Ems24) PickAndRunEms24DigestVerify(); else PickAndRunDigestVerify(); });
+            menu.Items.Add(L.T("Compare two files"), null, delegate { CompareTwoFiles(); });
+            menu.Items.Add(L.T("Compare with a KT200 file"), null, delegate { string[] f = PickReads(false); if (f != null) CompareWithKt200File(f[0]); });
+            menu.Items.Add(L.T("Split a KT200 _All file"), null, delegate { string[] f = PickReads(false); if (f != null) foreach (string part in SplitKt200StyleFiles(f[0])) Append("  " + part); });
+            menu.Items.Add(L.T("Save a read as"), null, delegate
+            {
+                string[] f = PickReads(true);
+                if (f == null) return;
+                string autoBase = Path.Combine(Path.GetDirectoryName(f[0]), Path.GetFileNameWithoutExtension(f[0]));
+                foreach (string saved in SaveReadAs(family, "Save a read as", Path.GetFileName(autoBase), autoBase, new List<string>(f))) Append("  " + saved);
+            });
+            return menu;
+        }
+
+        // Read files picked in the family's Reads folder; null when cancelled.
+        string[] PickReads(bool several)
+        {
+            using (OpenFileDialog ofd = new OpenFileDialog { Title = family.Name, Filter = L.T("All files") + " (*.*)|*.*", InitialDirectory = family.ReadsFolder, Multiselect = several })
+                return ofd.ShowDialog(this) == DialogResult.OK ? ofd.FileNames : null;
+        }
+
         internal static AreaDialog MakeAreaDialog(EcuFamily fam, bool write) { return new AreaDialog(fam, write); }
 
         EcuArea? AskArea(bool write)
