@@ -93,6 +93,27 @@ namespace Tests
             Assert.Empty(answer(false).Doors);
         }
 
+        [Fact]
+        public void TheKeeperSwitchesTheRelayOffOnceVersion2HasClosed()
+        {
+            string state = Path.GetTempFileName();
+            string ini = Path.Combine(Root, "001_Welvetro", "bin", "Debug", "net48", "config", "relay.ini");
+            var relay = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", "Relay", "relay.py") + "\" " + state) { UseShellExecute = false, RedirectStandardOutput = true });
+            Directory.CreateDirectory(Path.GetDirectoryName(ini));
+            File.WriteAllText(ini, "[Relay]\nPort=" + relay.StandardOutput.ReadLine() + "\n");
+            var version2 = Process.Start(Path.Combine(Root, "001_Welvetro", "bin", "Debug", "net48", "Version2", "Teldevo Flash Manager.exe"));
+            Process keeper = Mono("001_Welvetro/bin/Debug/net48/Welvetro.exe", "--power-keeper", "LD_PRELOAD=" + relay.StandardOutput.ReadLine());
+            try
+            {
+                System.Threading.Thread.Sleep(3000);
+                Assert.Equal("", File.ReadAllText(state));
+                version2.Kill();
+                Assert.True(keeper.WaitForExit(15000));
+                Assert.Equal("OFF", File.ReadAllText(state).Trim());
+            }
+            finally { foreach (Process p in new[] { relay, version2, keeper }) try { p.Kill(); } catch { } File.Delete(ini); File.Delete(state); }
+        }
+
         [Theory]
         [InlineData("--menu-preview {0}/menu.png de night", "menu.png")]
         [InlineData("--splash-frames {0} 0.5", "frame-000.png")]
