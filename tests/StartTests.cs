@@ -52,7 +52,8 @@ namespace Tests
                     Assert.Equal("Enter the ID and the secret code.", status.Text);
                     boxes[0].Value = "SHOP-1"; boxes[1].Value = "secret";
                     Ui.Find<Button>(d, "Activate").PerformClick();
-                    Ui.Until(() => status.Text == "This ID was not found. Check what you typed.");
+                    Ui.Until(() => status.Text != "Checking your subscription…");
+                    Assert.Equal("This ID was not found. Check what you typed.", status.Text);
                     Assert.False(License.Has("studio"));
                     Assert.NotEqual(DialogResult.OK, d.DialogResult);
                 }
