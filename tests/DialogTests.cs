@@ -5,6 +5,9 @@ using System.Windows.Forms;
 using Welvetro;
 using Xunit;
 
+// Mono's Windows Forms has one message queue for every thread: tests that pump it run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     // Shows a dialog modally and answers it from a timer: each tick closes any other open window
