@@ -88,7 +88,7 @@ namespace Tests
                 devices.Add(Device(button, Variants.V2, "AP"));
                 adapter.SyncLists(devices);
             }
-            WaitFor(() => popup.Visible);
+            WaitFor(() => Settled(popup));
             Assert.Equal(new[] { 15, 30, 60, 120 }, minutes);
             popup.Dispose();
         }
