@@ -45,7 +45,7 @@ namespace Tests
             WaitFor(() => Settled(popup));
             Assert.Equal(new[] { "1", "2", "3" }, Tiles(popup));
             Assert.All(new[] { "UsbUpdateLabel", "WlanUpdateLabel", "DongleUpdateLabel" }, label => Assert.True(popup.Controls.Find(label, true)[0].Visible));
-            popup.Dispose();
+            popup.Hide();   // not disposed: a disposed popup's animation timer can still tick under Mono
         }
 
         [Fact]
@@ -65,7 +65,7 @@ namespace Tests
             }
             adapter.SyncLists(devices);
             WaitFor(() => !popup.Visible && Tiles(popup).Length == 0);
-            popup.Dispose();
+            popup.Hide();
         }
 
         [Fact]
@@ -90,7 +90,7 @@ namespace Tests
             }
             WaitFor(() => Settled(popup));
             Assert.Equal(new[] { 15, 30, 60, 120 }, minutes);
-            popup.Dispose();
+            popup.Hide();
         }
 
         [Fact]
@@ -112,7 +112,7 @@ namespace Tests
             Send(panel, 0x201, 1, 10 << 16); // press at y 10 and drag to y 60
             Send(panel, 0x200, 1, 60 << 16);
             Assert.Equal(bottom + 50, panel.Top);
-            popup.Dispose();
+            popup.Hide();
         }
 
         [Fact]
