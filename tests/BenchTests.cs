@@ -13,15 +13,17 @@ namespace Tests
     [Collection("Bench")]
     public class BenchTests
     {
-        const string Vin = "YV2RT40A8KB123456";
+        internal const string Vin = "YV2RT40A8KB123456";
         static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
         readonly List<string> log = new List<string>();
         string tmp;
 
         // Puts the stand-in ECU in place: its family, its flash file and fault settings.
-        string Ecu(string family, byte[] flash, string more = "")
+        string Ecu(string family, byte[] flash, string more = "") { return tmp = Place(family, flash, more); }
+
+        internal static string Place(string family, byte[] flash, string more = "")
         {
-            tmp = Path.Combine(Path.GetTempPath(), "bench-" + Guid.NewGuid().ToString("N"));
+            string tmp = Path.Combine(Path.GetTempPath(), "bench-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(tmp);
             File.WriteAllBytes(Path.Combine(tmp, "flash.bin"), flash);
             File.WriteAllText(Path.Combine(Dir, "Rp1210Adapter.ini"), "[Ecu]\nFamily=" + family + "\nFlash=" + Path.Combine(tmp, "flash.bin") + "\n" + more);
@@ -45,7 +47,7 @@ namespace Tests
             part.CopyTo(b, at);
         }
 
-        static byte[] Ems23Flash()
+        internal static byte[] Ems23Flash()
         {
             byte[] f = Enumerable.Repeat((byte)0xFF, 0x408000).ToArray();
             new byte[] { 0x01, 0x5A, 0, 0 }.CopyTo(f, 0);
@@ -57,7 +59,7 @@ namespace Tests
             return f;
         }
 
-        static byte[] Ems24Flash()
+        internal static byte[] Ems24Flash()
         {
             byte[] f = Enumerable.Repeat((byte)0xFF, 0x840000).ToArray();
             new byte[] { 0x01, 0x5A, 0, 0, 0x00, 0x80, 0x10, 0x00 }.CopyTo(f, 0);

@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Welvetro;
+using Xunit;
+
+namespace Tests
+{
+    // The work window's jobs as the program builds it, each started at its tile or menu entry on the
+    // adapter stand-in; a timer answers the modal windows the job opens (ours only: DialogTests run beside).
+    [Collection("Bench")]
+    public class DashboardTests : IDisposable
+    {
+        const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        readonly EcuDashboard win = new EcuDashboard(false);
+        readonly Timer timer = new Timer { Interval = 100 };
+        readonly HashSet<Form> handled = new HashSet<Form>();
+        readonly List<string> said = new List<string>();          // notices and the logs of finished dialogs
+        readonly Queue<string> files = new Queue<string>();       // answers of the file dialogs
+        readonly List<string> made = new List<string>();
+        EcuArea area = EcuArea.Micro;
+        string press = "Yes", saveAs, tmp;
+
+        public DashboardTests()
+        {
+            timer.Tick += delegate
+            {
+                Form f = Application.OpenForms.Cast<Form>().LastOrDefault(k => k.Visible && k.Modal && !k.InvokeRequired && !handled.Contains(k));
+                if (f == null || f is OperationDialog && !(bool)typeof(OperationDialog).GetField("finished", Any).GetValue(f)) return;
+                handled.Add(f);
+                f.BeginInvoke((Action)(() => Answer(f)));
+            };
+            timer.Start();
+            win.Show();
+            Application.DoEvents();
+        }
+
+        public void Dispose()
+        {
+            timer.Dispose();
+            win.Close();
+            win.Dispose();
+            foreach (string p in made.Concat(new[] { tmp }).Where(p => p != null))
+                if (Directory.Exists(p)) Directory.Delete(p, true); else File.Delete(p);
+        }
+
+        void Answer(Form f)
+        {
+            if (f is AreaDialog) Ui.All(f).OfType<TileButton>().First(t => t.Text == L.T(SaveReadDialog.AreaKey(area))).PerformClick();
+            else if (f is SaveReadDialog) { Ui.Find<SaveReadDialog.FrameInput>(f).Value = saveAs; Ui.Find<Button>(f, "Save").PerformClick(); }
+            else if (f is OperationDialog) { said.Add(Ui.Find<TextBox>(f).Text); f.Close(); }
+            else if (f is NoticeBox)
+            {
+                said.Add(string.Join(" ", Ui.All(f).OfType<Label>().Select(l => l.Text)));
+                Ui.All(f).OfType<Button>().First(b => b.Text == press || b.Text == "OK").PerformClick();
+            }
+            else   // Mono's file dialog: its file name box and its Open / Save button
+            {
+                Ui.All(f).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = files.Dequeue();
+                Ui.All(f).OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+            }
+        }
+
+        T Get<T>(string field) { return (T)typeof(EcuDashboard).GetField(field, Any).GetValue(win); }
+
+        void Click(string tile) { Ui.All(win).OfType<TileButton>().First(t => t.Text == tile).PerformClick(); }
+
+        void Menu(string entry) { Ui.All(win).First(c => c.ContextMenuStrip != null).ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == entry).PerformClick(); }
+
+        // The stand-in ECU; detected = what Get ID leaves behind (UseDetectedFamily), else the combo's choice.
+        byte[] Ecu(EcuFamilyId id, byte[] flash, bool detected)
+        {
+            tmp = BenchTests.Place(EcuFamily.ById(id).Name, flash);
+            if (detected) typeof(EcuDashboard).GetMethod("UseDetectedFamily", Any).Invoke(win, new object[] { EcuFamily.ById(id) });
+            else Get<ComboBox>("ecuMode").SelectedItem = EcuFamily.ById(id);
+            return flash;
+        }
+
+        string File4(string name, byte[] flash, params int[] flip)
+        {
+            byte[] b = flash.Take(0x400000).ToArray();
+            foreach (int a in flip) b[a] ^= 0xFF;
+            string p = Path.Combine(tmp, name);
+            File.WriteAllBytes(p, b);
+            return p;
+        }
+
+        byte[] EcuFlash() { return File.ReadAllBytes(Path.Combine(tmp, "flash.bin")); }
+
+        [Fact]
+        public void GetIdFillsTheInformationGridAndTheTruckCard()
+        {
+            Ecu(EcuFamilyId.Welvetro, BenchTests.Ems23Flash(), false);
+            Click("Get ID");
+            Ui.Until(() => !Get<bool>("busy"), 60000);
+            Assert.Equal(EcuFamilyId.Welvetro, Get<EcuFamily>("family").Id);
+            DataGridView grid = Get<DataGridView>("ecuInformation");
+            Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), r => (string)r.Cells[0].Value == "VIN" && (string)r.Cells[1].Value == BenchTests.Vin);
+            Assert.Equal(BenchTests.Vin, typeof(TruckInfoCard).GetField("vinText", Any).GetValue(Get<TruckInfoCard>("truckCard")));
+        }
+    }
+}
