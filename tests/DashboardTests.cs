@@ -41,6 +41,9 @@ namespace Tests
         public void Dispose()
         {
             timer.Dispose();
+            BenchRead run = Get<BenchRead>("activeBenchRead");
+            if (run != null) run.CancelRequested = true;
+            for (int end = Environment.TickCount + 20000; Get<bool>("busy") && Environment.TickCount < end; System.Threading.Thread.Sleep(20)) Application.DoEvents();
             win.Close();
             win.Dispose();
             foreach (string p in made.Concat(new[] { tmp }).Where(p => p != null))
@@ -93,13 +96,31 @@ namespace Tests
         [Fact]
         public void GetIdFillsTheInformationGridAndTheTruckCard()
         {
-            Ecu(EcuFamilyId.Welvetro, BenchTests.Ems23Flash(), false);
-            Click("Get ID");
-            Ui.Until(() => !Get<bool>("busy"), 60000);
-            Assert.Equal(EcuFamilyId.Welvetro, Get<EcuFamily>("family").Id);
-            DataGridView grid = Get<DataGridView>("ecuInformation");
-            Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), r => (string)r.Cells[0].Value == "VIN" && (string)r.Cells[1].Value == BenchTests.Vin);
-            Assert.Equal(BenchTests.Vin, typeof(TruckInfoCard).GetField("vinText", Any).GetValue(Get<TruckInfoCard>("truckCard")));
+            // (EMS2.2 is found only after eight unanswered EMS2.3 / EMS2.4 power cycles, two minutes: left out)
+            var ecus = new[] { Tuple.Create(EcuFamilyId.Welvetro, BenchTests.Ems23Flash()), Tuple.Create(EcuFamilyId.Ems24, BenchTests.Ems24Flash()) };
+            Get<ComboBox>("ecuMode").SelectedItem = EcuFamily.Ems22;
+            foreach (var ecu in ecus)
+            {
+                made.Add(BenchTests.Place(EcuFamily.ById(ecu.Item1).Name, ecu.Item2));
+                Click("Get ID");
+                Ui.Until(() => !Get<bool>("busy"), 60000);
+                Assert.Equal(ecu.Item1, Get<EcuFamily>("family").Id);
+                Assert.Contains(Get<DataGridView>("ecuInformation").Rows.Cast<DataGridViewRow>(), r => (string)r.Cells[0].Value == "VIN" && (string)r.Cells[1].Value == BenchTests.Vin);
+                Assert.Equal(BenchTests.Vin, typeof(TruckInfoCard).GetField("vinText", Any).GetValue(Get<TruckInfoCard>("truckCard")));
+            }
+        }
+
+        [Fact]
+        public void ReadSavesTheFileSetThroughTheSaveDialog()
+        {
+            byte[] flash = Ecu(EcuFamilyId.Welvetro, BenchTests.Ems23Flash(), false);
+            saveAs = "dash-" + Guid.NewGuid().ToString("N");
+            string folder = Path.Combine(EcuFamily.ById(EcuFamilyId.Welvetro).ReadsFolder, saveAs);
+            made.Add(folder);
+            area = EcuArea.Micro;
+            Click("Read");
+            Ui.Until(() => File.Exists(Path.Combine(folder, saveAs + "_info.txt")), 60000);
+            Assert.True(flash.Take(0x400000).SequenceEqual(File.ReadAllBytes(Path.Combine(folder, saveAs + ".dtf"))));
         }
     }
 }
