@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Welvetro;
 using Xunit;
@@ -121,6 +122,28 @@ namespace Tests
             Click("Read");
             Ui.Until(() => File.Exists(Path.Combine(folder, saveAs + "_info.txt")), 60000);
             Assert.True(flash.Take(0x400000).SequenceEqual(File.ReadAllBytes(Path.Combine(folder, saveAs + ".dtf"))));
+        }
+
+        [Fact]
+        public void WriteWritesOnlyWhatDiffersKeepsTheBackupAndThenHasNothingToWrite()
+        {
+            byte[] flash = Ecu(EcuFamilyId.Welvetro, BenchTests.Ems23Flash(), true);
+            string file = File4("changed.bin", flash, 0x180010);
+            area = EcuArea.Ecu;
+            files.Enqueue(file);
+            Click("Write");
+            string log = said.Last();
+            Assert.Contains("FULL WRITE", said[said.Count - 2]);
+            Assert.True(File.ReadAllBytes(file).SequenceEqual(EcuFlash().Take(0x400000)));
+            var erased = Regex.Matches(log, "Erasing 0x([0-9A-F]{6})").Cast<Match>().Select(m => Convert.ToInt32(m.Groups[1].Value, 16)).ToList();
+            Assert.True(erased.Count > 0 && erased.All(a => a >= 0x180000 && a < 0x200000));
+            string backup = Regex.Match(log, "Backup \\(rollback\\): (.+)").Groups[1].Value.Trim();
+            made.Add(backup);
+            Assert.True(flash.Take(0x400000).SequenceEqual(File.ReadAllBytes(backup)));
+
+            files.Enqueue(file);
+            Click("Write");
+            Assert.Contains("Write operation completed successfully (nothing to change)", said.Last());
         }
     }
 }
