@@ -145,5 +145,20 @@ namespace Tests
             Click("Write");
             Assert.Contains("Write operation completed successfully (nothing to change)", said.Last());
         }
+
+        [Fact]
+        public void VerifyAndCompareFromTheMenuReportWhatDiffers()
+        {
+            byte[] flash = Ecu(EcuFamilyId.Welvetro, BenchTests.Ems23Flash(), true);
+            files.Enqueue(File4("two.bin", flash, 0x100900, 0x3FFFFF));
+            Menu("Verify file vs ECU");
+            Assert.Contains("=== DIFFERENT: " + Ems23SafeWriter.DescribeDiffs(new List<int> { 0x100800, 0x3FF800 }) + " ===", said.Last());
+
+            files.Enqueue(File4("same.bin", flash));
+            files.Enqueue(Path.Combine(tmp, "two.bin"));
+            Menu("Compare two files");
+            Assert.Contains("RESULT: 2 byte(s) differ in 2 sector(s) of 2KB:", said.Last());
+            Assert.Contains("sector 0x3FF800: 1 byte(s) differ, first at 0x3FFFFF", said.Last());
+        }
     }
 }
