@@ -160,5 +160,22 @@ namespace Tests
             Assert.Contains("RESULT: 2 byte(s) differ in 2 sector(s) of 2KB:", said.Last());
             Assert.Contains("sector 0x3FF800: 1 byte(s) differ, first at 0x3FFFFF", said.Last());
         }
+
+        [Fact]
+        public void SavedReadsOpensTheFamilysReadsFolderInTheFileManager()
+        {
+            string path = Environment.GetEnvironmentVariable("PATH"), stub = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "explorer"));
+            tmp = Path.Combine(Path.GetTempPath(), "dash-" + Guid.NewGuid().ToString("N") + ".log");
+            try
+            {
+                Environment.SetEnvironmentVariable("PATH", stub + Path.PathSeparator + path);
+                Environment.SetEnvironmentVariable("EXPLORER_LOG", tmp);
+                Get<ComboBox>("ecuMode").SelectedItem = EcuFamily.Ems22;
+                Click("Saved reads");
+                Ui.Until(() => File.Exists(tmp) && File.ReadAllText(tmp).EndsWith("\n"));
+                Assert.Equal(EcuFamily.Ems22.ReadsFolder, File.ReadAllText(tmp).Trim());
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", path); Environment.SetEnvironmentVariable("EXPLORER_LOG", null); }
+        }
     }
 }
