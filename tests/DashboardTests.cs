@@ -78,9 +78,14 @@ namespace Tests
         byte[] Ecu(EcuFamilyId id, byte[] flash, bool detected)
         {
             tmp = BenchTests.Place(EcuFamily.ById(id).Name, flash);
+            Use(id, detected);
+            return flash;
+        }
+
+        void Use(EcuFamilyId id, bool detected)
+        {
             if (detected) typeof(EcuDashboard).GetMethod("UseDetectedFamily", Any).Invoke(win, new object[] { EcuFamily.ById(id) });
             else Get<ComboBox>("ecuMode").SelectedItem = EcuFamily.ById(id);
-            return flash;
         }
 
         string File4(string name, byte[] flash, params int[] flip)
@@ -133,7 +138,6 @@ namespace Tests
             files.Enqueue(file);
             Click("Write");
             string log = said.Last();
-            Assert.Contains("FULL WRITE", said[said.Count - 2]);
             Assert.True(File.ReadAllBytes(file).SequenceEqual(EcuFlash().Take(0x400000)));
             var erased = Regex.Matches(log, "Erasing 0x([0-9A-F]{6})").Cast<Match>().Select(m => Convert.ToInt32(m.Groups[1].Value, 16)).ToList();
             Assert.True(erased.Count > 0 && erased.All(a => a >= 0x180000 && a < 0x200000));
@@ -176,6 +180,29 @@ namespace Tests
                 Assert.Equal(EcuFamily.Ems22.ReadsFolder, File.ReadAllText(tmp).Trim());
             }
             finally { Environment.SetEnvironmentVariable("PATH", path); Environment.SetEnvironmentVariable("EXPLORER_LOG", null); }
+        }
+
+        [Fact]
+        public void WriteIsRefusedWithoutGetIdOrForAWrongSizeAndEachAreaHasItsWriteMode()
+        {
+            byte[] flash = Ecu(EcuFamilyId.Welvetro, BenchTests.Ems23Flash(), false);
+            Click("Write");
+            Assert.Contains("Press Get ID first - it recognises the connected ECU automatically. Nothing was sent.", said.Last());
+
+            Use(EcuFamilyId.Welvetro, true);
+            File.WriteAllBytes(Path.Combine(tmp, "short.bin"), new byte[1000]);
+            files.Enqueue(Path.Combine(tmp, "short.bin"));
+            Click("Write");
+            Assert.Contains("This file has the wrong size for EMS2.3 (1000 bytes).", said.Last());
+
+            press = "No";                                              // the confirmation names the write; No sends nothing
+            var areas = new[] { EcuArea.Eeprom, EcuArea.Micro, EcuArea.Tuning, EcuArea.Ecu };
+            string file = File4("ok.bin", flash);
+            foreach (EcuArea a in areas) { area = a; files.Enqueue(file); Click("Write"); }
+            Assert.Equal(new[] { "EEPROM WRITE", "MICRO WRITE", "MICRO WRITE", "FULL WRITE" }, said.Skip(2).Select(t => t.Substring(0, t.IndexOf(" WRITE") + 6)));
+            Assert.True(flash.SequenceEqual(EcuFlash()));
+            MethodInfo to24 = typeof(EcuDashboard).GetMethod("ToEms24Area", Any);
+            Assert.Equal(new[] { Ems24Area.Eeprom, Ems24Area.Micro, Ems24Area.Micro, Ems24Area.All }, areas.Select(a => (Ems24Area)to24.Invoke(null, new object[] { a })).ToArray());
         }
     }
 }
