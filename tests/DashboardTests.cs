@@ -16,7 +16,7 @@ namespace Tests
     public class DashboardTests : IDisposable
     {
         const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-        readonly EcuDashboard win = new EcuDashboard(false);
+        EcuDashboard win = new EcuDashboard(false);
         readonly Timer timer = new Timer { Interval = 100 };
         readonly HashSet<Form> handled = new HashSet<Form>();
         readonly List<string> said = new List<string>();          // notices and the logs of finished dialogs
@@ -114,6 +114,58 @@ namespace Tests
                 Assert.Contains(Get<DataGridView>("ecuInformation").Rows.Cast<DataGridViewRow>(), r => (string)r.Cells[0].Value == "VIN" && (string)r.Cells[1].Value == BenchTests.Vin);
                 Assert.Equal(BenchTests.Vin, typeof(TruckInfoCard).GetField("vinText", Any).GetValue(Get<TruckInfoCard>("truckCard")));
             }
+        }
+
+        [Fact]
+        public void TheLaunchersWindowFindsTheAdapterAfterTheLoadingScreenRunsGetIdAndCloses()
+        {
+            made.Add(BenchTests.Place("EMS2.3", BenchTests.Ems23Flash()));
+            win.Close();
+            win = new EcuDashboard(true);                  // its adapter search starts here
+            System.Threading.Thread.Sleep(2000);           // the loading screen holds the screen thread (RunDashboard)
+            win.Show();
+            Ui.Until(() => Get<LampBar>("lampBar").StateText == "VOCOM READY");
+            Click("Get ID");
+            Ui.Until(() => !Get<bool>("busy"), 60000);
+            Assert.Equal(EcuFamilyId.Welvetro, Get<EcuFamily>("family").Id);
+            win.Close();
+            Assert.True(win.IsDisposed);
+        }
+
+        [Fact]
+        public void AStoppedReadAndEachNotedAddressReachTheWritesRepairQuestion()
+        {
+            byte[] flash = BenchTests.Ems23Flash();
+            tmp = BenchTests.Place("EMS2.3", flash, "StopReadsAt=180000\n");   // window 9, 512 KB
+            Use(EcuFamilyId.Welvetro, true);
+            area = EcuArea.Micro;
+            Click("Read");
+            Ui.Until(() => !Get<bool>("busy"), 60000);
+            made.AddRange(Directory.GetFiles(EcuFamily.ById(EcuFamilyId.Welvetro).ReadsFolder, "*_PARTIAL_upto_180000"));
+            foreach (string at in new[] { "020000", "001A00" })     // as --damaged 20000,1A00 notes them; window 0 stays out
+                win.NoteDamagedArea("READ STOPPED at 0x" + at);
+            press = "Cancel";
+            area = EcuArea.Ecu;
+            files.Enqueue(File4("good.bin", flash));
+            Click("Write");
+            Assert.Contains("that part (576 KB)", said.Last());
+        }
+
+        [Fact]
+        public void SplittingAKt200AllFileTellsWhatWasWritten()
+        {
+            tmp = Path.Combine(Path.GetTempPath(), "kt-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(tmp);
+            int micro = (int)typeof(EcuDashboard).GetField("SizeMicroKt", Any).GetValue(null);
+            File.WriteAllBytes(Path.Combine(tmp, "ecu_All"), new byte[micro + 0x8000]);
+            File.WriteAllBytes(Path.Combine(tmp, "odd_All"), new byte[micro + 100]);
+            files.Enqueue(Path.Combine(tmp, "ecu_All"));
+            Menu("Split a KT200 _All file");
+            Assert.Contains(Path.Combine(tmp, "ecu_IntFl") + " " + Path.Combine(tmp, "ecu_EEprom"), said.Last().Replace("\n", " "));
+            files.Enqueue(Path.Combine(tmp, "odd_All"));
+            Menu("Split a KT200 _All file");
+            Assert.Contains("This is not a KT200 _All file - nothing was written.", said.Last());
+            Assert.False(File.Exists(Path.Combine(tmp, "odd_IntFl")));
         }
 
         [Fact]

@@ -359,6 +359,7 @@ namespace Welvetro {
             }
             if (fam == null) {
                 Ems22Identity e22 = RunEms22Identify(new Ems22Options { DeviceId = DeviceId, Channel = Channel, OffSeconds = GuidedOffSeconds, OnSeconds = GuidedOnWindow, Cycles = GuidedCycles }, new ManualEms22Power(Log));
+                Ui(9, 0, 0, 0);
                 Raise(FamilyDetected, EcuFamilyId.Ems22);
                 field("Hardware number", e22.Hardware);
                 field("Software part no. (0x040000)", e22.Software);

@@ -242,6 +242,8 @@ namespace Welvetro
             {
                 string problem;
                 IEcuTransport found = OpenAdapter(out problem);
+                // The window may get its handle only later (the loading screen holds the screen thread first).
+                while (!IsHandleCreated && !IsDisposed) Thread.Sleep(50);
                 try { BeginInvoke((Action)(() => AdapterOpened(found, problem))); }
                 catch { if (found != null) found.Dispose(); }
             }) { IsBackground = true }.Start();
@@ -305,7 +307,15 @@ namespace Welvetro
             menu.Items.Add(L.T("Verify file vs ECU"), null, delegate { if (family.Id == EcuFamilyId.Ems24) PickAndRunEms24DigestVerify(); else PickAndRunDigestVerify(); });
             menu.Items.Add(L.T("Compare two files"), null, delegate { CompareTwoFiles(); });
             menu.Items.Add(L.T("Compare with a KT200 file"), null, delegate { string[] f = PickReads(false); if (f != null) CompareWithKt200File(f[0]); });
-            menu.Items.Add(L.T("Split a KT200 _All file"), null, delegate { string[] f = PickReads(false); if (f != null) foreach (string part in SplitKt200StyleFiles(f[0])) Append("  " + part); });
+            menu.Items.Add(L.T("Split a KT200 _All file"), null, delegate
+            {
+                string[] f = PickReads(false);
+                if (f == null) return;
+                string[] parts = SplitKt200StyleFiles(f[0]);
+                foreach (string part in parts) Append("  " + part);
+                MessageBox.Show(OpOwner, parts.Length > 0 ? L.T("Written:") + "\n" + string.Join("\n", parts) : L.T("This is not a KT200 _All file - nothing was written."),
+                    L.T("Split a KT200 _All file"), MessageBoxButtons.OK, parts.Length > 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+            });
             menu.Items.Add(L.T("Save a read as"), null, delegate
             {
                 string[] f = PickReads(true);
@@ -396,6 +406,8 @@ namespace Welvetro
             Match m = Regex.Match(message ?? "", "READ STOPPED at 0x([0-9A-Fa-f]+)");
             if (!m.Success) return;
             damagedAddress = int.Parse(m.Groups[1].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+            int window = WindowOf(damagedAddress);
+            if (window > 0 && !damagedAreas.Contains(window)) damagedAreas.Add(window);
             Append(message);
         }
 
@@ -433,7 +445,7 @@ namespace Welvetro
             activeBenchRead = null;
             bool stopped = error is OperationCanceledException;
             if (stopped) Append("-- stopped --");
-            else if (error != null) Append("ERROR: " + error.Message);
+            else if (error != null) { Append("ERROR: " + error.Message); if (family.Id == EcuFamilyId.Welvetro) NoteDamagedArea(error.Message); }
             else if (done != null)
             {
                 try { done(); }
