@@ -137,7 +137,7 @@ namespace Tests
         }
 
         [Fact]
-        public void LanguageChangeRelocalisesThePopup()
+        public void LanguageChangeRelocalisesThePopupAndStaysOnTheTraysThread()
         {
             using (var tray = new SysTrayForm(new DeviceManagement(NoDevices)))
             using (var popup = new UpdateNotificationForm(new ObservableCollection<VocomUpdateItem>()))
@@ -145,8 +145,19 @@ namespace Tests
                 var headline = popup.Controls.Find("HeadlineLabel", true)[0];
                 headline.Text = "";
                 LocalizationHelper.WatchLanguage(tray);
-                new SystemEvent("VOCOM II Configurator Language Changed", false, EventResetMode.AutoReset, false).Set();
-                WaitFor(() => headline.Text == Vocom2SysTrayLanguageResources.Reminder_Caption);
+                Registry.SetValue(@"HKEY_CURRENT_USER\" + Key, "Vocom2SysTray Language", "de-DE");
+                try
+                {
+                    new SystemEvent("VOCOM II Configurator Language Changed", false, EventResetMode.AutoReset, false).Set();
+                    WaitFor(() => headline.Text == Vocom2SysTrayLanguageResources.Reminder_Caption);
+                    Assert.Equal("de-DE", Thread.CurrentThread.CurrentCulture.Name);
+                }
+                finally
+                {
+                    using (var key = Registry.CurrentUser.OpenSubKey(Key, true))
+                        key.DeleteValue("Vocom2SysTray Language", false);
+                    CultureHelper.SetLanguage("en-US");
+                }
             }
         }
 

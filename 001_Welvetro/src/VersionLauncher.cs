@@ -25,8 +25,9 @@ namespace Welvetro {
             ClientSize = Dpi.Sz(620, 390);
             Theme.DarkTitle(this);
 
-            Controls.Add(new DialogHead("\uE7EF", Theme.Accent, L.T("ECU-Studio"), L.T("Choose the version to open"))
-                { Bounds = Dpi.R(0, 0, 620, 92) });
+            DialogHead head = new DialogHead("\uE7EF", Theme.Accent, L.T("ECU-Studio"), L.T("Choose the version to open"))
+                { Bounds = Dpi.R(0, 0, 620, 92) };
+            Controls.Add(head);
             TileButton v2 = Tile(L.T("Version 2"), L.T("Flash Manager"), "\uE8B7", "v2", rtl ? 320 : 26);
             TileButton v34 = Tile(L.T("Version 3 / 4"), "EMS2.3 · EMS2.4", "\uE950", "studio", rtl ? 26 : 320);
             v34.Emphasis = true;
@@ -53,6 +54,8 @@ namespace Welvetro {
                 Th.Day = day.Checked;
                 Theme.Apply(Th.Day);
                 BackColor = Theme.Bg; ForeColor = Theme.Text;
+                head.BackColor = language.BackColor = Theme.Surface; bar.BackColor = Theme.Bg;
+                language.ForeColor = day.ForeColor = Theme.Text;
                 foreach (Control c in Controls) c.Invalidate(true);
             };
             bar.Controls.Add(language);

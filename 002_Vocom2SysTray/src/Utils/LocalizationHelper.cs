@@ -62,7 +62,9 @@ namespace Vocom2SysTray.Utils
                         if (seEvent.WaitOne()) // block until system event is set
                         {
                             // Invoke runs the update on the dispatcher's thread and blocks this
-                            // task until it finishes.
+                            // task until it finishes. Without a captured execution context the
+                            // culture set there stays on that thread after the call.
+                            using (ExecutionContext.SuppressFlow())
                             dispatcher.Invoke(new Action(() =>
                             {
                                 CultureHelper.SetLanguage(Vocom2Registry.Vocom2SysTrayLanguage);
