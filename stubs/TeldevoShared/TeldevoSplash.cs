@@ -41,6 +41,9 @@ namespace TeldevoShared
             if (window != null) return;
             since = Stopwatch.StartNew();
             ManualResetEvent up = new ManualResetEvent(false);
+            // Under Mono the first WindowsFormsSynchronizationContext made decides which thread
+            // receives every post (BackgroundWorker completions too): make it on the caller's.
+            new WindowsFormsSynchronizationContext();
             Thread t = new Thread(() =>
             {
                 SplashWindow w = new SplashWindow(o);
