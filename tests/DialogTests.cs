@@ -8,8 +8,23 @@ using Xunit;
 // Mono's Windows Forms has one message queue for every thread: tests that pump it run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace System.Runtime.CompilerServices { sealed class ModuleInitializerAttribute : Attribute { } }
+
 namespace Tests
 {
+    static class Machine
+    {
+        // Mono plays the notices' system sounds on a pool thread that never ends, and spins, where
+        // ALSA has no card: the test run gets a silent default device before its first test.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void NoSoundCard()
+        {
+            string conf = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(conf, "pcm.!default { type null }\n");
+            Environment.SetEnvironmentVariable("ALSA_CONFIG_PATH", conf);
+        }
+    }
+
     // Shows a dialog modally and answers it from a timer: each tick closes any other open window
     // (a notice the dialog raised) and records its text, or else runs the next step.
     static class Ui
