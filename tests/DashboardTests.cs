@@ -142,13 +142,13 @@ namespace Tests
             Click("Read");
             Ui.Until(() => !Get<bool>("busy"), 60000);
             made.AddRange(Directory.GetFiles(EcuFamily.ById(EcuFamilyId.Welvetro).ReadsFolder, "*_PARTIAL_upto_180000"));
-            foreach (string at in new[] { "020000", "001A00" })     // as --damaged 20000,1A00 notes them; window 0 stays out
+            foreach (string at in new[] { "020000", "001A00" })     // as --damaged 20000,1A00 notes them, window 0 (L0) too
                 win.NoteDamagedArea("READ STOPPED at 0x" + at);
             press = "Cancel";
             area = EcuArea.Ecu;
             files.Enqueue(File4("good.bin", flash));
             Click("Write");
-            Assert.Contains("that part (576 KB)", said.Last());
+            Assert.Contains("that part (592 KB)", said.Last());
         }
 
         [Fact]

@@ -89,5 +89,17 @@ namespace Tests
             Assert.Equal(expected, Ems23WriteProtocol.BlankSectorDigest);
             Assert.Equal(expected, Ems24Protocol.BlankSectorDigest);
         }
+
+        [Fact]
+        public void HexRecordsOutOfOrderFlattenFromTheLowestAddress()
+        {
+            string path = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllLines(path, new[] { ":02001000AABB89", ":0100000011EE", ":00000001FF" });
+            uint start;
+            byte[] data = HexFile.ToArray(HexFile.Read(path), out start);
+            System.IO.File.Delete(path);
+            Assert.Equal(0u, start);
+            Assert.Equal(new byte[] { 0x11, 0xFF, 0xAA, 0xBB }, new[] { data[0], data[1], data[0x10], data[0x11] });
+        }
     }
 }

@@ -38,26 +38,28 @@ namespace Tests
         {
             var adapter = new VocomUpdateAdapter();
             adapter.SyncLists(new List<DeviceModel> {
-                Device("1", Variants.V1, "USB", "DIAGNOSIS"), Device("2", Variants.V2, "AP"), Device("3", Variants.WLANDongle, "Infra", paired: false),
-                Device("4", Variants.V3, "USB"), Device("5", Variants.V2, "Direct", paired: false),
+                Device("1", Variants.V1, "USB"), Device("2", Variants.V2, "AP"), Device("3", Variants.WLANDongle, "Infra", paired: false),
+                Device("4", Variants.V3, "USB", "DIAGNOSIS"), Device("5", Variants.V2, "Direct", paired: false),
                 Device("6", Variants.WLANDongle, "AP", version: "04.01.00.597"), Device("7", Variants.V1, "AP", version: "4.2.0.100") });
             var popup = PopupOf(adapter);
             WaitFor(() => Settled(popup));
             Assert.Equal(new[] { "1", "2", "3" }, Tiles(popup));
             Assert.All(new[] { "UsbUpdateLabel", "WlanUpdateLabel", "DongleUpdateLabel" }, label => Assert.True(popup.Controls.Find(label, true)[0].Visible));
             popup.Hide();   // not disposed: a disposed popup's animation timer can still tick under Mono
+            // A popup made for a collection that already holds items shows them too.
+            Assert.Equal(new[] { "8" }, Tiles(new UpdateNotificationForm(new ObservableCollection<VocomUpdateItem> { new VocomUpdateItem("8", Variants.V1, "AP") })));
         }
 
         [Fact]
         public void UpToDateUnlistedOrIdleDevicesLeaveAndThePopupHidesWhenNoneIsLeft()
         {
             var adapter = new VocomUpdateAdapter();
-            adapter.SyncLists(new List<DeviceModel> { Device("1", Variants.V1, "USB", "DIAGNOSIS"), Device("2", Variants.V2, "AP"), Device("3", Variants.WLANDongle, "AP") });
+            adapter.SyncLists(new List<DeviceModel> { Device("1", Variants.V1, "USB"), Device("2", Variants.V2, "AP"), Device("3", Variants.WLANDongle, "AP") });
             var popup = PopupOf(adapter);
             WaitFor(() => popup.Visible && Tiles(popup).Length == 3);
-            // The WLAN device is up to date, the dongle is gone, the USB device is idle again and
-            // stays until its confirmations have run out.
-            var devices = new List<DeviceModel> { Device("1", Variants.V1, "USB"), Device("2", Variants.V2, "AP", version: "4.2.0.100") };
+            // The WLAN device is up to date, the dongle is gone, the USB device is busy in a
+            // diagnosis and stays until its confirmations have run out.
+            var devices = new List<DeviceModel> { Device("1", Variants.V1, "USB", "DIAGNOSIS"), Device("2", Variants.V2, "AP", version: "4.2.0.100") };
             for (int sync = 1; sync < Vocom2Registry.FirmwareUpdateCheckConfirmationCount; sync++)
             {
                 adapter.SyncLists(devices);
@@ -135,6 +137,21 @@ namespace Tests
             Assert.Contains("Vocom 2 - " + Vocom2SysTrayLanguageResources.Error_BatteryLevel, log.ToString());
             Assert.Contains("Vocom 2 - " + Vocom2SysTrayLanguageResources.Warning_WlanLevel, log.ToString());
         }
+
+        [Fact]
+        public void ANewDeviceReportsTheClearedBatteryWarningAsAChange()
+        {
+            var quality = new QualityNotificationData(1, 1);
+            quality.Update(new DeviceModel { SerialNumber = "1", BatteryQuality = eBatteryQualities.LOW });
+            Assert.True(quality.ShowBatteryNotification);
+            quality.Update(new DeviceModel { SerialNumber = "2", BatteryQuality = eBatteryQualities.OK });
+            Assert.False(quality.ShowBatteryNotification);
+            Assert.True(quality.AutomaticHasBatteryStateChanged);
+        }
+
+        [Fact]
+        public void EqualDeviceModelsAreOneKey()
+            => Assert.Single(new HashSet<DeviceModel> { Device("1", Variants.V1, "USB"), Device("1", Variants.V1, "USB") });
 
         [Fact]
         public void LanguageChangeRelocalisesThePopupAndStaysOnTheTraysThread()

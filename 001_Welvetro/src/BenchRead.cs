@@ -123,7 +123,7 @@ namespace Welvetro {
             // With ms at zero or below, nothing is received. Otherwise every frame on LdrDatId
             // that arrives before the deadline is discarded, 10 ms per receive.
             int until = Environment.TickCount + ms;
-            while (Environment.TickCount < until) { uint id; byte[] d; RxFrame(10, LdrDatId, true, out id, out d); }
+            while (Environment.TickCount - until < 0) { uint id; byte[] d; RxFrame(10, LdrDatId, true, out id, out d); }
         }
         // loader life probe, payload 40 00 00 00 00 00 00 00 -> expect an answer starting with 80
         bool LoaderAlive() {
@@ -169,7 +169,7 @@ namespace Welvetro {
             // One second is the whole budget for both the acknowledge and the digest frame.
             int until = Environment.TickCount + 1000;
             bool acked = false;
-            while (Environment.TickCount < until) {
+            while (Environment.TickCount - until < 0) {
                 uint id; byte[] d;
                 // The remaining time, at least 1 ms, is passed to each receive; a receive that
                 // times out ends the wait, and the method returns null.
@@ -281,7 +281,7 @@ namespace Welvetro {
             // The loop stops at the first 20 ms receive that gets nothing, after 500 frames, or at
             // the deadline, whichever comes first.
             int n = 0, until = Environment.TickCount + ms;
-            while (n++ < 500 && Environment.TickCount < until && RxFrame(20, 0u, false, out id, out d)) { }
+            while (n++ < 500 && Environment.TickCount - until < 0 && RxFrame(20, 0u, false, out id, out d)) { }
         }
         /// <summary>Tries every DeviceId / channel / TX format candidate until the ECU answers '10 02 TRW'; leaves the working connection open.</summary>
         public bool AutoConnect() {

@@ -738,7 +738,7 @@ namespace Welvetro
             // The deadline is computed once, and each Receive waits at most for the time
             // remaining, with a minimum of 1 ms.
             int end = Environment.TickCount + ms;
-            while (Environment.TickCount < end)
+            while (Environment.TickCount - end < 0)
             {
                 byte[] f = _link.Receive(Math.Max(1, end - Environment.TickCount));
                 // Frames that fail the filter are discarded, not queued.

@@ -156,6 +156,8 @@ namespace Welvetro {
                     MessageBox.Show(OpOwner, L.T("Could not move the file:") + "\n" + e.Message + "\n\n" + L.T("The read is kept in the Reads folder:") + "\n" + inFolder[0],
                         L.T("ECU-Studio"), MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, rtl);
                     savedFiles = inFolder;
+                    // The info file was not written (or not completely), so it is not listed.
+                    infoPath = null;
                     break;
                 }
             }

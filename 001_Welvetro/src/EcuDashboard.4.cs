@@ -194,10 +194,10 @@ namespace Welvetro
             // areas without reading them - reading a dead part can stop the programming path.
             L0Mode mode = L0Mode.CloneFileL0;
             int[] damaged = null;
-            // Because of the > 0 test, window 0 is never added from damagedAddress. Contains stops
+            // Every window from damagedAddress is added, window 0 (L0) included. Contains stops
             // repeated attempts from listing a window twice and counting it twice in the KB total.
             int failedWindow = damagedAddress >= 0 ? WindowOf(damagedAddress) : -1;
-            if (failedWindow > 0 && !damagedAreas.Contains(failedWindow)) damagedAreas.Add(failedWindow);
+            if (failedWindow >= 0 && !damagedAreas.Contains(failedWindow)) damagedAreas.Add(failedWindow);
             if (damagedAreas.Count > 0)
             {
                 int kib = 0;

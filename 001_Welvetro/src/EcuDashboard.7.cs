@@ -407,7 +407,7 @@ namespace Welvetro
             if (!m.Success) return;
             damagedAddress = int.Parse(m.Groups[1].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
             int window = WindowOf(damagedAddress);
-            if (window > 0 && !damagedAreas.Contains(window)) damagedAreas.Add(window);
+            if (window >= 0 && !damagedAreas.Contains(window)) damagedAreas.Add(window);
             Append(message);
         }
 

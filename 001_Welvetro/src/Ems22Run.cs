@@ -47,6 +47,7 @@ namespace Welvetro
             Action<string> say = SafeLog(log);
             Ems22Session session = null;
             var ok = false;
+            var ended = false;
             try
             {
                 // The session is given only the wrapped callbacks.
@@ -72,7 +73,7 @@ namespace Welvetro
                 if (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder)) { Directory.CreateDirectory(folder); info.CreatedFolder = folder; }
                 Ems22ReadResult r;
                 try { r = session.ReadAll(); }
-                catch (Exception) { EndSession(session, link, false, say); SaveAnalysisFile(session, o, info, say); throw; }
+                catch (Exception) { EndSession(session, link, false, say); ended = true; SaveAnalysisFile(session, o, info, say); throw; }
                 info.ReadEnd = DateTime.Now;
                 // These checks hold the result to a 0x200000 byte image and a 0x400 byte shadow
                 // block, the only sizes Ems22Format.WriteSet accepts; a throw here leaves ok
@@ -87,8 +88,8 @@ namespace Welvetro
             finally
             {
                 // ok is true only after an identification pass or a read that passed the checks,
-                // and End is given that outcome.
-                EndSession(session, link, ok, say);
+                // and End is given that outcome; a failed read has ended the session already.
+                if (!ended) EndSession(session, link, ok, say);
                 // On failure the created folder is removed only while empty, so an analysis file
                 // written into it keeps it.
                 if (!ok) RemoveIfEmpty(info.CreatedFolder);

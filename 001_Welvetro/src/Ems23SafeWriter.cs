@@ -166,7 +166,7 @@ namespace Welvetro
             // Absolute deadline in TickCount milliseconds; each Receive gets only the time still
             // left, so the total wait stays near timeoutMs even when many unwanted frames arrive.
             int deadline = Environment.TickCount + timeoutMs;
-            while (Environment.TickCount < deadline)
+            while (Environment.TickCount - deadline < 0)
             {
                 int remaining = deadline - Environment.TickCount;
                 if (remaining <= 0) return null;
@@ -1028,8 +1028,9 @@ namespace Welvetro
                     _progress(read * 100 / needEcu.Count);
                 }
             }
-            // With no sector needing the ECU the loop never reports, so 100 % is set here.
-            if (needEcu.Count == 0) _progress(100);
+            // With no sector needing the ECU, or a damaged last one, the loop never reports its
+            // end, so 100 % is set here.
+            if (needEcu.Count == 0 || IsDamaged(needEcu[needEcu.Count - 1])) _progress(100);
             if (DamagedWindows.Count > 0)
                 _log("QUICK BACKUP 3/3: done - valid rollback for everything OUTSIDE the damaged area; the damaged area itself could not be read.");
             else

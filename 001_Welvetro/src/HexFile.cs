@@ -184,8 +184,9 @@ namespace Welvetro
         // =========================================================
 
         /// <summary>
-        /// Flattens the sparse image into one contiguous byte array starting at
-        /// <see cref="Image.BaseAddress"/>; addresses never written are 0xFF.
+        /// Flattens the sparse image into one contiguous byte array starting at the lowest address
+        /// present (<see cref="Image.BaseAddress"/> for records in ascending order); addresses
+        /// never written are 0xFF.
         /// </summary>
         /// <param name="img">The decoded image.</param>
         /// <param name="start">The base address actually used.</param>
@@ -199,10 +200,15 @@ namespace Welvetro
 
             start = img.BaseAddress;
 
-            // end becomes the highest address present; the array runs from start to end inclusive.
+            // end becomes the highest address present and start the lowest, which lies below
+            // BaseAddress when the records are not in ascending order; the array runs from start
+            // to end inclusive.
             uint end = img.BaseAddress;
             foreach (KeyValuePair<uint, byte> kv in img.Bytes)
+            {
                 if (kv.Key > end) end = kv.Key;
+                if (kv.Key < start) start = kv.Key;
+            }
 
             // The length is computed in long so a span near the full 32-bit range cannot overflow
             // before the size check. For example, start 0x10000 and end 0x1FFFF give 0x10000

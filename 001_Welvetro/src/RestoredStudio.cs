@@ -119,7 +119,8 @@ namespace Welvetro
             // commands are not repeated.
             if (IsConnected) return;
             // If ClientConnect fails below, the exception leaves _dll loaded with _clientId still
-            // -1; Disconnect disposes the DLL in that state.
+            // -1; Disconnect, or the next Connect here, disposes the DLL in that state.
+            if (_dll != null) _dll.Dispose();
             _dll = new Rp1210Native(_cfg.DllPath);
             Log("Loaded " + _dll.LoadedPath);
 
@@ -344,7 +345,7 @@ namespace Welvetro
             // One buffer serves every read in this call; RcvBufferSize caps the message length the
             // driver can return.
             byte[] rb = new byte[_cfg.RcvBufferSize];
-            while (Environment.TickCount < deadline)
+            while (Environment.TickCount - deadline < 0)
             {
                 short rc = _dll.ReadMessage(_clientId, rb, (short)rb.Length, 0);
                 // Driver errors are logged and retried until the deadline instead of thrown, so a
@@ -607,7 +608,7 @@ namespace Welvetro
             byte[] rb = new byte[_cfg.RcvBufferSize];
             int deadline = Environment.TickCount + ms;
             int count = 0;
-            while (Environment.TickCount < deadline)
+            while (Environment.TickCount - deadline < 0)
             {
                 short rc = _dll.ReadMessage(_clientId, rb, (short)rb.Length, 0);
                 // Empty reads and driver errors both just pause for the poll interval until the
@@ -650,7 +651,7 @@ namespace Welvetro
                 // Each unanswered candidate costs a full 1.5 s, so three silent candidates take at
                 // least 4.5 s.
                 int deadline = Environment.TickCount + 1500;
-                while (Environment.TickCount < deadline)
+                while (Environment.TickCount - deadline < 0)
                 {
                     short rc = _dll.ReadMessage(_clientId, buf, (short)buf.Length, 0);
                     if (rc <= 0) { System.Threading.Thread.Sleep(_cfg.PollIntervalMs); continue; }
@@ -686,7 +687,7 @@ namespace Welvetro
             int deadline = Environment.TickCount + ms;
             bool seen = false;
             // Drain every frame reported while we wait, so none stay buffered.
-            while (Environment.TickCount < deadline)
+            while (Environment.TickCount - deadline < 0)
             {
                 // A fresh buffer is made for every read.
                 byte[] buf = new byte[_cfg.RcvBufferSize];
@@ -749,7 +750,7 @@ namespace Welvetro
             len = 0;
             int deadline = Environment.TickCount + timeoutMs;
             byte[] rb = new byte[_cfg.RcvBufferSize];
-            while (Environment.TickCount < deadline)
+            while (Environment.TickCount - deadline < 0)
             {
                 short rc = _dll.ReadMessage(_clientId, rb, (short)rb.Length, 0);
                 if (rc <= 0) { System.Threading.Thread.Sleep(_cfg.PollIntervalMs); continue; }
@@ -775,7 +776,7 @@ namespace Welvetro
             SendUdsTo(_cfg.RequestCanId, uds);
             int deadline = Environment.TickCount + timeoutMs;
             byte[] rb = new byte[_cfg.RcvBufferSize];
-            while (Environment.TickCount < deadline)
+            while (Environment.TickCount - deadline < 0)
             {
                 short rc = _dll.ReadMessage(_clientId, rb, (short)rb.Length, 0);
                 if (rc <= 0) { System.Threading.Thread.Sleep(_cfg.PollIntervalMs); continue; }
@@ -938,7 +939,7 @@ namespace Welvetro
                     // The cheaper instance-id check comes first; the hardware id and description
                     // are read only when it does not match.
                     if (SetupDiGetDeviceInstanceId(set, ref d, sb, sb.Capacity, out need) && IsVocom(sb.ToString())) return true;
-                    foreach (int prop in new[] { 0x0000000C /*SPDRP_HARDWAREID*/, 0x00000000 /*SPDRP_DEVICEDESC*/ })
+                    foreach (int prop in new[] { 0x00000001 /*SPDRP_HARDWAREID*/, 0x00000000 /*SPDRP_DEVICEDESC*/ })
                     {
                         sb.Length = 0; int t, need2;
                         // The size is given in bytes, two per UTF-16 character, with one character

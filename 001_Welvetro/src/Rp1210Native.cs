@@ -173,7 +173,9 @@ namespace Welvetro
         T Bind<T>(string name) where T : class
         {
             T d = TryBind<T>(name);
-            if (d == null) throw new Exception("RP1210 export not found: " + name);
+            // Bind runs only in the constructor, so the loaded DLL is freed here: no object is
+            // left for a caller to Dispose.
+            if (d == null) { Dispose(); throw new Exception("RP1210 export not found: " + name); }
             return d;
         }
 

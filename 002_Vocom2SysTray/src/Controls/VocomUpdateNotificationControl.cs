@@ -105,8 +105,9 @@ namespace Vocom2SysTray.Controls
 
         public void SetObservedItems(ObservableCollection<VocomUpdateItem> items)
         {
-            // Only later changes create item controls. Items already in the collection are not
-            // shown until the collection changes.
+            // Items already in the collection get their controls now, as if just added; later
+            // changes arrive through the event.
+            Items_CollectionChanged(items, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, items.ToList()));
             items.CollectionChanged += Items_CollectionChanged;
         }
 

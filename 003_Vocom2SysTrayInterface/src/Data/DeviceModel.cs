@@ -143,9 +143,10 @@ namespace Vocom2SysTrayInterface.Data
         }
         
         // overriden because of compiler warning to avoid errors if called in an colection for instance ...
+        // Equal models share their serial number, so it gives equal hash codes.
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return SerialNumber == null ? 0 : SerialNumber.GetHashCode();
         }
 
         override public String ToString()

@@ -361,8 +361,9 @@ namespace Vocom2SysTray.ViewModel.Data
         /// <param name="batteryVoltage">The battery voltage from a device model</param>
         private void UpdateBattery(eBatteryQualities batteryQuality, uint batteryVoltage)
         {
-            // Compared before the stored quality is overwritten.
-            this.AutomaticHasBatteryStateChanged = (BatteryQuality != batteryQuality);
+            // Compared before the stored quality is overwritten; a reset earlier in this Update
+            // stays reported.
+            this.AutomaticHasBatteryStateChanged |= (BatteryQuality != batteryQuality);
             this.BatteryQuality = batteryQuality;
             // Anything other than OK or CHARGING is insufficient. Only NOT_CHARGING and LOW are
             // also critical, so other insufficient qualities show the battery without the error.
@@ -439,8 +440,9 @@ namespace Vocom2SysTray.ViewModel.Data
         /// is declared out of range</param>
         private void UpdateWlan(eWLANQualities wlanQuality, bool wlanOutOfRange = false)
         {
-            // Compared before the stored quality is overwritten.
-            this.AutomaticHasWlanStateChanged = (WlanQuality != wlanQuality);
+            // Compared before the stored quality is overwritten; a reset earlier in this Update
+            // stays reported.
+            this.AutomaticHasWlanStateChanged |= (WlanQuality != wlanQuality);
             this.WlanQuality = wlanQuality;
             // Only LOW is weak. Every other value, UNKNOWN included, counts as sufficient unless
             // wlanOutOfRange is passed.

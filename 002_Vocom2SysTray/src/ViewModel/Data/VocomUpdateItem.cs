@@ -216,7 +216,7 @@ namespace Vocom2SysTray.ViewModel.Data
 
             return
                 IsUsbConnectedDevice(dmDevice)  // cable-based connection to update packages
-             && IsBlockedDevice(dmDevice.DeviceState)
+             && !IsBlockedDevice(dmDevice.DeviceState)
              && IsOutdatedDeviceFirmware(     // different versions on both sides (device and master PC)
                 dmDevice.PackageVersion);
         }
