@@ -98,12 +98,12 @@ namespace Tests
         public void TheKeeperSwitchesTheRelayOffOnceVersion2HasClosed()
         {
             string state = Path.GetTempFileName();
-            string ini = Path.Combine(Root, "001_Welvetro", "bin", "Debug", "net48", "config", "relay.ini");
+            string ini = Path.Combine(Root, "Welvetro", "bin", "Debug", "net48", "config", "relay.ini");
             var relay = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", "Relay", "relay.py") + "\" " + state) { UseShellExecute = false, RedirectStandardOutput = true });
             Directory.CreateDirectory(Path.GetDirectoryName(ini));
             File.WriteAllText(ini, "[Relay]\nPort=" + relay.StandardOutput.ReadLine() + "\n");
-            var version2 = Process.Start(Path.Combine(Root, "001_Welvetro", "bin", "Debug", "net48", "Version2", "Teldevo Flash Manager.exe"));
-            Process keeper = Mono("001_Welvetro/bin/Debug/net48/Welvetro.exe", "--power-keeper", "LD_PRELOAD=" + relay.StandardOutput.ReadLine());
+            var version2 = Process.Start(Path.Combine(Root, "Welvetro", "bin", "Debug", "net48", "Version2", "Teldevo Flash Manager.exe"));
+            Process keeper = Mono("Welvetro/bin/Debug/net48/Welvetro.exe", "--power-keeper", "LD_PRELOAD=" + relay.StandardOutput.ReadLine());
             try
             {
                 System.Threading.Thread.Sleep(3000);
@@ -126,7 +126,7 @@ namespace Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "pictures-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            using (Process p = Mono("001_Welvetro/bin/Debug/net48/Welvetro.exe", string.Format(args, dir)))
+            using (Process p = Mono("Welvetro/bin/Debug/net48/Welvetro.exe", string.Format(args, dir)))
                 Assert.True(p.WaitForExit(60000));
             Assert.True(File.Exists(Path.Combine(dir, picture)), string.Join(", ", Directory.GetFiles(dir).Select(Path.GetFileName)));
             Directory.Delete(dir, true);

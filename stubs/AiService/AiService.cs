@@ -1,5 +1,5 @@
 /*
- * Stand-in for the remote AI service that AiClient (001_Welvetro/src/Ai.cs) talks to. It listens on
+ * Stand-in for the remote AI service that AiClient (Welvetro/src/Ai.cs) talks to. It listens on
  * http://127.0.0.1:<port>/ and answers POST /api/fault, /api/vin-photo and /api/ask in the JSON
  * AiClient reads, each answer worked out from the request. The settings file (ai-service.ini) is
  * read on every request: licence=CODE lines are the X-License values it accepts (any other gets

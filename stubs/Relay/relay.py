@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-# Stand-in for the bench power relay board that PowerRelay (001_Welvetro/src/PowerRelay.cs) drives
+# Stand-in for the bench power relay board that PowerRelay (Welvetro/src/PowerRelay.cs) drives
 # over a serial port. It opens a pseudo-terminal, prints its path (for Port= in config/relay.ini)
 # and the LD_PRELOAD library a Mono run needs for it, then answers each line "ON" or "OFF" with
 # "OK" and writes the power state (ON/OFF) to the state file; any other line is answered "ERR".
