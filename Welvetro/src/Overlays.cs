@@ -171,9 +171,9 @@ namespace Welvetro {
                 using (var brush = new SolidBrush(BackColor)) g.FillPath(brush, cap);
                 // The rim is a 40% blend towards EdgeFrom.BackColor, or a 12% blend towards white
                 // when no EdgeFrom is set.
-                using (var core = new Pen(EdgeFrom != null
+                using (var rim = new Pen(EdgeFrom != null
                         ? Theme.Mix(BackColor, EdgeFrom.BackColor, 0.4f)
-                        : Theme.Mix(BackColor, Color.White, 0.12f), 1f)) g.DrawPath(core, cap);
+                        : Theme.Mix(BackColor, Color.White, 0.12f), 1f)) g.DrawPath(rim, cap);
             }
         }
         /// <summary>
@@ -214,7 +214,7 @@ namespace Welvetro {
                 new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f),     // flush to the control edges
                 (Height - 1.5f) / 2f)) {
                 using (var brush = new SolidBrush(Theme.Mix(Base, ForeColor, 0.10f))) g.FillPath(brush, cap);   // fill = 10% status over the base
-                using (var core = new Pen(Theme.Mix(Base, ForeColor, 0.32f), 1f)) g.DrawPath(core, cap);         // rim = 32% status
+                using (var rim = new Pen(Theme.Mix(Base, ForeColor, 0.32f), 1f)) g.DrawPath(rim, cap);           // rim = 32% status
             }
             // Optional glyph in a fixed cell at the leading edge (mirrored for right-to-left).
             if (Glyph != null && Theme.IconFont != null) {
@@ -258,7 +258,7 @@ namespace Welvetro {
         /// </summary>
         public string Glyph = "\uE950"; // icon-font glyph drawn ahead of the ECU identity text
         public LampBar() {
-            // ThemedTransparent back colours are allowed, but OnPaint still clears to the parent
+            // Transparent back colours are allowed, but OnPaint still clears to the parent
             // colour or Theme.Surface.
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             // The bar never takes focus through the Tab key.
@@ -307,8 +307,8 @@ namespace Welvetro {
                 // The bar fill is Base moved 3% towards white and the rim 13%, so the rim reads
                 // slightly lighter than the fill.
                 using (var back = new SolidBrush(Theme.Mix(Base, Color.White, 0.03f))) g.FillPath(back, outer);
-                using (var lampRim = new Pen(Theme.Mix(Base, Color.White, 0.13f), 1f))
-                    g.DrawPath(lampRim, outer);
+                using (var rim = new Pen(Theme.Mix(Base, Color.White, 0.13f), 1f))
+                    g.DrawPath(rim, outer);
             }
 
             // --- status lamp + word at the leading edge (mirrors in RTL) ----
@@ -347,21 +347,21 @@ namespace Welvetro {
                 g.DrawLine(sep, gap, H / 4, gap, H - H / 4);
 
             // --- ECU glyph + identity text after the separator ----
-            int gbGlyph = Dpi.S(18);
+            int glyphBox = Dpi.S(18);
             // The Dpi.S(18) glyph box sits Dpi.S(14) past the separator, on the left of it when
             // mirrored.
-            int gbGlyphX = rtl ? gap - Dpi.S(14) - gbGlyph : gap + Dpi.S(14);
+            int glyphX = rtl ? gap - Dpi.S(14) - glyphBox : gap + Dpi.S(14);
             if (Glyph != null && Theme.IconFont != null)
-                TextRenderer.DrawText(g, Glyph, Theme.IconFont, new Rectangle(gbGlyphX, 0, gbGlyph, H), ecuColor,
+                TextRenderer.DrawText(g, Glyph, Theme.IconFont, new Rectangle(glyphX, 0, glyphBox, H), ecuColor,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             // The identity text runs from wordGap after the glyph to edge before the right border;
             // mirrored, it runs from edge to wordGap before the glyph.
-            int gbID = rtl ? edge : gbGlyphX + gbGlyph + wordGap;
-            int gbIDw = rtl ? gbGlyphX - wordGap - edge : W - edge - gbID;
+            int idX = rtl ? edge : glyphX + glyphBox + wordGap;
+            int idW = rtl ? glyphX - wordGap - edge : W - edge - idX;
             // The text is skipped when Dpi.S(20) or less remains, so a narrow bar shows no
             // squeezed ellipsis.
-            if (gbIDw > Dpi.S(20))
-                TextRenderer.DrawText(g, ecuText, Fonts.Body9, new Rectangle(gbID, 0, gbIDw, H), ecuColor,
+            if (idW > Dpi.S(20))
+                TextRenderer.DrawText(g, ecuText, Fonts.Body9, new Rectangle(idX, 0, idW, H), ecuColor,
                     chipFmt | TextFormatFlags.EndEllipsis | (rtl ? TextFormatFlags.Right : TextFormatFlags.Default));
         }
     }
@@ -387,13 +387,13 @@ namespace Welvetro {
         /// candidate caption measured in THIS button's font, plus the glyph slot and side padding.</summary>
         public int FitWidth(int min, params string[] texts) {
             // Holds the widest caption in pixels; null candidates measure as "".
-            int text = 0;
-            foreach (string s in texts) text = Math.Max(text,
+            int widest = 0;
+            foreach (string s in texts) widest = Math.Max(widest,
                 TextRenderer.MeasureText(s ?? "", Font, Size.Empty,
                     TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width);
             // For example, with min 80, a widest caption of 60 and a glyph, the result is max(80,
             // 60 + Dpi.S(28) + Dpi.S(28)).
-            return Math.Max(min, text + (Glyph != null ? Dpi.S(28) : 0) + Dpi.S(28));
+            return Math.Max(min, widest + (Glyph != null ? Dpi.S(28) : 0) + Dpi.S(28));
         }
         /// <summary>
         /// Initialised before the constructor body runs; the border and focus ring use Radius - 0.5
@@ -441,10 +441,10 @@ namespace Welvetro {
 
             // A disabled button with OutlineWhenDisabled and a border keeps the backdrop as its fill,
             // leaving just the outline.
-            bool rail = !Enabled && OutlineWhenDisabled && !BorderColor.IsEmpty;
+            bool outlineOnly = !Enabled && OutlineWhenDisabled && !BorderColor.IsEmpty;
             // Order of precedence: outline-only disabled, disabled (bg 45% towards Theme.Button),
             // pressed (18% towards black), hover (10% towards white), then BackColor.
-            Color fill = rail ? bg
+            Color fill = outlineOnly ? bg
                 : !Enabled ? Theme.Mix(bg, Theme.Button, 0.45f)
                 : down ? Theme.Mix(BackColor, Color.Black, 0.18f)
                 : hover ? Theme.Mix(BackColor, Color.White, 0.10f)
@@ -461,7 +461,7 @@ namespace Welvetro {
                 // The border is inset half a pixel with the radius reduced by 0.5 so its curve
                 // follows the fill edge.
                 using (var bord = Theme.RoundRect(new RectangleF(0.5f, 0.5f, Width - 1, Height - 1), Radius - 0.5f))
-                using (var bc = new Pen(rail ? BorderColor
+                using (var bc = new Pen(outlineOnly ? BorderColor
                         : Enabled ? (hover ? Theme.Mix(BorderColor, Color.White, 0.18f) : BorderColor)
                         : Theme.Mix(bg, BorderColor, 0.5f), 1f))
                     g.DrawPath(bc, bord);
@@ -533,7 +533,7 @@ namespace Welvetro {
             Rectangle r;
             int cTrail = Dpi.S(6);        // text keeps clear of the rounded corner on the trailing side
             int cLead = Dpi.S(36);        // leading inset when a glyph is present
-            int cIconClr = Dpi.S(10);     // leading inset without a glyph
+            int cPlain = Dpi.S(10);       // leading inset without a glyph
             if (!leading) {
                 // A centred caption uses nearly the full width, starting Dpi.S(4) in.
                 r = new Rectangle(Dpi.S(4), 0, Width - slot, Height);
@@ -544,8 +544,8 @@ namespace Welvetro {
                          : new Rectangle(cTrail, 0, Width - Dpi.S(16), Height);
             } else {
                 // Left to right, the caption starts after the glyph inset (cLead) or the plain
-                // inset (cIconClr) and ends cTrail before the right edge.
-                r = new Rectangle(icon ? cLead : cIconClr, 0, Width - (icon ? cLead : cIconClr) - cTrail, Height);
+                // inset (cPlain) and ends cTrail before the right edge.
+                r = new Rectangle(icon ? cLead : cPlain, 0, Width - (icon ? cLead : cPlain) - cTrail, Height);
             }
 
             // Leading captions follow the text's reading side; others are centred, reading right-to-left
