@@ -207,10 +207,10 @@ namespace Welvetro
                 if (rows != null && skip == null && rows.Count > 2 && rows[2] != null)
                 {
                     string meaning = rows[2].Meaning;
-                    string away = L.T("not in the table");
+                    string notInTable = L.T("not in the table");
                     // A meaning equal to the "not in the table" text counts as unknown and is not
                     // offered; the wide separator is shortened to a single spaced dot.
-                    if (!string.IsNullOrEmpty(meaning) && meaning != away)
+                    if (!string.IsNullOrEmpty(meaning) && meaning != notInTable)
                         engineSuggest = meaning.Replace("   ·   ", " · ");
                 }
             }
@@ -536,7 +536,7 @@ namespace Welvetro
             /// widths match.
             /// </summary>
             private static readonly Font f = new Font("Segoe UI Semibold", 9);
-            private string folderName = "";
+            private string title = "";
             private string[] parts = new string[0];
 
             public FileChips()
@@ -547,9 +547,9 @@ namespace Welvetro
             /// <summary>
             /// Stores the title and endings and repaints; the array is kept as given, not copied.
             /// </summary>
-            public void Show(string folder, string[] ends)
+            public void Show(string title, string[] ends)
             {
-                folderName = folder; parts = ends; Invalidate();
+                this.title = title; parts = ends; Invalidate();
             }
 
             protected override void OnPaint(PaintEventArgs e)
@@ -569,14 +569,14 @@ namespace Welvetro
                 // the room left after the chips, and that room never drops below 60. For example,
                 // with a 608-wide panel and chips totaling 400, a title needing 342 is cut to 208
                 // with an ellipsis.
-                int folderW = Math.Min(Math.Max(Dpi.S(60), Width - width),
-                    TextRenderer.MeasureText(g, folderName, f, Size.Empty,
+                int titleW = Math.Min(Math.Max(Dpi.S(60), Width - width),
+                    TextRenderer.MeasureText(g, title, f, Size.Empty,
                         TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width
                     + 2 * side + iconW);
                 // In right-to-left mode the whole group is pushed to the right edge, but never
                 // past the left edge when it overflows.
-                int x = L.RightToLeft ? Math.Max(0, Width - folderW - width) : 0;
-                Rectangle box = new Rectangle(x, y, folderW, h);
+                int x = L.RightToLeft ? Math.Max(0, Width - titleW - width) : 0;
+                Rectangle box = new Rectangle(x, y, titleW, h);
                 using (GraphicsPath path = Theme.RoundRect(new RectangleF(box.X + 0.5f, box.Y + 0.5f, box.Width - 1f, box.Height - 1f), Dpi.S(8f)))
                 {
                     using (SolidBrush tint = new SolidBrush(Color.FromArgb(34, Theme.Gold))) g.FillPath(tint, path);
@@ -587,7 +587,7 @@ namespace Welvetro
                         new Rectangle(box.X + Dpi.S(6), box.Y, iconW, box.Height),
                         Theme.GoldHi, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix
                         | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-                TextRenderer.DrawText(g, folderName, f,
+                TextRenderer.DrawText(g, title, f,
                     new Rectangle(box.X + side + iconW, box.Y, Math.Max(1, box.Width - 2 * side - iconW + Dpi.S(4)), box.Height),
                     Theme.GoldHi, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix
                     | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
