@@ -255,7 +255,7 @@ namespace Welvetro {
                 Text = L.T("The VIN does not contain the colour or the full specification - only what is shown here.") };
 
             body.Controls.AddRange(new Control[] { inputCard, strip, headline, message, truck });
-            EventHandler layoutRight = delegate {
+            EventHandler layoutRows = delegate {
                 // Every row gets a margin of 24 on each side. The truck view fills the height left
                 // below its top at 262, less 8, but never less than 300; below that the AutoScroll
                 // body scrolls.
@@ -264,10 +264,10 @@ namespace Welvetro {
                 truck.Width = w;
                 truck.Height = Math.Max(Dpi.S(300), body.ClientSize.Height - Dpi.S(262) - Dpi.S(8));
             };
-            body.Resize += layoutRight;
+            body.Resize += layoutRows;
             // ClientSizeChanged also fires when a scrollbar appears or disappears without the
             // panel's outer size changing, so the widths are recomputed then too.
-            body.ClientSizeChanged += layoutRight;
+            body.ClientSizeChanged += layoutRows;
 
             Controls.Add(body);
             // Bottom-docked before the Fill panel so it is not laid over it.
