@@ -4,7 +4,7 @@
  * a FaultView held inside a scrolling panel. Search opens the AI settings dialog first when the
  * client is not configured or when the previous failure pointed at the settings. The asking flag
  * blocks a second request until Answered clears it. Fit sizes the view to the viewport; it runs on
- * resize, when the form is shown and through Top0 after every change of state.
+ * resize, when the form is shown and through ScrollToTop after every change of state.
  */
 using System;
 using System.Drawing;
@@ -66,9 +66,9 @@ namespace Welvetro {
       head.Dock = DockStyle.Top; head.Height = Dpi.S(96);
 
       // With a truck name the bar is taller to make room for the hint line under the search box.
-      bool single = this.truck.Length > 0;
+      bool hasTruck = this.truck.Length > 0;
       PaintPanel bar = new PaintPanel();
-      bar.Dock = DockStyle.Top; bar.Height = Dpi.S(single ? 110 : 86); bar.BackColor = Theme.Bg;
+      bar.Dock = DockStyle.Top; bar.Height = Dpi.S(hasTruck ? 110 : 86); bar.BackColor = Theme.Bg;
 
       input = new SearchBox();
       input.TabIndex = 0;
@@ -81,7 +81,7 @@ namespace Welvetro {
       Label hint = new Label();
       hint.Text = L.Bidi(this.truck); hint.ForeColor = Theme.Gold; hint.BackColor = Theme.Bg;
       hint.Font = Fonts.Body95; hint.AutoEllipsis = true;
-      hint.Visible = single; hint.RightToLeft = rtl ? RightToLeft.Yes : RightToLeft.No;
+      hint.Visible = hasTruck; hint.RightToLeft = rtl ? RightToLeft.Yes : RightToLeft.No;
       hint.TextAlign = ContentAlignment.MiddleLeft;
       bar.Controls.Add(input); bar.Controls.Add(go); bar.Controls.Add(hint);
       // The button keeps its own width at the right edge (the left edge for right-to-left) and the
@@ -138,8 +138,7 @@ namespace Welvetro {
           height = scroll.Height;
         }
         // The view is placed at the current scroll offset.
-        int at = scroll.AutoScrollPosition.Y;
-        view.Bounds = new Rectangle(0, at, outer, height);
+        view.Bounds = new Rectangle(0, scroll.AutoScrollPosition.Y, outer, height);
         view.Invalidate();
       } finally {
         fitting = false;
@@ -174,7 +173,7 @@ namespace Welvetro {
       asking = true;
       go.Enabled = false;
       view.Wait();
-      Top0();
+      ScrollToTop();
       // The request runs off the UI thread; IsBackground lets the process exit while a request is
       // still pending.
       new Thread(delegate() {
@@ -205,7 +204,7 @@ namespace Welvetro {
         view.Problem(answer.Note.Length > 0 ? answer.Note
           : L.T("This is not a fault code. Type the code as the truck shows it."));
       else view.Show(answer);
-      Top0();
+      ScrollToTop();
       input.Box.Focus();
       input.Box.SelectAll();
     }
@@ -214,7 +213,7 @@ namespace Welvetro {
     /// Resets the scroll, refits, then resets again, since Fit can change the scrollable height and
     /// move the offset off the top.
     /// </summary>
-    private void Top0() {
+    private void ScrollToTop() {
       scroll.AutoScrollPosition = Point.Empty;
       Fit();
       scroll.AutoScrollPosition = Point.Empty;
@@ -226,7 +225,7 @@ namespace Welvetro {
       if (problem != null) view.Problem(problem);
       else if (answer != null) view.Show(answer);
       else view.Wait();
-      Top0();
+      ScrollToTop();
       // down is a positive distance from the top, applied after the reset.
       if (down > 0) scroll.AutoScrollPosition = new Point(0, down);
     }
