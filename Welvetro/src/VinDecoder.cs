@@ -122,7 +122,7 @@ namespace Welvetro
             // For example, a sum of 351 leaves 351 % 11 = 10, which is returned as 'X'. A
             // remainder of 7 becomes the character '7'.
             int r = sum % 11;
-            return (char)(r == 10 ? 'X' : (char)('0' + r));
+            return r == 10 ? 'X' : (char)('0' + r);
         }
 
         public static string Normalize(string s)
