@@ -11,7 +11,7 @@ namespace Welvetro
     {
         static L()
         {
-            D = new Dictionary<string, string[]>();
+            Table = new Dictionary<string, string[]>();
             Code = Load();
         }
     }

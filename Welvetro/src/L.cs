@@ -2,8 +2,8 @@
  * Localizes interface text at runtime and keeps mixed-direction text readable. The static class L
  * holds the active language code. Save writes it to language.ini under EcuFamily.RootFolder, and
  * Load reads it back, falling back to "en" when the file is missing, holds an unknown code or
- * cannot be read. T maps English text to the active language's column in D. Ltr, Bidi and Caption
- * add Unicode direction marks only while the language is right-to-left.
+ * cannot be read. T maps English text to the active language's column in Table. Ltr, Bidi and
+ * Caption add Unicode direction marks only while the language is right-to-left.
  */
 using System;
 using System.Collections.Generic;
@@ -19,7 +19,7 @@ using System.Windows.Forms;
 namespace Welvetro
 {
     // Runtime UI localization. All strings are stored in English, and translated through T()
-    // when drawn.  Value N of dictionary D corresponds to Codes[N+1] (i.e. Codes minus "en").
+    // when drawn.  Value N of the Table dictionary corresponds to Codes[N+1] (i.e. Codes minus "en").
     public static partial class L
     {
         public static readonly string[] Codes = { "en", "es", "de", "fr", "it", "pt", "ro", "ru", "pl", "tr", "ar", "fa", "zh-CN", "ja", "ku" };
@@ -35,7 +35,7 @@ namespace Welvetro
         /// </summary>
         public static string Code = "en";
 
-        private static readonly Dictionary<string, string[]> D;
+        private static readonly Dictionary<string, string[]> Table;
 
         public static bool RightToLeft { get { return Code == "ar" || Code == "ku" || Code == "fa"; } }
         /// <summary>
@@ -69,7 +69,7 @@ namespace Welvetro
         public static string T(string en)
         {
             if (string.IsNullOrEmpty(en)) return en;
-            // The lookup in D uses the full text, prefix included, while every fallback returns
+            // The lookup in Table uses the full text, prefix included, while every fallback returns
             // the stripped key, so "short:Read" is looked up as "short:Read" but falls back to
             // "Read".
             string key = en.StartsWith("short:", StringComparison.Ordinal) ? en.Substring(6) : en;
@@ -79,7 +79,7 @@ namespace Welvetro
             // back to the key.
             int col = Array.IndexOf(Codes, Code) - 1;
             string[] v;
-            if (col < 0 || !D.TryGetValue(en, out v) || col >= v.Length || string.IsNullOrEmpty(v[col])) return key;
+            if (col < 0 || !Table.TryGetValue(en, out v) || col >= v.Length || string.IsNullOrEmpty(v[col])) return key;
             return v[col];
         }
 
