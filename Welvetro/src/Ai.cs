@@ -207,23 +207,23 @@ namespace Welvetro
                 if (r == null) throw new AiException("Server not reachable (" + Server + "): " + ex.Message,
                     ex.Status == WebExceptionStatus.Timeout ? AiException.NoAnswer : AiException.NoServer);
                 // Only the "error" key of an error body is used; if the body can't be read or
-                // parsed, body2 stays empty.
-                string body2 = "";
+                // parsed, serverError stays empty.
+                string serverError = "";
                 try { using (StreamReader sr = new StreamReader(r.GetResponseStream(), Encoding.UTF8)) {
                         var d = js.Deserialize<Dictionary<string, object>>(sr.ReadToEnd());
-                        if (d != null && d.ContainsKey("error")) body2 = Convert.ToString(d["error"]); } }
+                        if (d != null && d.ContainsKey("error")) serverError = Convert.ToString(d["error"]); } }
                 catch { }
                 // Statuses map as 401 to NoLicence, 429 to TooMany, 503 to NotActive and all
                 // others to NoAnswer, so a 500 reads "Server error 500 " plus the error text.
                 if (r.StatusCode == HttpStatusCode.Unauthorized)
-                    throw new AiException("Licence not accepted by the server. " + body2,
+                    throw new AiException("Licence not accepted by the server. " + serverError,
                         AiException.NoLicence);
                 if ((int)r.StatusCode == 429) throw new AiException("Too many requests - try again later.",
                     AiException.TooMany);
                 if (r.StatusCode == HttpStatusCode.ServiceUnavailable)
-                    throw new AiException("Server not active (no key or no credit). " + body2,
+                    throw new AiException("Server not active (no key or no credit). " + serverError,
                         AiException.NotActive);
-                throw new AiException("Server error " + (int)r.StatusCode + " " + body2,
+                throw new AiException("Server error " + (int)r.StatusCode + " " + serverError,
                     AiException.NoAnswer);
             }
         }
@@ -264,8 +264,7 @@ namespace Welvetro
 
             // Both are "" when absent, and the VIN is returned exactly as the server sent it.
             note = Str(d, "note");
-            string vin = Str(d, "vin");
-            return vin;
+            return Str(d, "vin");
         }
 
         // A value from the answer as a single line, with line breaks turned into spaces.
@@ -420,7 +419,7 @@ namespace Welvetro
         public static DialogResult Show(IWin32Window owner, string text, string caption = "",
             MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.None,
             MessageBoxDefaultButton first = MessageBoxDefaultButton.Button1,
-            MessageBoxOptions options = (MessageBoxOptions)0)
+            MessageBoxOptions options = 0)
         {
             // options is used only by the fallback box in the catch.
             try
