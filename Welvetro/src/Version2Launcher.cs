@@ -104,9 +104,9 @@ internal static class Version2Launcher
                     "Version 2", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                MessageBox.Show(owner, L.T("Could not start Version 2.") + "\r\n\r\n" + ex2.Message,
+                MessageBox.Show(owner, L.T("Could not start Version 2.") + "\r\n\r\n" + ex.Message,
                     "Version 2", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
@@ -153,17 +153,17 @@ internal static class Version2Launcher
         // SafeDir falls back to the current directory when the path cannot be parsed.
         string here = SafeDir(Application.ExecutablePath);
 
-        string other;
+        string subfolderExe;
         // Subfolders beside this program are tried first, in this order, and the first existing
         // file is returned.
-        foreach (string real in new[] { "Version2", "version2", "V2" })
+        foreach (string subfolder in new[] { "Version2", "version2", "V2" })
         {
-            other = Combine(here, real, ExeName);
-            if (other != null && File.Exists(other)) return other;
+            subfolderExe = Combine(here, subfolder, ExeName);
+            if (subfolderExe != null && File.Exists(subfolderExe)) return subfolderExe;
         }
 
-        string later = Combine(here, ExeName);
-        if (later != null && File.Exists(later)) return later;
+        string ownFolderExe = Combine(here, ExeName);
+        if (ownFolderExe != null && File.Exists(ownFolderExe)) return ownFolderExe;
         // The two Program Files folders can be the same path, which only repeats a check.
         foreach (string programs in ProgramFolders())
         {
