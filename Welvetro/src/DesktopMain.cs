@@ -565,7 +565,7 @@ namespace Welvetro {
                 if (phase == 2 || phase == 3) return;
                 // The final phase sits in a corner of the main window; every other phase is
                 // centred on the active window.
-                Form owner = (phase == 9) ? (Form)host : (Form.ActiveForm ?? host);
+                Form owner = (phase == 9) ? host : (Form.ActiveForm ?? host);
                 window = new PowerCycleWindow();
                 if (phase == 9)
                     window.Location = new Point(L.RightToLeft ? owner.Left + Dpi.S(24) : owner.Right - window.Width - Dpi.S(24),

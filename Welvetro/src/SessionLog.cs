@@ -165,7 +165,7 @@ namespace Welvetro
         }
 
         // remaining time while the worker is still running, or null when it is not running
-        public TimeSpan? RemainingEstimate { get { return operationRunning ? view.Remaining : (TimeSpan?)null; } }
+        public TimeSpan? RemainingEstimate { get { return operationRunning ? view.Remaining : null; } }
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
