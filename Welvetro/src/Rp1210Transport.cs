@@ -229,7 +229,7 @@ namespace Welvetro
                 short rc15 = Cmd(34, pair);
                 // rc 0 is success; any other code, or -1 from a Cmd exception, switches this
                 // object to the 13-byte form.
-                if (rc15 == (short)0) return;
+                if (rc15 == 0) return;
                 Log("  SendCommand(34) 15-byte (RP1210C) rc=" + rc15 + " - retrying with the 13-byte RP1210B layout (older VOCOM driver)");
                 _fc13 = true;
             }
@@ -697,8 +697,8 @@ namespace Welvetro
                 // Every real message counts toward EcuFramesSeen, whether or not the id filter
                 // later drops it.
                 EcuFramesSeen++;
-                byte[] evf = ParseResponse(buf, rc, 0);
-                if (evf != null && evf.Length == 2 && evf[0] == 0x7E && evf[1] == 0x00)
+                byte[] reply = ParseResponse(buf, rc, 0);
+                if (reply != null && reply.Length == 2 && reply[0] == 0x7E && reply[1] == 0x00)
                     seen = true;   // TesterPresent ack = ECU alive, but keep draining
                 if (_cfg.RawLog && rc > 0)
                     Log("  RXI rc=" + rc + " raw=" + BitConverter.ToString(buf, 0, Math.Min((int)rc, 24)) + (rc > 24 ? "..." : ""));
@@ -782,7 +782,7 @@ namespace Welvetro
                 if (rc <= 0) { System.Threading.Thread.Sleep(_cfg.PollIntervalMs); continue; }
                 int total = rc;
                 if (IsActualMessage(rb, total)) EcuFramesSeen++;
-                if (_cfg.RawLog) Log("  RXR rc=" + total + " raw=" + BitConverter.ToString(rb, 0, Math.Min((int)total, 24)) + (total > 24 ? "..." : ""));
+                if (_cfg.RawLog) Log("  RXR rc=" + total + " raw=" + BitConverter.ToString(rb, 0, Math.Min(total, 24)) + (total > 24 ? "..." : ""));
                 byte[] p = ParseResponse(rb, total, ComputeDataLen(total, rb));
                 if (p == null || p.Length == 0)
                 {
