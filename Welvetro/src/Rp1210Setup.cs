@@ -273,9 +273,9 @@ namespace Welvetro
                         // Takes the section part of the key, for example "DeviceInformation1" from
                         // "DeviceInformation1/DeviceId", and uses it to look up the description in
                         // the same section.
-                        string sectionDot = pair.Key.Substring(0, pair.Key.LastIndexOf('/'));
+                        string section = pair.Key.Substring(0, pair.Key.LastIndexOf('/'));
                         string description;
-                        if (!api_ini.TryGetValue(sectionDot + "/DeviceDescription", out description))
+                        if (!api_ini.TryGetValue(section + "/DeviceDescription", out description))
                         {
                             description = "RP1210 device";
                         }
@@ -416,7 +416,7 @@ namespace Welvetro
             why = null;
             // Stays -1 when an exception occurs before any answer, for example when the DLL cannot
             // be loaded.
-            short good = -1;
+            short lastAnswer = -1;
             try
             {
                 using (Rp1210Native probe = new Rp1210Native(path))
@@ -433,21 +433,21 @@ namespace Welvetro
                             try { probe.ClientDisconnect(answer); } catch (Exception) { }
                             return answer;
                         }
-                        good = answer;
+                        lastAnswer = answer;
                         if (answer == FirmwareMismatch)
                         {
                             return answer;
                         }
                     }
                     // why gets the driver's text for the last failing answer.
-                    why = probe.GetErrorMsg(good);
+                    why = probe.GetErrorMsg(lastAnswer);
                 }
             }
             catch (Exception ex)
             {
                 why = ex.Message;
             }
-            return good;
+            return lastAnswer;
         }
 
         private static string DriverVersion(string path)
