@@ -28,8 +28,7 @@ namespace Welvetro
         /// </summary>
         public static string NrcText(byte nrc)
         {
-            byte n = nrc;
-            switch (n)
+            switch (nrc)
             {
             case 0x10: return "generalReject";
             case 0x11: return "serviceNotSupported";
@@ -52,7 +51,7 @@ namespace Welvetro
 
     public sealed class Kwp2000Client
     {
-        private readonly IEcuTransport _t;
+        private readonly IEcuTransport _transport;
         private byte _testerAddr;
         private byte _ecuAddr;
         /// <summary>
@@ -63,7 +62,7 @@ namespace Welvetro
 
         public Kwp2000Client(IEcuTransport transport, byte testerAddr = 0xF1, byte ecuAddr = 0x10)
         {
-            _t = transport;
+            _transport = transport;
             _testerAddr = testerAddr;
             _ecuAddr = ecuAddr;
         }
@@ -118,11 +117,11 @@ namespace Welvetro
             body.Add(_testerAddr);
             body.Add((byte)payload.Length); // length = number of bytes in optional data field
             body.AddRange(payload);
-            byte[] header5 = body.ToArray();
-            byte[] full = new byte[header5.Length + 1];
-            Array.Copy(header5, full, header5.Length);
+            byte[] withoutChecksum = body.ToArray();
+            byte[] full = new byte[withoutChecksum.Length + 1];
+            Array.Copy(withoutChecksum, full, withoutChecksum.Length);
             // Example: TesterPresent is sent as 80 10 F1 02 3E 00 followed by its checksum.
-            full[header5.Length] = Checksum(header5, header5.Length);
+            full[withoutChecksum.Length] = Checksum(withoutChecksum, withoutChecksum.Length);
             return full;
         }
 
@@ -150,14 +149,14 @@ namespace Welvetro
         // Send a request and keep waiting (up to 5 tries per timeout) for a final reply.
         public byte[] Request(byte[] payload, int timeoutMs = 1000)
         {
-            _t.Send(BuildFrame(payload));
+            _transport.Send(BuildFrame(payload));
             // At most five receives, each waiting up to timeoutMs. Timeouts, bad frames and
             // pending replies all use up an attempt, and null comes back when none is final. Any
             // valid payload without 7F is returned as it is, so each caller checks its own
             // positive response id.
             for (int attempt = 0; attempt < 5; attempt++)
             {
-                byte[] reply = _t.Receive(timeoutMs);
+                byte[] reply = _transport.Receive(timeoutMs);
                 byte[] pl = StripFrame(reply);
                 if (pl == null) continue;
                 if (pl[0] == 0x7F)
@@ -257,20 +256,20 @@ namespace Welvetro
         // ReadMemoryByAddress (0x23), 3-byte address and 2-byte length.
         public byte[] ReadMemoryByAddress(uint addr, int length)
         {
-            Rp1210Transport tool_memory = _t as Rp1210Transport;
-            if (tool_memory != null)
+            Rp1210Transport rp1210 = _transport as Rp1210Transport;
+            if (rp1210 != null)
             {
                 // On this path, length must be 1 to 65535.
                 if (length <= 0 || length > 65535) throw new ArgumentOutOfRangeException("length");
                 // Sends the full 32-bit address big-endian, followed by the 2-byte length, through
                 // SendRawUds with a 3000 ms wait and without KWP framing.
                 byte[] uds = new byte[] { 0x23, 0x25, 0x02, (byte)(addr >> 24), (byte)(addr >> 16), (byte)(addr >> 8), (byte)addr, (byte)(length >> 8), (byte)length };
-                byte[] rp1210 = tool_memory.SendRawUds(uds, 3000);
-                if (rp1210 != null && rp1210.Length >= 3 && rp1210[0] == 0x7F) throw new KwpException(rp1210[1], rp1210[2]);
+                byte[] reply = rp1210.SendRawUds(uds, 3000);
+                if (reply != null && reply.Length >= 3 && reply[0] == 0x7F) throw new KwpException(reply[1], reply[2]);
                 // The reply must be exactly 0x63 followed by length data bytes, otherwise the read
                 // fails.
-                if (rp1210 == null || rp1210.Length != length + 1 || rp1210[0] != 0x63) throw new Exception("Tech Tool memory read: missing or incomplete 0x63 reply");
-                byte[] result = new byte[length]; Array.Copy(rp1210, 1, result, 0, length); return result;
+                if (reply == null || reply.Length != length + 1 || reply[0] != 0x63) throw new Exception("Tech Tool memory read: missing or incomplete 0x63 reply");
+                byte[] result = new byte[length]; Array.Copy(reply, 1, result, 0, length); return result;
             }
             List<byte> req = new List<byte>();
             req.Add(0x23);
