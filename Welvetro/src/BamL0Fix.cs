@@ -78,7 +78,7 @@ namespace Welvetro
             Array.Copy(image, 0, p, code.Length + 128, 0x4000);
             // The check also counts 0x10 bytes past the end of the payload, so it leaves a wider
             // margin than the one in BamProgV3.Payload.
-            if ((long)Load + p.Length + 0x10 >= 0x4003FFF0L) throw new Exception("payload too large for SRAM");
+            if (Load + p.Length + 0x10 >= 0x4003FFF0L) throw new Exception("payload too large for SRAM");
             return p;
         }
 

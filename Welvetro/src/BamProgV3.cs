@@ -139,7 +139,7 @@ namespace Welvetro
             Array.Copy(image, (int)dst, payload, code.Length + 32, 0x20000);
             // The size check runs after the payload is built. For example, 0x1000 bytes of code
             // give 0x40001000 + 0x1000 + 32 + 0x20000 = 0x40022020, which is under 0x4003FFF0.
-            if ((long)Load + payload.Length >= 0x4003FFF0L) throw new Exception("payload too large for SRAM (RM 8.5.5.4 limit 0x4003FFF0)");
+            if (Load + payload.Length >= 0x4003FFF0L) throw new Exception("payload too large for SRAM (RM 8.5.5.4 limit 0x4003FFF0)");
             return payload;
         }
 

@@ -64,7 +64,7 @@ namespace Welvetro
                     return id.ToArray();
                 case 0x23:
                 case 0x3D:
-                    long at = (q[1] << 16 | q[2] << 8 | q[3]) - (long)_base;
+                    long at = (q[1] << 16 | q[2] << 8 | q[3]) - _base;
                     int len = q[4] << 8 | q[5];
                     if (at < 0 || at + len > _memory.Length) return new byte[] { 0x7F, q[0], 0x31 };
                     if (q[0] == 0x3D)
