@@ -98,7 +98,7 @@ return new EcuCatalog(typeof(EcuCatalog).Assembly.GetManifestResourceStream("Wel
 public static string DefaultPath {
 // Goes two directory levels up from the profile path, so a profile at root\app\profile gives
 // root\data\ecu-catalog.xml.
-get { return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName((Rp1210Setup.ProfilePath))), "data", "ecu-catalog.xml"); }
+get { return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Rp1210Setup.ProfilePath)), "data", "ecu-catalog.xml"); }
 }
 
 /// <summary>
@@ -430,11 +430,11 @@ int transportPid = data[0];
 // The high nibble of the second byte is the last section index; the low nibble is this section's
 // index.
 int lastSection = data[1] >> 4;
-int nextSection = data[1] & 15;
+int thisSection = data[1] & 15;
 if (transportPid == 243 || transportPid == 234 || transportPid == 237) {
 // Section 0 restarts the transfer. It must declare a total of 18 to 239 bytes and a non-zero last
 // index, or the transfer is dropped.
-if (nextSection == 0) {
+if (thisSection == 0) {
 result.Sections.Remove(transportPid);
 if (lastSection == 0 || data.Length < 4 || data[2] <= 17 || data[2] > 239) continue;
 var state = new LegacySections { Last = lastSection, Next = 0, Count = data[2] };
@@ -444,17 +444,17 @@ LegacySections fragment;
 if (!result.Sections.TryGetValue(transportPid, out fragment)) continue;
 // Sections must arrive in order with an unchanged last index; any gap, repeat or change abandons
 // the transfer.
-if (lastSection != fragment.Last || nextSection != fragment.Next) { result.Sections.Remove(transportPid); continue; }
+if (lastSection != fragment.Last || thisSection != fragment.Next) { result.Sections.Remove(transportPid); continue; }
 // Section 0 uses its third byte for the total count, so its payload starts one byte later than in
 // later sections.
-int offset = nextSection == 0 ? 3 : 2;
+int offset = thisSection == 0 ? 3 : 2;
 for (int bytePos = offset; bytePos < data.Length; bytePos++) fragment.Data.Add(data[bytePos]);
 fragment.Next++;
 if (fragment.Data.Count > fragment.Count) { result.Sections.Remove(transportPid); continue; }
 // After the final section the state is removed either way, and the data is decoded only if its
 // length equals the declared count. E.g. a 20-byte total sent as sections marked 0x10 then 0x11
 // completes on the second section.
-if (nextSection == lastSection) {
+if (thisSection == lastSection) {
 result.Sections.Remove(transportPid);
 if (fragment.Data.Count == fragment.Count) DecodeParameter(result, transportPid, fragment.Data.ToArray(), engineMid);
 }
