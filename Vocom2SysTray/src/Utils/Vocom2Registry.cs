@@ -95,14 +95,14 @@ namespace Vocom2SysTray.Utils
         private const string registryVocom2SysTrayLanguage = "Vocom2SysTray Language";
 
         /// <summary>
-        /// The defau device list update time
+        /// The default device list update time
         /// </summary>
-        private const long defauDeviceListUpdateTime = 500;
+        private const long defaultDeviceListUpdateTime = 500;
 
         /// <summary>
         /// The default WLAN response valid time
         /// </summary>
-        private const long defauWLANResponseValidTime = 0;
+        private const long defaultWLANResponseValidTime = 0;
 
         /// <summary>
         /// The default usb response valid time
@@ -206,7 +206,7 @@ namespace Vocom2SysTray.Utils
             // Only a REG_QWORD value reaches the caller, because only it comes back as a boxed
             // long. A REG_DWORD comes back as int, fails the type check and yields the default,
             // here 0.
-            get { return GetValue<long>(registryVocom2, registryKeyWLANResponseValidTime, defauWLANResponseValidTime); }
+            get { return GetValue<long>(registryVocom2, registryKeyWLANResponseValidTime, defaultWLANResponseValidTime); }
         }
 
         /// <summary>
@@ -253,7 +253,7 @@ namespace Vocom2SysTray.Utils
         public static long DeviceListUpdateTime
         {
             // Missing or non-QWORD values yield 500.
-            get { return GetValue<long>(registryVocom2, registryKeyDeviceListUpdateTime, defauDeviceListUpdateTime); }
+            get { return GetValue<long>(registryVocom2, registryKeyDeviceListUpdateTime, defaultDeviceListUpdateTime); }
         }
 
         /// <summary>
