@@ -86,18 +86,18 @@ namespace Vocom2SysTray.Utils.Win10
             {
                 // Only auto-dismissed toasts get the handler. All others remain in the
                 // notification center after they time out.
-                toast.Dismissed += DiscardChilledToast;
+                toast.Dismissed += DiscardTimedOutToast;
             }
 
             m_tnToaster.Show(toast);
         }
 
         /// <summary>
-        /// Discards the chilled toast.
+        /// Discards the timed-out toast.
         /// </summary>
         /// <param name="sender">The sender.</param>
         /// <param name="e">The <see cref="ToastDismissedEventArgs"/> instance containing the event data.</param>
-        private void DiscardChilledToast(ToastNotification sender, ToastDismissedEventArgs e)
+        private void DiscardTimedOutToast(ToastNotification sender, ToastDismissedEventArgs e)
         {
             // Only timeouts are handled. A user dismissal or an application hide has already taken
             // the toast off screen, while a timed-out toast stays in the notification center until
