@@ -76,9 +76,9 @@ namespace Welvetro {
                         }
                         Log("  short block at 0x" + addr.ToString("X6") + " (" + resp.Length + " bytes, loader alive) - padding, verify will check");
                         paddedBlocks++;
-                        // Blocks below ReplayWlEnd are not recorded, because the sector digest
+                        // Blocks below ShadowTailStart are not recorded, because the sector digest
                         // check catches their padding.
-                        if (addr >= ReplayWlEnd) paddedShadow.Add(addr);   // padded shadow blocks need two complete identical reads in the verify
+                        if (addr >= ShadowTailStart) paddedShadow.Add(addr);   // padded shadow blocks need two complete identical reads in the verify
                         int got2 = resp.Length;
                         // The short answer is grown to a full block and filled with 0xFF from the
                         // first missing byte.
@@ -143,11 +143,11 @@ namespace Welvetro {
         }
         // file address -> ECU address: the shadow tail from file 0x400000 maps to ECU 0xEFC000 (16 KB) and 0xFFC000 (16 KB)
         public static uint FileToEcuAddr(uint fileAddr) {
-            // Addresses below ReplayWlEnd map to themselves. For example, ReplayWlEnd+0x10 maps to
-            // 0xEFC010, ReplayWlEnd+0x4100 maps to 0xFFC100, and anything 0x8000 or more past
-            // ReplayWlEnd comes back unchanged.
-            if (fileAddr < ReplayWlEnd) return fileAddr;
-            uint o = fileAddr - ReplayWlEnd;
+            // Addresses below ShadowTailStart map to themselves. For example, ShadowTailStart+0x10 maps to
+            // 0xEFC010, ShadowTailStart+0x4100 maps to 0xFFC100, and anything 0x8000 or more past
+            // ShadowTailStart comes back unchanged.
+            if (fileAddr < ShadowTailStart) return fileAddr;
+            uint o = fileAddr - ShadowTailStart;
             if (o < 0x4000u) return 0xEFC000u + o;
             if (o < 0x8000u) return 0xFFC000u + (o - 0x4000u);
             return fileAddr;
@@ -190,11 +190,11 @@ namespace Welvetro {
             Log("Phase 3: verifying the read - ECU 0x4A digest of every 2KB sector vs the bytes read ...");
             int total = 0;
             for (int r = 0; r < regions.GetLength(0); r++)
-                for (uint sec = (regions[r, 0] + 2048u - 1u) / 2048u * 2048u; sec + 2048u <= regions[r, 1] && sec + 2048u <= ReplayWlEnd; sec += 2048u) total++;
+                for (uint sec = (regions[r, 0] + 2048u - 1u) / 2048u * 2048u; sec + 2048u <= regions[r, 1] && sec + 2048u <= ShadowTailStart; sec += 2048u) total++;
             Progress(0);
             for (int r = 0; r < regions.GetLength(0); r++) {
                 uint start = regions[r, 0], end = regions[r, 1];
-                for (uint sec = (start + 2048u - 1u) / 2048u * 2048u; sec + 2048u <= end && sec + 2048u <= ReplayWlEnd; sec += 2048u) {
+                for (uint sec = (start + 2048u - 1u) / 2048u * 2048u; sec + 2048u <= end && sec + 2048u <= ShadowTailStart; sec += 2048u) {
                     CheckCancel();
                     if (SectorStep != null && TdFormat.IsBlockStart(sec)) Step("Verifying", (int)TdFormat.EcuAddress(sec));
                     // off is the sector's byte offset inside this region's buffer.
@@ -206,7 +206,7 @@ namespace Welvetro {
                         if (attempt > 0) {
                             rereads++;
                             Log("  sector 0x" + sec.ToString("X6") + " differs from the ECU - reading it again (" + attempt + "/3)");
-                            // The re-read uses the file address directly, which below ReplayWlEnd
+                            // The re-read uses the file address directly, which below ShadowTailStart
                             // equals the ECU address. A short answer is padded with 0xFF here,
                             // without a retry or a ping.
                             for (uint a = sec; a < sec + 2048u; a += (uint)ReadBlock) {
@@ -231,10 +231,10 @@ namespace Welvetro {
                     // Progress moves every 16 verified sectors and is capped at 99.
                     if ((verified & 15) == 0 && total > 0) Progress(Math.Min(99, verified * 100 / total));
                 }
-                if (end > ReplayWlEnd) {
+                if (end > ShadowTailStart) {
                     // The tail check covers every ReadBlock block from the later of the region
-                    // start and ReplayWlEnd up to the region end.
-                    for (uint addr = Math.Max(start, ReplayWlEnd); addr < end; addr += (uint)ReadBlock) {
+                    // start and ShadowTailStart up to the region end.
+                    for (uint addr = Math.Max(start, ShadowTailStart); addr < end; addr += (uint)ReadBlock) {
                         CheckCancel();
                         if (SectorStep != null && TdFormat.IsBlockStart(addr)) Step("Verifying", (int)TdFormat.EcuAddress(addr));
                         int off = (int)(addr - start);

@@ -67,7 +67,7 @@ namespace Welvetro {
 
         static readonly int ReadBlock = 0x100;
         const uint LdrCmdId = 0x7E0, LdrDatId = 0x7E8;
-        const uint ReplayWlEnd = 0x400000;
+        const uint ShadowTailStart = 0x400000;
         static readonly short[] DeviceIdCandidates = { 16, 1 };
         static readonly int[] ChannelCandidates = { 1, 2 };
         static readonly int[] TxFormatCandidates = { 0, 1 };
