@@ -73,7 +73,7 @@ namespace Welvetro
                 if (baseline != null && lo >= baselineBase && hi - baselineBase <= (uint)baseline.Length)
                 {
                     current = new byte[hi - lo];
-                    Array.Copy(baseline, (long)(lo - baselineBase), current, 0L, current.Length);
+                    Array.Copy(baseline, lo - baselineBase, current, 0L, current.Length);
                 }
                 else
                 {
@@ -384,7 +384,7 @@ namespace Welvetro
                 string msg = null;
                 try
                 {
-                    rc = _br._dll.SendCommand((short)16, _br._cid, new byte[] { 1 }, 1);
+                    rc = _br._dll.SendCommand(16, _br._cid, new byte[] { 1 }, 1);
                 }
                 catch (Exception ex)
                 {
