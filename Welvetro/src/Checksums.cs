@@ -91,7 +91,7 @@ namespace Welvetro
             // Order matters: the calibration field is rewritten before the header CRC is computed,
             // because bytes 0x3FC..0x3FF lie inside the header CRC range. Swapping the steps would
             // leave 0xFFC stale after a calibration fix.
-            uint cal = Crc32(img, CalibStart, 0x3FC - CalibStart);
+            uint cal = Crc32(img, CalibStart, CalibCrcAt - CalibStart);
             uint oldCal = Be32(img, CalibCrcAt);
             // A field is written only when it differs, and each field adds exactly one note, so a
             // container image always gets two entries.
