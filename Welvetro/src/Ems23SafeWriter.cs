@@ -145,8 +145,7 @@ namespace Welvetro
             // reported only if TdFormat.IsBlockStart accepts it and it has not already been
             // reported in this compare.
             if (_stepVerb == null) return;
-            uint addr = (uint)a;
-            if (!TdFormat.IsBlockStart(addr)) return;
+            if (!TdFormat.IsBlockStart((uint)a)) return;
             if (!_stepped.Add(a)) return;
             Step(_stepVerb, a);
         }
@@ -230,10 +229,10 @@ namespace Welvetro
             // whole call and restored in finally even if the read throws, so the nested readers
             // can call it freely.
             bool report = progHi >= 0;
-            Action<int> saves = _progress;
+            Action<int> saved = _progress;
             if (!report) _progress = delegate { };
             try { return ReadDigestsCore(baseAddr, length, progLo, progHi, report); }
-            finally { _progress = saves; }
+            finally { _progress = saved; }
         }
 
         /// <summary>
@@ -523,10 +522,10 @@ namespace Welvetro
         {
             foreach (int b in BlocksToWrite(image))
             {
-                bool in_ = false;
+                bool inside = false;
                 foreach (int[] reg in Ems23WriteProtocol.Regions)
-                    if (b >= reg[0] && b < reg[0] + reg[1]) { in_ = true; break; }
-                if (!in_)
+                    if (b >= reg[0] && b < reg[0] + reg[1]) { inside = true; break; }
+                if (!inside)
                     throw new Ems23WriteException("image has data at 0x" + b.ToString("X6") +
                         ", which lies outside all " + Ems23WriteProtocol.Regions.Length +
                         " region windows; this engine refuses to write it - NOTHING was erased or written");
@@ -565,8 +564,7 @@ namespace Welvetro
 
         public void RunSimple(byte[] image, byte[] backup, L0Mode mode)
         {
-            byte[][] given = null;
-            RunSimple(image, backup, mode, given);
+            RunSimple(image, backup, mode, null);
         }
         public void RunSimple(byte[] image, byte[] backup, L0Mode mode, byte[][] ecuDigests)
         {
