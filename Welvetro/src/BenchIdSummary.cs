@@ -69,12 +69,12 @@ namespace Welvetro
                     else if (!Dropped.Contains(field))
                     {
                         // One row per field and value, order kept.
-                        bool more = false;
+                        bool duplicate = false;
                         // The same field with another value is kept as a row of its own, and only
                         // an identical pair is dropped; Dropped is matched without regard to case,
                         // unlike the switch.
-                        for (int i = 0; i < other.Count; i++) if (other[i].Key == field && other[i].Value == value) { more = true; break; }
-                        if (!more) other.Add(new KeyValuePair<string, string>(field, value));
+                        for (int i = 0; i < other.Count; i++) if (other[i].Key == field && other[i].Value == value) { duplicate = true; break; }
+                        if (!duplicate) other.Add(new KeyValuePair<string, string>(field, value));
                     }
                     break;
             }
