@@ -400,7 +400,7 @@ namespace Welvetro
                 EcuFamily selected = ecuMode.SelectedItem as EcuFamily;
                 // The check compares references. Picking the family that is already current only
                 // refreshes the buttons and keeps the identification state.
-                if (selected == null || (object)selected == (object)family)
+                if (selected == null || selected == family)
                 {
                     RefreshActions();
                     return;
@@ -508,9 +508,9 @@ namespace Welvetro
                 float emblemAspect = Brand.Emblem != null ? (float)Brand.Emblem.Width / Brand.Emblem.Height : 1.85f;
                 float wordAspect = Brand.Wordmark != null ? (float)Brand.Wordmark.Width / Brand.Wordmark.Height : 6f;
                 int emblemHeight = Dpi.S(mode == 1 ? 40 : 44);
-                int emblemWidth = (int)Math.Round((double)(emblemHeight * emblemAspect));
+                int emblemWidth = (int)Math.Round(emblemHeight * emblemAspect);
                 int wordWidth = mode == 2 ? 0 : Dpi.S(mode == 0 ? 84 : 74);
-                int wordHeight = wordWidth == 0 ? 0 : (int)Math.Round((double)(wordWidth / wordAspect));
+                int wordHeight = wordWidth == 0 ? 0 : (int)Math.Round(wordWidth / wordAspect);
                 int wordGap = wordWidth == 0 ? 0 : Dpi.S(3);
                 int brandTop = Math.Max(Dpi.S(4), (barHeight - (emblemHeight + wordGap + wordHeight)) / 2);
                 int brandLeft = Dpi.S(18);
@@ -534,7 +534,7 @@ namespace Welvetro
                 Font titleFont = mode == 0 ? headerTitleFont : headerTitleFontCompact;
                 // The font is assigned only when it actually changes, to avoid extra relayouts on
                 // every header layout pass.
-                if ((object)headerTitle.Font != (object)titleFont)
+                if (headerTitle.Font != titleFont)
                 {
                     headerTitle.Font = titleFont;
                 }
@@ -981,8 +981,8 @@ namespace Welvetro
                 }
                 Rectangle track = thumbTrack();
                 Rectangle thumb = thumbRect();
-                float fraction = (e.Y - track.Y - thumb.Height / 2f) / Math.Max(1f, (float)(track.Height - thumb.Height));
-                int row = Math.Max(0, Math.Min(range, (int)Math.Round((double)(fraction * range))));
+                float fraction = (e.Y - track.Y - thumb.Height / 2f) / Math.Max(1f, track.Height - thumb.Height);
+                int row = Math.Max(0, Math.Min(range, (int)Math.Round(fraction * range)));
                 try
                 {
                     if (ecuInformation.FirstDisplayedScrollingRowIndex != row)
