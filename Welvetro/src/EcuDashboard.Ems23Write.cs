@@ -95,11 +95,11 @@ namespace Welvetro
                 // A saved read next to the file is tried first. The user is asked to pick one only
                 // when there is neither such a read nor a full image, which means a data-area-only
                 // file with no sibling read.
-                string data = FindSiblingRead(path);
-                byte[] calImage = data != null ? LoadImageQuiet(fam, data) : null;
+                string readPath = FindSiblingRead(path);
+                byte[] calImage = readPath != null ? LoadImageQuiet(fam, readPath) : null;
                 if (calImage == null && image == null)
                 {
-                    calImage = LoadImageFile(this, fam, L.T("Write EEPROM: open a read of THIS ECU (.mpc / _All)"), out data);
+                    calImage = LoadImageFile(this, fam, L.T("Write EEPROM: open a read of THIS ECU (.mpc / _All)"), out readPath);
                     if (calImage == null) return;
                 }
                 // With no sibling read but a full image loaded, the file itself becomes the base
@@ -109,7 +109,7 @@ namespace Welvetro
                 // the loaded file's own array.
                 image = (byte[])calImage.Clone();
                 Array.Copy(eeprom, 0, image, 0x018000, 160 * 1024);
-                scopeNote = "only the data area 0x018000..0x03FFFF comes from " + Path.GetFileName(path) + (data != null ? " (read used to speed up the backup: " + Path.GetFileName(data) + ")" : "") + "; every other byte is read from the ECU itself";
+                scopeNote = "only the data area 0x018000..0x03FFFF comes from " + Path.GetFileName(path) + (readPath != null ? " (read used to speed up the backup: " + Path.GetFileName(readPath) + ")" : "") + "; every other byte is read from the ECU itself";
                 byte[] eeFile = eeprom;
                 // The merge starts from ecu, the bytes read from the unit, and does not use img.
                 // Outside the copied ranges, the result is always the unit's current contents.
@@ -167,16 +167,16 @@ namespace Welvetro
             // digests in the family settings both match.
             bool loaderOk = string.Equals(loaderHash, fam.LoaderSha256, StringComparison.OrdinalIgnoreCase);
             // The structure check is not applied to EEPROM writes.
-            string writable = scope == WriteMode.Eeprom ? null : Ems23WriteProtocol.CheckImageStructure(image);
+            string structureProblem = scope == WriteMode.Eeprom ? null : Ems23WriteProtocol.CheckImageStructure(image);
 
             // A non-null result is the failure text; No is the default button, so pressing Enter
             // stops the action.
-            if (writable != null)
+            if (structureProblem != null)
             {
                 DialogResult proceed = MessageBox.Show(this,
                     L.T("This file may be damaged, or it is not a file of this ECU. Writing it could leave the ECU unable to start.\n\nContinue anyway?"),
                     fam.Name, MessageBoxButtons.YesNo, MessageBoxIcon.Error, MessageBoxDefaultButton.Button2);
-                Append("File structure check failed: " + writable + (proceed == DialogResult.Yes ? "  (answer: continue)" : "  (answer: stop)"));
+                Append("File structure check failed: " + structureProblem + (proceed == DialogResult.Yes ? "  (answer: continue)" : "  (answer: stop)"));
                 if (proceed != DialogResult.Yes) return;
             }
 
@@ -228,9 +228,9 @@ namespace Welvetro
             confirmText.Append("\n\n");
             confirmText.Append(damaged != null ? L.T("REPAIR: the damaged part is erased first and then written from the file.") + "\n\n" : "");
             confirmText.Append(L.T("File") + ":   " + Path.GetFileName(path) + "\n");
-            // Left out for EEPROM writes; for those the structure check is not run and writable
-            // stays null.
-            confirmText.Append(scope == WriteMode.Eeprom ? "" : "     " + L.T("Serial") + ":   " + Ems23SafeWriter.UnitSerial(image) + "\n     " + L.T("Software") + ":   " + Ems23SafeWriter.SoftwareId(image) + "\n     " + L.T("File check") + ":   " + (writable == null ? "OK  \u2713" : L.T("Failed")) + "\n");
+            // Left out for EEPROM writes; for those the structure check is not run and
+            // structureProblem stays null.
+            confirmText.Append(scope == WriteMode.Eeprom ? "" : "     " + L.T("Serial") + ":   " + Ems23SafeWriter.UnitSerial(image) + "\n     " + L.T("Software") + ":   " + Ems23SafeWriter.SoftwareId(image) + "\n     " + L.T("File check") + ":   " + (structureProblem == null ? "OK  \u2713" : L.T("Failed")) + "\n");
             confirmText.Append("\n");
             confirmText.Append(L.T(detail));
             confirmText.Append("\n\n");
@@ -239,11 +239,10 @@ namespace Welvetro
             confirmText.Append(L.T("Keep power and VOCOM connected until it is finished."));
             confirmText.Append("\n\n");
             confirmText.Append(L.T("Start writing?"));
-            string confirm = confirmText.ToString();
             // Right-to-left reading is set only for right-to-left languages. Any answer other than
             // Yes ends the action without touching the unit.
-            if (MessageBox.Show(this, confirm,
-                    fam.Name + " · " + L.T(title), MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1, (L.RightToLeft ? MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading : (MessageBoxOptions)0))
+            if (MessageBox.Show(this, confirmText.ToString(),
+                    fam.Name + " · " + L.T(title), MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1, (L.RightToLeft ? MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading : 0))
                 != DialogResult.Yes) return;
 
             // No background autoconnect may probe while an erase is in progress.
@@ -298,7 +297,7 @@ namespace Welvetro
                 // The L0 callback returns CloneFileL0 for any image read from the unit. backupPath
                 // is filled through the out parameter and shown in the result lines below.
                 byte[] report = bench.RunQuickBackupWrite(Loader831.BytesA, image, fam.BackupsFolder, mode,
-                    delegate (byte[] ecuImage) { return (L0Mode?)L0Mode.CloneFileL0; },
+                    delegate (byte[] ecuImage) { return L0Mode.CloneFileL0; },
                     delegate (string msg) { dlg.Append(msg); }, setBar, out backupPath, adjust);
 
                 dlg.Append("");
