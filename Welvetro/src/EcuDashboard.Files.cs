@@ -49,7 +49,7 @@ namespace Welvetro {
             Append("Duration of the operation: " + TdFormat.Hms(took));
 
             // Place the files where the user asked.
-            DateTime donAt = DateTime.Now;
+            DateTime doneAt = DateTime.Now;
             // Flash4Mb returns null for a read with no flash part, so the subtitle falls back to
             // the family name and EEPROM, and the suggested name comes from the last chassis
             // number when one is known.
@@ -83,7 +83,7 @@ namespace Welvetro {
                         // missing path is printed.
                         infoPath = autoBase + "_info.txt";
                         try {
-                            TdFormat.WriteInfo(infoPath, fam, area, flash4, null, took, donAt, files, null);
+                            TdFormat.WriteInfo(infoPath, fam, area, flash4, null, took, doneAt, files, null);
                         } catch { infoPath = null; }
                         break;
                     }
@@ -96,12 +96,12 @@ namespace Welvetro {
                 startDir = saveFolder;
                 // For example, folder D:\Reads with name Car1 gives the folder D:\Reads\Car1, and
                 // files named D:\Reads\Car1\Car1 plus each file's extension.
-                string newBase = Path.Combine(saveFolder, saveBase); // its own folder: MicroCode + SramEE + _info.txt
-                string reads = Path.Combine(newBase, saveBase);      // the four files inside it
+                string newFolder = Path.Combine(saveFolder, saveBase); // its own folder: MicroCode + SramEE + _info.txt
+                string fileBase = Path.Combine(newFolder, saveBase);   // the four files inside it
                 List<string> newFiles = new List<string>();
                 // newFiles[i] stays index-aligned with files[i], and the move loop below depends
                 // on this.
-                foreach (string f in files) newFiles.Add(reads + Path.GetExtension(f));
+                foreach (string f in files) newFiles.Add(fileBase + Path.GetExtension(f));
                 List<string> existing = new List<string>();
                 foreach (string f in newFiles) if (File.Exists(f)) existing.Add(f);
                 // The extra copies only count as clashes when they will be written, so an old copy
@@ -109,9 +109,9 @@ namespace Welvetro {
                 if (alsoKt200) {
                     // KT200 copies: _All, _IntFl and _EEprom
                     foreach (string ext in new string[] { "_All", "_IntFl", "_EEprom" })
-                        if (File.Exists(reads + ext)) existing.Add(reads + ext);
+                        if (File.Exists(fileBase + ext)) existing.Add(fileBase + ext);
                 }
-                if (File.Exists(reads + "_info.txt")) existing.Add(reads + "_info.txt");
+                if (File.Exists(fileBase + "_info.txt")) existing.Add(fileBase + "_info.txt");
                 if (existing.Count > 0) {
                     // Button2 (No) is the default, so pressing Enter by reflex returns to the
                     // dialog instead of replacing files.
@@ -129,7 +129,7 @@ namespace Welvetro {
                 // really is.
                 List<string> inFolder = new List<string>(files); // where the new set now lives
                 try {
-                    Directory.CreateDirectory(newBase);
+                    Directory.CreateDirectory(newFolder);
                     for (int i = 0; i < files.Count; i++) {
                         // The target is deleted first because File.Move throws when the
                         // destination already exists; the user has already agreed to the
@@ -139,14 +139,14 @@ namespace Welvetro {
                         inFolder[i] = newFiles[i];
                     }
                     if (alsoKt200) {
-                        inFolder.AddRange(TdFormat.WriteKt200Copies(area, image, reads));
+                        inFolder.AddRange(TdFormat.WriteKt200Copies(area, image, fileBase));
                     }
-                    infoPath = reads + "_info.txt";
+                    infoPath = fileBase + "_info.txt";
                     // The contents follow the save target now: a file "saved as" somewhere else
                     // must not still point at its old place.
                     TdFormat.WriteInfo(infoPath, fam, area, flash4,
                         vehicle,
-                        took, donAt, inFolder, null);
+                        took, doneAt, inFolder, null);
                     // lastSaveFolder is only updated after a complete save, so a failed or
                     // cancelled save does not change where the next dialog starts.
                     savedFiles = inFolder;
@@ -305,7 +305,7 @@ namespace Welvetro {
         /// separate comparison.
         /// </summary>
         static bool IsEms24FileSize(int len) {
-            return len == 8650752 || len == 8667136 || len == 8388608 || len == 0x40000;
+            return len == Ems24Format.AllSize || len == Ems24Format.MpcSize || len == Ems24Format.CodeSize || len == Ems24Format.DataSize;
         }
 
         // Compare two files and list what differs.
@@ -337,7 +337,7 @@ namespace Welvetro {
             lines.Add(L.T("File 1") + ": " + pathA + "  (" + a.Length + " bytes, 0x" + a.Length.ToString("X") + ")");
             lines.Add(L.T("File 2") + ": " + pathB + "  (" + b.Length + " bytes, 0x" + b.Length.ToString("X") + ")");
             if (off1 != 0 || off2 != 0) lines.Add("EEPROM file vs flash file: compared with the flash file's 0x018000..0x03FFFF");
-            long firstDiff = 0;
+            long diffBytes = 0;
             int diffPages = 0;
             bool justHistSector = true;
             List<string> examples = new List<string>();
@@ -355,15 +355,15 @@ namespace Welvetro {
                     }
                 }
                 if (count > 0) {
-                    // firstDiff adds up the count of differing bytes across all sectors, not a
+                    // diffBytes adds up the count of differing bytes across all sectors, not a
                     // position.
-                    firstDiff += count;
+                    diffBytes += count;
                     diffPages++;
-                    int redge = histBase + p;
+                    int sectorAddress = histBase + p;
                     // Any differing sector outside 0x014000..0x017FFF clears justHistSector. With
                     // the 96 KB offset, every sector starts at 0x18000 or above, so the note never
                     // appears for that kind of compare.
-                    if (redge < 0x14000 || redge >= 0x18000) justHistSector = false;
+                    if (sectorAddress < 0x14000 || sectorAddress >= 0x18000) justHistSector = false;
                     // Only the first 20 differing sectors are listed in full; the rest are counted
                     // in the "more sector(s)" line.
                     if (examples.Count < 20)
@@ -373,9 +373,9 @@ namespace Welvetro {
             // An offset compare counts as same-size because it deliberately covers a fixed window.
             bool sameSize = a.Length == b.Length || off1 != 0 || off2 != 0;
             if (!sameSize) lines.Add("SIZE DIFFERS - compared the first " + len + " bytes (0x" + len.ToString("X") + ") only");
-            if (firstDiff == 0) lines.Add(sameSize ? "RESULT: IDENTICAL - every byte matches." : "RESULT: the compared part is IDENTICAL.");
+            if (diffBytes == 0) lines.Add(sameSize ? "RESULT: IDENTICAL - every byte matches." : "RESULT: the compared part is IDENTICAL.");
             else {
-                lines.Add("RESULT: " + firstDiff + " byte(s) differ in " + diffPages + " sector(s) of 2KB:");
+                lines.Add("RESULT: " + diffBytes + " byte(s) differ in " + diffPages + " sector(s) of 2KB:");
                 lines.AddRange(examples);
                 if (diffPages > examples.Count) lines.Add("  ... " + (diffPages - examples.Count) + " more sector(s)");
                 // Differences only in the programming-history sector (0x014000-0x017FFF) are harmless.
@@ -387,7 +387,7 @@ namespace Welvetro {
             // The same lines go to the log and to a message box; the icon is Information only when
             // no byte differs.
             MessageBox.Show(OpOwner, string.Join("\n", lines.ToArray()),
-                L.T("Compare files"), MessageBoxButtons.OK, firstDiff == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+                L.T("Compare files"), MessageBoxButtons.OK, diffBytes == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
         }
 
         // Split a KT200 _All file into its _IntFl and _EEprom halves.
@@ -563,10 +563,10 @@ namespace Welvetro {
             try {
                 string self = Path.GetFullPath(writePath);
                 List<KeyValuePair<FileInfo, string>> files = new List<KeyValuePair<FileInfo, string>>();
-                string db = fam.ReadsFolder;
+                string readsFolder = fam.ReadsFolder;
                 // The Reads folder and the extra folder are searched five levels deep; the written
                 // file's folder and the Backups folder are searched at their top level only.
-                FindReadFiles(db, db, 5, files);
+                FindReadFiles(readsFolder, readsFolder, 5, files);
                 if (!string.IsNullOrEmpty(extraFolder)) FindReadFiles(extraFolder, extraFolder, 5, files);
                 string dir = Path.GetDirectoryName(self);
                 if (!string.IsNullOrEmpty(dir)) FindReadFiles(dir, dir, 0, files);
