@@ -100,39 +100,39 @@ public sealed partial class EcuDashboard : Form {
                 : L.T("NOT a valid EMS2.4 boot block - the write is refused if this ECU's boot block differs");
 
         // Yes is the default button here; any answer other than Yes leaves without connecting.
-        var dlg = MessageBox.Show(this, Ems24ConfirmText(fam, a24, area.Value, path, input, tdFile, null, bootLine),
+        var answer = MessageBox.Show(this, Ems24ConfirmText(fam, a24, area.Value, path, input, tdFile, null, bootLine),
             fam.Name + " · " + L.T(Ems24WriteHeading(a24)),
             MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, rtlOpt);
-        if (dlg != DialogResult.Yes) return;
+        if (answer != DialogResult.Yes) return;
         // Auto-connect is switched off from here on; this method never turns it back on.
         autoConnectEnabled = false;
         // The save folder is copied now because the lambda below runs later, and the folder it
         // searches for hints must be the one in force when the operator confirmed.
         string hintFolder = lastSaveFolder24;
         string areaName = TdFormat.Title(area.Value);    // the area it writes
-        RunInDialog(fam.Name + " · Write · " + SaveReadDialog.AreaKey(area.Value), dlg2 => {
+        RunInDialog(fam.Name + " · Write · " + SaveReadDialog.AreaKey(area.Value), dlg => {
             // Any live adapter connection, other than the simulator, is disposed and cleared
             // before the bench session starts; an error while disposing is ignored.
             if (transport != null && !(transport is SimTransport)) { try { transport.Dispose(); } catch { } transport = null; }
-            dlg2.Append("File: " + path);
-            dlg2.Append("=== WRITE TYPE: " + (input.WriteTitle ?? Ems24Scope.AreaTitle(a24)) + " ===");
-            dlg2.Append("    Stop works only before the first erase; after that the write finishes by itself.");
-            dlg2.Append("");
-            dlg2.Append("=== QUICK SAFE WRITE: backup + write + FAST VERIFY + BYTE CHECK in ONE session ===");
+            dlg.Append("File: " + path);
+            dlg.Append("=== WRITE TYPE: " + (input.WriteTitle ?? Ems24Scope.AreaTitle(a24)) + " ===");
+            dlg.Append("    Stop works only before the first erase; after that the write finishes by itself.");
+            dlg.Append("");
+            dlg.Append("=== QUICK SAFE WRITE: backup + write + FAST VERIFY + BYTE CHECK in ONE session ===");
             // Saved reads of this ECU are looked up in the reads folder, the
             // last save folder, the file's own folder and the backups folder,
             // and used to make the backup faster.
             var backupHints = Ems24Format.CollectHints(
                 new string[] { fam.ReadsFolder, hintFolder, Path.GetDirectoryName(path), fam.BackupsFolder },
-                new int[] { 5, 5, 0, 0 }, path, a24, 4, 32, dlg2.Append);
+                new int[] { 5, 5, 0, 0 }, path, a24, 4, 32, dlg.Append);
             // The hint list is ordered, and its first entry's Key is the one the write checks
             // first.
-            dlg2.Append(backupHints.Count > 0
+            dlg.Append(backupHints.Count > 0
                 ? ("Saved reads that can make the backup faster: " + backupHints.Count + " (checked first: " + backupHints[0].Key + ")")
                 : "No saved read found - the backup reads from the ECU every sector the file does not already prove.");
             // The dialog's Stop is routed to this bench, and activeBenchRead records it as the
             // running session.
-            BenchRead wBench = new BenchRead { Log = dlg2.Append }; dlg2.SetCancelTarget(wBench); activeBenchRead = wBench;
+            BenchRead wBench = new BenchRead { Log = dlg.Append }; dlg.SetCancelTarget(wBench); activeBenchRead = wBench;
             // The same adapter and guided power-cycle settings as the read and the verify, except
             // that a write allows 10 guided cycles instead of 8.
             wBench.DeviceId = 16;  wBench.Channel = 1;
@@ -140,10 +140,10 @@ public sealed partial class EcuDashboard : Form {
             wBench.BootWaitSeconds = 1;
             wBench.Guided = true;  wBench.GuidedCycles = 10;
             wBench.GuidedOffSeconds = 4;  wBench.GuidedOnWindow = 10;
-            SectorLines lines = DialogSectorLines(dlg2);
+            SectorLines lines = DialogSectorLines(dlg);
             wBench.SectorStep = lines.Step;
             // Each progress value updates both the sector lines and the dialog's bar.
-            wBench.Progress = p => { lines.Pct = p; dlg2.SetProgress(p); };
+            wBench.Progress = p => { lines.Pct = p; dlg.SetProgress(p); };
             // What the wire says, in operator words: what failed and how often.
             var retryPrompt = (Func<int, int, string, bool, bool>)((n, failed, why, bootIncomplete) => {
                 // bootIncomplete=true: without a complete boot block the ECU
@@ -157,18 +157,18 @@ public sealed partial class EcuDashboard : Form {
                 // Invoke runs the boxes on the dialog's thread and blocks the caller until they
                 // are answered, so the bench waits for the operator's decision.
                 bool again = true;
-                dlg2.Invoke((Action)(() => {
+                dlg.Invoke((Action)(() => {
                     // Worked answers for an incomplete boot block: No and then No on the second
                     // box keeps trying; No and then Yes stops. Since the second box defaults to
                     // its second button, pressing Enter keeps trying.
-                    again = !(MessageBox.Show(dlg2, question, L.T("ECU-Studio"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, rtlOpt) == DialogResult.No);
+                    again = !(MessageBox.Show(dlg, question, L.T("ECU-Studio"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, rtlOpt) == DialogResult.No);
                     // A stop on an incomplete boot block is confirmed here, not
                     // left to a single click.
                     if (!again && bootIncomplete)
-                        again = !(MessageBox.Show(dlg2, L.T("Really stop trying?\r\n\r\nThe boot block is NOT complete. Once the ECU is switched off it will NOT start again, and this program has no recovery for it.\r\n\r\nYES = stop anyway\r\nNO  = keep trying (recommended)"), L.T("ECU-Studio"), MessageBoxButtons.YesNo, MessageBoxIcon.Error, MessageBoxDefaultButton.Button2, rtlOpt) == DialogResult.Yes);
+                        again = !(MessageBox.Show(dlg, L.T("Really stop trying?\r\n\r\nThe boot block is NOT complete. Once the ECU is switched off it will NOT start again, and this program has no recovery for it.\r\n\r\nYES = stop anyway\r\nNO  = keep trying (recommended)"), L.T("ECU-Studio"), MessageBoxButtons.YesNo, MessageBoxIcon.Error, MessageBoxDefaultButton.Button2, rtlOpt) == DialogResult.Yes);
                 }));
                 // Each answer is logged, so the session record shows every retry decision.
-                dlg2.Append(again ? "  (answer: try again)" : "  (answer: stop trying)");
+                dlg.Append(again ? "  (answer: try again)" : "  (answer: stop trying)");
                 return again;
             });
             DateTime started = DateTime.Now;
@@ -176,14 +176,14 @@ public sealed partial class EcuDashboard : Form {
             // The write gets the normalized input, the area, the backups folder, the hints and the
             // retry callback, and returns a result object when it succeeds.
             try { result = wBench.RunEms24QuickWrite(input, a24, fam.BackupsFolder, backupHints, retryPrompt); }
-            catch (Ems24WriteException eeX) {
+            catch (Ems24WriteException ex) {
                 // An incomplete boot block is told to the operator at once,
                 // never left to be learned from a restart.
-                if (eeX.BootBlockIncomplete) {
+                if (ex.BootBlockIncomplete) {
                     // The warning is shown modally on the dialog's thread; an error while showing
                     // it is swallowed so that it cannot replace the original exception.
                     try {
-                        dlg2.Invoke((Action)(() => MessageBox.Show(dlg2,
+                        dlg.Invoke((Action)(() => MessageBox.Show(dlg,
                             L.T("THE BOOT BLOCK IS NOT COMPLETE.\r\n\r\nDo NOT switch the ECU off and do not disconnect the adapter: without a complete boot block the ECU will NOT start again, and this program has no recovery for it. Get help before anything is switched off."),
                             fam.Name, MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, rtlOpt)));
                     } catch (Exception) { }
@@ -196,39 +196,39 @@ public sealed partial class EcuDashboard : Form {
                 // The saved reads are only needed while the write is planned.
                 backupHints = null;
             }
-            dlg2.Append("");
+            dlg.Append("");
             // There are three outcomes: nothing differed and nothing was erased, the write
             // finished but the byte check reported a reason in ByteCheckIncomplete, or everything
             // was checked.
             if (result.NothingToWrite) {
-                dlg2.Append("=== NOTHING was erased or written: the ECU already holds this " + areaName + ". ===");
+                dlg.Append("=== NOTHING was erased or written: the ECU already holds this " + areaName + ". ===");
                 // BackupPath may be null, so the rollback line appears only when a backup file was
                 // actually made.
                 if (result.BackupPath != null)
-                    dlg2.Append("    Backup (rollback): " + result.BackupPath);
-                dlg2.Append(areaName + ": Write operation completed successfully (nothing to change)");
-                dlg2.Append("Duration of the operation: " + Ems24Format.Hms(DateTime.Now - started));
+                    dlg.Append("    Backup (rollback): " + result.BackupPath);
+                dlg.Append(areaName + ": Write operation completed successfully (nothing to change)");
+                dlg.Append("Duration of the operation: " + Ems24Format.Hms(DateTime.Now - started));
             } else if (result.ByteCheckIncomplete != null) {
                 // The elapsed time is cut to whole seconds here, while the Duration line uses
                 // Ems24Format.Hms.
-                dlg2.Append("=== DONE in " + (int)(DateTime.Now - started).TotalSeconds
+                dlg.Append("=== DONE in " + (int)(DateTime.Now - started).TotalSeconds
                     + " s: written and verified (all 4224 sectors), but the BYTE CHECK is NOT complete: "
                     + result.ByteCheckIncomplete + ". ===");
                 if (result.BackupPath != null)
-                    dlg2.Append("    Backup (rollback): " + result.BackupPath);
-                dlg2.Append(areaName + ": Write operation completed - byte check not complete");
-                dlg2.Append("Duration of the operation: " + Ems24Format.Hms(DateTime.Now - started));
-                dlg2.Append("    Next: press Write again with the same file (it compares first and writes only what differs).");
+                    dlg.Append("    Backup (rollback): " + result.BackupPath);
+                dlg.Append(areaName + ": Write operation completed - byte check not complete");
+                dlg.Append("Duration of the operation: " + Ems24Format.Hms(DateTime.Now - started));
+                dlg.Append("    Next: press Write again with the same file (it compares first and writes only what differs).");
                 // Only this outcome ends the dialog with a warning.
-                dlg2.FinishWithWarning();
+                dlg.FinishWithWarning();
             } else {
-                dlg2.Append("=== DONE in " + (int)(DateTime.Now - started).TotalSeconds
+                dlg.Append("=== DONE in " + (int)(DateTime.Now - started).TotalSeconds
                     + " s: written, verified and checked byte by byte - the ECU now holds the expected image (all 4224 sectors). ===");
                 if (result.BackupPath != null)
-                    dlg2.Append("    Backup (rollback): " + result.BackupPath);
-                dlg2.Append(areaName + ": Write operation completed successfully");
-                dlg2.Append("Duration of the operation: " + Ems24Format.Hms(DateTime.Now - started));
-                dlg2.Append("    Next: press Get ID.");
+                    dlg.Append("    Backup (rollback): " + result.BackupPath);
+                dlg.Append(areaName + ": Write operation completed successfully");
+                dlg.Append("Duration of the operation: " + Ems24Format.Hms(DateTime.Now - started));
+                dlg.Append("    Next: press Get ID.");
             }
         },
         L.T("Stop works only before the first erase; after that the write finishes by itself."),
@@ -268,8 +268,8 @@ public sealed partial class EcuDashboard : Form {
         // The area is guessed from the file size: 262144 bytes means EEPROM, 8388608 bytes means
         // program flash, and any other size is treated as All, leaving Normalize to accept or
         // reject it.
-        Ems24Area area = raw.Length == 262144 ? Ems24Area.Eeprom
-            : raw.Length == 8388608 ? Ems24Area.Program : Ems24Area.All;
+        Ems24Area area = raw.Length == Ems24Format.DataSize ? Ems24Area.Eeprom
+            : raw.Length == Ems24Format.CodeSize ? Ems24Area.Program : Ems24Area.All;
         Ems24FileProblem fileProblem;
         Ems24Input input = Ems24Scope.Normalize(raw, path, area, out fileProblem);
         if (input == null) {
@@ -300,31 +300,31 @@ public sealed partial class EcuDashboard : Form {
             return;
         }
         autoConnectEnabled = false;
-        RunInDialog(fam.Name + " · VERIFY file vs ECU (read-only, fast)", dlg2 => {
+        RunInDialog(fam.Name + " · VERIFY file vs ECU (read-only, fast)", dlg => {
             if (transport != null && !(transport is SimTransport)) { try { transport.Dispose(); } catch { } transport = null; }
-            dlg2.Append("File: " + path);
+            dlg.Append("File: " + path);
             // Serial and software are shown only when the file has program code; a placeholder
             // file shows no serial.
             if (code) {
                 Ems24Identity cand = Ems24Format.IdentityFromImage(image);
-                dlg2.Append("  serial " + (tdFile ? "(TransData placeholder)" : (cand.Serial ?? "?"))
+                dlg.Append("  serial " + (tdFile ? "(TransData placeholder)" : (cand.Serial ?? "?"))
                     + "   software " + (cand.Software ?? "?"));
             }
-            BenchRead dBench = new BenchRead { Log = dlg2.Append }; dlg2.SetCancelTarget(dBench); activeBenchRead = dBench;
+            BenchRead dBench = new BenchRead { Log = dlg.Append }; dlg.SetCancelTarget(dBench); activeBenchRead = dBench;
             dBench.DeviceId = 16;  dBench.Channel = 1;  dBench.AutoDetect = false;
             dBench.BootWaitSeconds = 1;  dBench.Guided = true;  dBench.GuidedCycles = 8;
             dBench.GuidedOffSeconds = 4;  dBench.GuidedOnWindow = 10;
-            SectorLines lines = DialogSectorLines(dlg2);
-            dBench.SectorStep = lines.Step;  dBench.Progress = p => { lines.Pct = p; dlg2.SetProgress(p); };
+            SectorLines lines = DialogSectorLines(dlg);
+            dBench.SectorStep = lines.Step;  dBench.Progress = p => { lines.Pct = p; dlg.SetProgress(p); };
             // RunEms24Verify gets the image and the two part flags and returns a list of sector
             // numbers, which is named same.
             List<int> same = dBench.RunEms24Verify(image, code, data);
             // Total sectors is 4096 for code plus 128 for data: a program-only file gives 4096, an
             // EEPROM-only file 128, and a full file 4224.
             int total = (code ? 4096 : 0) + (data ? 128 : 0);
-            dlg2.Append("");
+            dlg.Append("");
             foreach (string line in Ems24Format.VerifyResultLines(same, total, tdFile, code))
-                dlg2.Append(line);
+                dlg.Append(line);
         });
     }
     /// <summary>
@@ -458,8 +458,7 @@ public sealed partial class EcuDashboard : Form {
             // The three extra copies and the info sheet are checked as well, so that the replace
             // question lists every file that would be overwritten.
             if (kt200Chosen) { // the KT200 set is checked for collisions too
-                string[] more = new string[] { "_All", "_IntFl", "_EEprom" };
-                foreach (string suffix in more) { string f = chosenBase + suffix; if (File.Exists(f)) existing.Add(f); }
+                foreach (string suffix in new string[] { "_All", "_IntFl", "_EEprom" }) { string f = chosenBase + suffix; if (File.Exists(f)) existing.Add(f); }
             }
             if (File.Exists(chosenBase + "_info.txt")) existing.Add(chosenBase + "_info.txt");
             if (existing.Count > 0) {
@@ -545,28 +544,28 @@ public sealed partial class EcuDashboard : Form {
     /// result both in the log and in a message box.
     /// </summary>
     private void CompareFiles24(string pathA, byte[] a, string pathB, byte[] b) {
-        List<string> lines2 = new List<string>();
-        lines2.Add(L.T("File 1") + ": " + pathA + "  (" + a.Length + " bytes)");
-        lines2.Add(L.T("File 2") + ": " + pathB + "  (" + b.Length + " bytes)");
-        lines2.Add("EMS2.4 files: compared in the EMS2.4 layout (program flash 8 MB + EEPROM 256 KB).");
+        List<string> lines = new List<string>();
+        lines.Add(L.T("File 1") + ": " + pathA + "  (" + a.Length + " bytes)");
+        lines.Add(L.T("File 2") + ": " + pathB + "  (" + b.Length + " bytes)");
+        lines.Add("EMS2.4 files: compared in the EMS2.4 layout (program flash 8 MB + EEPROM 256 KB).");
         bool diff, nothing;
         // CompareLines fills diff and nothing through its out parameters; only the case where
         // nothing is false is described as having no part in common.
         List<string> rows = Ems24Format.CompareLines(a, pathA, b, pathB, out diff, out nothing);
-        lines2.AddRange(rows);
+        lines.AddRange(rows);
         // The warning icon is used when the files differ or have no part in common.
         bool warn = diff || !nothing;
         // Worked choice: diff true means they differ. With diff false and nothing false there was
         // nothing to compare. Otherwise they are identical, and a row containing "not in both
         // files" narrows that to the part they share.
-        lines2.Add(diff ? "RESULT: the files differ (see above)."
+        lines.Add(diff ? "RESULT: the files differ (see above)."
             : !nothing ? "RESULT: nothing to compare - the two files have no part in common (program flash only vs EEPROM only)."
             : rows.Exists(x => x.Contains("not in both files")) ? "RESULT: the compared part is IDENTICAL."
             : "RESULT: IDENTICAL - every compared sector matches.");
         Append("");
         Append("=== COMPARE FILES ===");
-        foreach (string ln in lines2) Append(ln);
-        MessageBox.Show(OpOwner, string.Join("\n", lines2.ToArray()),
+        foreach (string ln in lines) Append(ln);
+        MessageBox.Show(OpOwner, string.Join("\n", lines.ToArray()),
             L.T("Compare files"), MessageBoxButtons.OK, warn ? MessageBoxIcon.Warning : MessageBoxIcon.Information,
             MessageBoxDefaultButton.Button1, 0);
     }
