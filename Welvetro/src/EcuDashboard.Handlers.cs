@@ -327,22 +327,22 @@ namespace Welvetro
             {
                 bool vis = nativeBar != null && nativeBar.Visible; int w = vis ? sbw : 0;
                 owner.ecuInformation.SetBounds(rtl && vis ? -w : 0, 0, owner.gridClip.ClientSize.Width + w, owner.gridClip.ClientSize.Height);
-                repaintThumb((object)null, System.EventArgs.Empty);
+                repaintThumb(null, System.EventArgs.Empty);
             }
 
             /// <summary>
             /// Adapts the layout event to the fitGrid delegate.
             /// </summary>
-            public void FitGridOnLayout(object sender, LayoutEventArgs e) { fitGrid((object)null, System.EventArgs.Empty); }
+            public void FitGridOnLayout(object sender, LayoutEventArgs e) { fitGrid(null, System.EventArgs.Empty); }
 
             /// <summary>
             /// Without a window handle BeginInvoke cannot post, so the fit runs at once instead.
             /// </summary>
             public void FitGridLater(object sender, EventArgs e)
             {
-                if (!owner.ecuInformation.IsHandleCreated) { fitGrid((object)null, System.EventArgs.Empty); return; }
+                if (!owner.ecuInformation.IsHandleCreated) { fitGrid(null, System.EventArgs.Empty); return; }
                 // one post after the last change so the sheet has its final width before the columns are fitted
-                try { owner.ecuInformation.BeginInvoke((Action)(() => { fitGrid((object)null, System.EventArgs.Empty); owner.ecuInformation.PerformLayout(); })); }
+                try { owner.ecuInformation.BeginInvoke((Action)(() => { fitGrid(null, System.EventArgs.Empty); owner.ecuInformation.PerformLayout(); })); }
                 catch { }
             }
 
@@ -350,11 +350,11 @@ namespace Welvetro
             /// Scrolling and row changes alter the thumb's size or position, so its area is
             /// repainted each time.
             /// </summary>
-            public void RepaintOnScroll(object sender, ScrollEventArgs e) { repaintThumb((object)null, System.EventArgs.Empty); }
+            public void RepaintOnScroll(object sender, ScrollEventArgs e) { repaintThumb(null, System.EventArgs.Empty); }
 
-            public void RepaintOnRowsAdded(object sender, DataGridViewRowsAddedEventArgs e) { repaintThumb((object)null, System.EventArgs.Empty); }
+            public void RepaintOnRowsAdded(object sender, DataGridViewRowsAddedEventArgs e) { repaintThumb(null, System.EventArgs.Empty); }
 
-            public void RepaintOnRowsRemoved(object sender, DataGridViewRowsRemovedEventArgs e) { repaintThumb((object)null, System.EventArgs.Empty); }
+            public void RepaintOnRowsRemoved(object sender, DataGridViewRowsRemovedEventArgs e) { repaintThumb(null, System.EventArgs.Empty); }
         }
 
         /// <summary>
@@ -367,7 +367,7 @@ namespace Welvetro
         // I, O and Q never appear in a VIN
         private static readonly char[] VinExcludedChars = { 'I', 'O', 'Q' };
 
-        private static readonly int SizeMicroKt = 0x408000;
+        private static readonly int SizeMicroKt = FlashMap.Ems23IntFl;
 
         /// <summary>
         /// Clears the previous find, shows a "detecting" summary, closes any open non-simulated

@@ -585,11 +585,11 @@ namespace Welvetro
             ShowSummary(s);
         }
 
-        internal void LoadPreviewInformation(string what)
+        internal void LoadPreviewInformation(string vin)
         {
             EcuIdentification id = new EcuIdentification();
             id.Fields.AddRange(EcuPartParser.Parse(0xF101, Encoding.ASCII.GetBytes("\u0002\u000120814604P02\u000523756684P01")));
-            id.Fields.Add(new EcuInformationField("VIN", what));
+            id.Fields.Add(new EcuInformationField("VIN", vin));
             ShowEcuInformation(id);
         }
     }
