@@ -51,24 +51,24 @@ namespace Welvetro {
         public void SetVin(string vin) {
             var v = VinDecoder.Normalize(vin ?? "");
             string err = null;
-            // Decode runs only for exactly 17 characters. Any other length leaves h null, so the
+            // Decode runs only for exactly 17 characters. Any other length leaves rows null, so the
             // card clears.
-            List<VinDecoder.Row> h = v.Length == 17 ? VinDecoder.Decode(v, out err) : null;
-            if (h == null || err != null || h.Count < 8) { filled = false;
+            List<VinDecoder.Row> rows = v.Length == 17 ? VinDecoder.Decode(v, out err) : null;
+            if (rows == null || err != null || rows.Count < 8) { filled = false;
                 model = engine = axles = year = vinText = null; Cursor = Cursors.Default; Invalidate(); return; }
             var none = L.T("not in the table");
             // Empty values and the localized "not in the table" placeholder become null, so
             // OnPaint leaves those rows out. Widely spaced separators collapse to " · ".
             Func<string, string> clean = s => (string.IsNullOrEmpty(s) || s == none) ? null : s.Replace("   ·   ", " · ");
-            model = clean(h[1].Meaning);
-            engine = clean(h[2].Meaning);
-            axles = clean(h[3].Meaning);
+            model = clean(rows[1].Meaning);
+            engine = clean(rows[2].Meaning);
+            axles = clean(rows[3].Meaning);
             // Only the first word of row 5 is shown as the model year.
-            string md = h[5].Meaning; int cut = md.IndexOf(' ');
+            string yearText = rows[5].Meaning; int cut = yearText.IndexOf(' ');
             // The first word is kept, so "2019 xyz" becomes "2019". Text with no space, or one at
             // index 0, stays whole. The placeholder is left untouched so clean can still drop it.
-            if (cut > 0 && md != none) md = md.Substring(0, cut);
-            year = clean(md);
+            if (cut > 0 && yearText != none) yearText = yearText.Substring(0, cut);
+            year = clean(yearText);
             vinText = v; filled = true; Cursor = Cursors.Hand; Invalidate();
         }
 
