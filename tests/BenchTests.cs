@@ -80,7 +80,7 @@ namespace Tests
         {
             byte[] flash = Ems23Flash();
             string raw = Path.Combine(Ecu("EMS2.3", flash), "read.raw");
-            Bench().Run(Loader831.BytesA, raw, new uint[,] { { 0, FlashMap.Ems23Size }, { FlashMap.Ems23Size, FlashMap.Ems23IntFl } });
+            Bench().Run(Loader831.Bytes, raw, new uint[,] { { 0, FlashMap.Ems23Size }, { FlashMap.Ems23Size, FlashMap.Ems23IntFl } });
             Assert.True(flash.SequenceEqual(File.ReadAllBytes(raw)));
             Assert.Contains(log, l => l.Contains("READ VERIFIED"));
         }
@@ -96,13 +96,13 @@ namespace Tests
             BenchRead bench = Bench();
             bench.SectorStep = (verb, a) => { if (verb == "Erasing") erased.Add(a); };
             string backup;
-            byte[] expected = bench.RunQuickBackupWrite(Loader831.BytesA, image, Path.Combine(tmp, "backups"), L0Mode.CloneFileL0, b => L0Mode.CloneFileL0, log.Add, p => { }, out backup);
+            byte[] expected = bench.RunQuickBackupWrite(Loader831.Bytes, image, Path.Combine(tmp, "backups"), L0Mode.CloneFileL0, b => L0Mode.CloneFileL0, log.Add, p => { }, out backup);
             Assert.True(erased.Count > 0 && erased.All(a => a >= 0x180000 && a < 0x200000));
             Assert.True(expected.SequenceEqual(Part(EcuFlash(), 0, 0x400000)));
             Assert.True(Part(flash, 0, 0x400000).SequenceEqual(File.ReadAllBytes(backup)));
             Assert.Null(bench.ByteCheckIncomplete);
 
-            Assert.Null(Bench().RunQuickBackupWrite(Loader831.BytesA, expected, Path.Combine(tmp, "backups"), L0Mode.CloneFileL0, b => L0Mode.CloneFileL0, log.Add, p => { }, out backup));
+            Assert.Null(Bench().RunQuickBackupWrite(Loader831.Bytes, expected, Path.Combine(tmp, "backups"), L0Mode.CloneFileL0, b => L0Mode.CloneFileL0, log.Add, p => { }, out backup));
             Assert.Null(backup);
         }
 
@@ -114,7 +114,7 @@ namespace Tests
             byte[] image = Part(flash, 0, 0x400000);
             image[0x100900] ^= 1;
             image[0x3FFFFF] ^= 1;
-            Assert.Equal(new[] { 0x100800, 0x3FF800 }, Bench().RunDigestCompare(Loader831.BytesA, image, log.Add, p => { }));
+            Assert.Equal(new[] { 0x100800, 0x3FF800 }, Bench().RunDigestCompare(Loader831.Bytes, image, log.Add, p => { }));
         }
 
         [Fact]
@@ -187,7 +187,7 @@ namespace Tests
             BenchRead bench = Bench();
             bench.SectorStep = (verb, a) => bench.CancelRequested = true;
             string backup;
-            Assert.Throws<OperationCanceledException>(() => bench.RunQuickBackupWrite(Loader831.BytesA, image, Path.Combine(tmp, "backups"), L0Mode.CloneFileL0, b => L0Mode.CloneFileL0, log.Add, p => { }, out backup));
+            Assert.Throws<OperationCanceledException>(() => bench.RunQuickBackupWrite(Loader831.Bytes, image, Path.Combine(tmp, "backups"), L0Mode.CloneFileL0, b => L0Mode.CloneFileL0, log.Add, p => { }, out backup));
             Assert.True(flash.SequenceEqual(EcuFlash()));
         }
 
@@ -197,11 +197,11 @@ namespace Tests
             byte[] flash = Ems23Flash();
             var regions = new uint[,] { { 0, FlashMap.Ems23Size } };
             string raw = Path.Combine(Ecu("EMS2.3", flash, "StopReadsAt=0x020000\n"), "read.raw");
-            Assert.Contains("READ STOPPED at 0x020000", Assert.ThrowsAny<Exception>(() => Bench().Run(Loader831.BytesA, raw, regions)).Message);
+            Assert.Contains("READ STOPPED at 0x020000", Assert.ThrowsAny<Exception>(() => Bench().Run(Loader831.Bytes, raw, regions)).Message);
             Assert.True(Part(flash, 0, 0x20000).SequenceEqual(Part(File.ReadAllBytes(raw + "_PARTIAL_upto_020000"), 0, 0x20000)));
 
             raw = Path.Combine(Ecu("EMS2.3", flash, "Damaged=0x010000\n"), "read.raw");
-            Assert.Contains("READ NOT VERIFIED", Assert.ThrowsAny<Exception>(() => Bench().Run(Loader831.BytesA, raw, regions)).Message);
+            Assert.Contains("READ NOT VERIFIED", Assert.ThrowsAny<Exception>(() => Bench().Run(Loader831.Bytes, raw, regions)).Message);
             Assert.True(File.Exists(raw + "_UNVERIFIED"));
             Assert.False(File.Exists(raw));
         }

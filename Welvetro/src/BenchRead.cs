@@ -350,7 +350,7 @@ namespace Welvetro {
                     if (fam == null) throw new Exception("the boot ROM reported a flash of 0x" + _bootFlashSize.ToString("X") + " bytes - not an EMS2.3 or EMS2.4");
                     Log("  " + fam.Name + " (" + fam.Micro + ", " + fam.FlashSizeText + ")");
                     Raise(FamilyDetected, fam.Id);
-                    UploadLoader(fam.Id == EcuFamilyId.Ems24 ? Ems24Protocol.LoaderBytes : Loader831.BytesA); ReadBlockPrelude(); LoaderInit();
+                    UploadLoader(fam.Id == EcuFamilyId.Ems24 ? Ems24Protocol.LoaderBytes : Loader831.Bytes); ReadBlockPrelude(); LoaderInit();
                 }, "no EMS2.3 / EMS2.4 boot answer", BootWaitSeconds);
             } catch (Exception ex) {
                 Disconnect();

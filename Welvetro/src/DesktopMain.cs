@@ -253,7 +253,7 @@ namespace Welvetro {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // Day at first start; the tick on the screen changes this on the machine itself.
-            Theme.Apply(Th.Day);
+            Theme.Apply(ThemeChoice.Day);
             // Extra rendering selection: menu animation first frame. This is an offline CI
             // rendering path only and is not executed by the program for the user.
             if (args.Length >= 2 && args[0] == "--menu-preview") {

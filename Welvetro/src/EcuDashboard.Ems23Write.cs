@@ -162,7 +162,7 @@ namespace Welvetro
             }
             // The hash is of the image handed to the bench, before any adjust delegate runs on it.
             string imageHash = Sha256Hex(image);
-            string loaderHash = Sha256Hex(Loader831.BytesA);
+            string loaderHash = Sha256Hex(Loader831.Bytes);
             // The hex strings are compared without regard to case, so upper- and lower-case
             // digests in the family settings both match.
             bool loaderOk = string.Equals(loaderHash, fam.LoaderSha256, StringComparison.OrdinalIgnoreCase);
@@ -296,7 +296,7 @@ namespace Welvetro
 
                 // The L0 callback returns CloneFileL0 for any image read from the unit. backupPath
                 // is filled through the out parameter and shown in the result lines below.
-                byte[] report = bench.RunQuickBackupWrite(Loader831.BytesA, image, fam.BackupsFolder, mode,
+                byte[] report = bench.RunQuickBackupWrite(Loader831.Bytes, image, fam.BackupsFolder, mode,
                     delegate (byte[] ecuImage) { return L0Mode.CloneFileL0; },
                     delegate (string msg) { dlg.Append(msg); }, setBar, out backupPath, adjust);
 
@@ -372,7 +372,7 @@ namespace Welvetro
                 bench.SectorStep = delegate (string phase, uint part) { lines.Step(phase, part); };
                 // The returned list holds the offsets of the parts that differ; an empty list
                 // means the whole main flash matched.
-                List<int> diffs = bench.RunDigestCompare(Loader831.BytesA, image,
+                List<int> diffs = bench.RunDigestCompare(Loader831.Bytes, image,
                     delegate (string msg) { dlg.Append(msg); },
                     delegate (int p) { lines.Pct = p; dlg.SetProgress(p); });
 

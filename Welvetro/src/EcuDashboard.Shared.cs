@@ -386,7 +386,7 @@ namespace Welvetro
                     bench.BootWaitSeconds = 1; bench.Guided = true; bench.GuidedCycles = 8;
                     bench.GuidedOffSeconds = 4; bench.GuidedOnWindow = 10;
                     // EEPROM is the 160 KB data area at 0x018000; every other area reads the 4 MB and its shadow tail.
-                    bench.Run(Loader831.BytesA, autoBase + ".raw", area == EcuArea.Eeprom ? new uint[,] { { 0x18000, 0x40000 } }
+                    bench.Run(Loader831.Bytes, autoBase + ".raw", area == EcuArea.Eeprom ? new uint[,] { { 0x18000, 0x40000 } }
                         : new uint[,] { { 0, FlashMap.Ems23Size }, { FlashMap.Ems23Size, FlashMap.Ems23IntFl } });
                 }
                 took = DateTime.Now - t0;

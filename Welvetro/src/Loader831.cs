@@ -6,6 +6,6 @@ namespace Welvetro
 {
     internal static class Loader831
     {
-        public static readonly byte[] BytesA = new byte[256];
+        public static readonly byte[] Bytes = new byte[256];
     }
 }

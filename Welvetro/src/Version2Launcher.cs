@@ -86,13 +86,13 @@ internal static class Version2Launcher
             try
             {
                 // UseShellExecute true lets Windows show an elevation prompt when the manager asks
-                // for one; with Th.Day false the arguments read "--lang EN --theme NIGHT" for any
+                // for one; with ThemeChoice.Day false the arguments read "--lang EN --theme NIGHT" for any
                 // non-"ar" code.
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe)
                 {
                     WorkingDirectory = Path.GetDirectoryName(exe),
                     UseShellExecute = true,
-                    Arguments = "--lang " + Version2Language() + " --theme " + (Th.Day ? "DAY" : "NIGHT"),
+                    Arguments = "--lang " + Version2Language() + " --theme " + (ThemeChoice.Day ? "DAY" : "NIGHT"),
                 });
                 return true;
             }

@@ -48,11 +48,11 @@ namespace Welvetro {
             language.SelectedIndex = Math.Max(0, Array.IndexOf(L.Codes, L.Code));
             // A new language is saved and shows from the next window on.
             language.SelectedIndexChanged += (s, e) => L.Save(L.Codes[language.SelectedIndex]);
-            CheckBox day = new CheckBox { Text = L.T("Day"), Checked = Th.Day, ForeColor = Theme.Text, AutoSize = true,
+            CheckBox day = new CheckBox { Text = L.T("Day"), Checked = ThemeChoice.Day, ForeColor = Theme.Text, AutoSize = true,
                 Location = new Point(Dpi.S(rtl ? 300 : 230), Dpi.S(21)) };
             day.CheckedChanged += (s, e) => {
-                Th.Day = day.Checked;
-                Theme.Apply(Th.Day);
+                ThemeChoice.Day = day.Checked;
+                Theme.Apply(ThemeChoice.Day);
                 BackColor = Theme.Bg; ForeColor = Theme.Text;
                 head.BackColor = language.BackColor = Theme.Surface; bar.BackColor = Theme.Bg;
                 language.ForeColor = day.ForeColor = Theme.Text;
