@@ -1,756 +1,927 @@
 /*
- * Turns a chosen EMS2.4 file into a checked write plan. Normalize sorts the raw bytes by their
- * length into a program part and an EEPROM part for the chosen area. Prepare then builds a full
- * 0x840000-byte image and fills in from a full read of the same ECU whatever the file does not
- * bring, plus the 18 KB identity areas when the file holds only a TransData placeholder. It
- * compares that image with the read sector by sector to pick the blocks to erase, checks the boot
- * block and its two CRC-32 values whenever the boot block would change, and writes the log lines.
+ * Describes the memory-image layout for one controller type: an 8 MB code area followed by a 256
+ * KB data area, forming the 8,650,752-byte full image, plus a larger form padded with 16 KB of
+ * 0xFF. Raw reads are cut into per-extension files by Slice and written through WriteChecked,
+ * which reads each file back and compares it byte for byte. Identity is taken from a boot block
+ * and software headers located by the protocol helpers, and WriteInfo turns it into a text sheet.
+ * CollectHints scans folders for earlier saved reads, drops duplicates by content hash and widens
+ * each to a full image with HintImage. CompareLines and VerifyResultLines count differing 2 KB
+ * sectors and treat the identity ranges specially.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace Welvetro
 {
     /// <summary>
-    /// A file opened for an EMS2.4 write. Code = the part for the program flash,
-    /// Data = the part for the EEPROM. Either may be null - then that part of the
-    /// ECU is kept from its own backup.
+    /// All members are static, and ReadBack is the only field that can be changed. Every size check
+    /// is exact, so a buffer one byte short or long is rejected rather than trimmed or padded.
     /// </summary>
-    sealed class Ems24Input
-    {
-        /// <summary>The part for the program flash (8,388,608 bytes), or null.</summary>
-        public byte[] Code;
-        /// <summary>The part for the EEPROM (262,144 bytes), or null.</summary>
-        public byte[] Data;
-        /// <summary>What the file is, for the log.</summary>
-        public string Kind;
-        /// <summary>The file name ends in .dtf or .mpc.</summary>
-        public bool TdExtension;
-        /// <summary>The title the window was opened with (MICRO / EEPROM / ECU).</summary>
-        public string WriteTitle;
-    }
-
-    /// <summary>
-    /// The result of comparing a file with an ECU. Image = the 8,650,752-byte image
-    /// to write (9 sectors from the ECU take the place of a TransData placeholder).
-    /// </summary>
-    sealed class Ems24Plan
+    internal static class Ems24Format
     {
         /// <summary>
-        /// The area chosen for the write; it decides which parts came from the file and which from
-        /// the backup.
-        /// </summary>
-        public Ems24Area Area;
-        /// <summary>
-        /// The full 0x840000-byte image that would be written; its sectors are compared with the
-        /// backup to pick the blocks.
-        /// </summary>
-        public byte[] Image;
-        /// <summary>
-        /// Set when the program part was a TransData placeholder and the identity ranges were
-        /// copied from the backup.
-        /// </summary>
-        public bool TdPlaceholder;
-        public string TdReason;
-        /// <summary>
-        /// Either zero or IdentityBytes (18,432), because a placeholder always replaces both
-        /// identity ranges whole.
-        /// </summary>
-        public int IdentityBytesReplaced;
-        /// <summary>
-        /// True when any byte of 0x00000-0x3FFFF differs from the backup; only then is the boot
-        /// block checked.
-        /// </summary>
-        public bool BootBlockChanges;
-        /// <summary>
-        /// True when either identity range differs from the backup.
-        /// </summary>
-        public bool IdentityChanges;
-        /// <summary>
-        /// Read from the backup and from the new image, so that the log can show a unit change.
-        /// </summary>
-        public string SerialBefore;
-        public string SerialAfter;
-        public string HardwareBefore;
-        public string HardwareAfter;
-        /// <summary>Block numbers to erase and write, in write order (the boot block 0x00 last).</summary>
-        public List<int> Blocks = new List<int>();
-        /// <summary>
-        /// The count of 2 KB sectors that differ from the backup, counted over every block, the
-        /// boot block included.
-        /// </summary>
-        public int Sectors;
-        /// <summary>Problems found before the first erase - the write refuses.</summary>
-        public List<Ems24BootProblem> Problems = new List<Ems24BootProblem>();
-        /// <summary>The plan, line by line, for the log.</summary>
-        public List<string> Lines = new List<string>();
-        /// <summary>
-        /// A plan may be written only with no problems; every problem found keeps the whole write
-        /// from starting.
-        /// </summary>
-        public bool Ok { get { return Problems.Count == 0; } }
-    }
-
-    /// <summary>
-    /// The EMS2.4 image layout and the checks made before a write: the 8 MB program
-    /// flash, the 256 KB EEPROM, the boot block with its boot code at 0x01000-0x03FFF
-    /// and its container CRC-32 pair, and the production record at 0x40000.
-    /// </summary>
-    static class Ems24Scope
-    {
-        /// <summary>
-        /// CodeSize + DataSize = 0x800000 + 0x40000 = 0x840000; the full image, and the required
-        /// size of the backup.
+        /// CodeSize plus DataSize: 8,388,608 + 262,144 = 8,650,752, with the code area first and
+        /// the data area starting at offset CodeSize.
         /// </summary>
         public const int AllSize = 8650752;
-        /// <summary>The same image in a 16 KB-aligned layout: 0x840000 image + a 16 KB
-        /// blank tail (as delivered in .mpc files).</summary>
-        public const int MpcSize = AllSize + 0x4000;
-        /// <summary>The program flash part (_IntFl): 8,388,608 bytes = 0x800000.</summary>
-        public const int CodeSize = 0x800000;
-        /// <summary>The data flash / EEPROM part (_EEprom, .e2p): 262,144 bytes = 0x40000.</summary>
-        public const int DataSize = 0x40000;
         /// <summary>
-        /// 2 KB: the unit in which the image is compared with the ECU and counted. 0x840000 / 0x800
-        /// gives the 4224 sectors quoted in the log.
+        /// AllSize plus MpcTail (8,650,752 + 16,384). The tail is always written as 0xFF, and
+        /// HintImage and StreamKey require it to be all 0xFF when such a file is read back in.
         /// </summary>
-        public const int Sector = 0x800;
+        public const int MpcSize = 8667136;
+        public const int CodeSize = 8388608;
+        public const int DataSize = 262144;
+        public const int MpcTail = 16384;
         /// <summary>
-        /// The first 256 KB of the program flash, compared with the backup as one piece to decide
-        /// whether it changes.
+        /// Comparison step used by CompareLines; because each sector is 2048 bytes, the reports
+        /// turn a sector count into KB by multiplying it by 2.
         /// </summary>
-        public const int BootBlockSize = 0x40000;
-        /// <summary>
-        /// The inclusive range that the big-endian start address at offset 4 must fall in.
-        /// CheckBootBlock repeats these same values as literals.
-        /// </summary>
-        public const uint EntryMin = 0x00800000;
-        public const uint EntryMax = 0x00803FFF;
-        /// <summary>
-        /// The ASCII text of Banner must appear byte for byte at this offset, at the start of the
-        /// boot code.
-        /// </summary>
-        public const int BannerAt = 0x1000;
-        public const string Banner = "TRW BOOT-";
-        public const int BootCodeStart = 0x1000;
-        public const int BootCodeEnd = 0x4000;
-        /// <summary>
-        /// The production record (0x40000-0x407FF) sits just past the boot block, inside the
-        /// program part.
-        /// </summary>
-        public const int RecordAt = 0x40000;
-        public const int RecordSize = 0x800;
-        /// <summary>
-        /// Bytes 8 through 29 of the image (22 bytes) must all be ASCII letters or digits.
-        /// </summary>
-        public const int SerialAt = 8;
-        public const int SerialEnd = 30;
-        /// <summary>
-        /// 0x4000 + 0x800 = 18,432 bytes, which is the sum of the two IdentityRanges lengths, or 9
-        /// sectors of 0x800.
-        /// </summary>
-        public const int IdentityBytes = 18432;
-        /// <summary>
-        /// The smallest image for which ContainerLines can read both stored CRCs.
-        /// </summary>
-        public const int ContainerHeader = 0x1000;
-        /// <summary>
-        /// The first CRC-32 covers 0x180-0x3FB (636 bytes) and is stored big-endian at 0x3FC. The
-        /// second covers 0x000-0xFFB and is stored at 0xFFC, so its range also includes the first
-        /// stored CRC.
-        /// </summary>
-        public const int CalibStart = 0x180;
-        public const int CalibCrcAt = 0x3FC;
-        public const int HeaderCrcAt = 0xFFC;
+        private const int Sector = 2048;
 
         /// <summary>
-        /// Each entry is {start, length}, not {start, end}: 0x0000 for 0x4000 bytes, and 0x40000
-        /// for 0x800 bytes.
+        /// Appended to the info sheet for every area except Eeprom, because only those reads
+        /// produce .mpc and .dtf files.
         /// </summary>
-        public static readonly int[][] IdentityRanges =
+        public const string NotForTransDataInfo = "WARNING: this .mpc / .dtf holds THIS ECU's real identity (boot block and serial). Do NOT write it with TransData - write it only with ALVIRIO.";
+
+        /// <summary>
+        /// Label for the sheet's Read line when no readName is given. Any area other than Eeprom
+        /// and Micro, including All, is labelled ECU.
+        /// </summary>
+        public static string Title(Ems24Area area)
         {
-            new[] { 0x0000, BootCodeEnd },
-            new[] { 0x40000, 0x800 }
-        };
-
-        /// <summary>The marker of the TransData identity placeholder.</summary>
-        public static readonly byte[] TdMarker = { 0x72, 0x0C, 0x19, 0xEB, 0xF9, 0x6F, 0x17, 0x92,
-            0xEA, 0xA7, 0x10, 0x27, 0x05, 0x59, 0xF2, 0x35 };
+            switch (area)
+            {
+                case Ems24Area.Eeprom:
+                    return "EEPROM";
+                case Ems24Area.Micro:
+                    return "MICRO";
+            }
+            return "ECU";
+        }
 
         /// <summary>
-        /// The four bytes a valid boot block must begin with, compared at offset 0.
+        /// Default extension set that WriteSet uses when the caller passes none; files are written
+        /// and listed in this order.
         /// </summary>
-        static readonly byte[] BootWordBytes = { 0x01, 0x5A, 0x00, 0x00 };
-
-        // --- which parts a file has ---
-
-        /// <summary>Sorts a file out by its size: the full image (program 8 MB +
-        /// EEPROM 256 KB = 0x840000, with a .mpc layout 16 KB blank tail at 0x844000),
-        /// or one part alone (8,388,608 bytes = 0x800000 is the program, _IntFl;
-        /// 262,144 bytes = 0x40000 is the EEPROM, _EEprom / .e2p). Null = refused:
-        /// import nothing.</summary>
-        public static Ems24Input Normalize(byte[] file, string fileName, Ems24Area area,
-            out Ems24FileProblem problem)
+        public static string[] Extensions(Ems24Area area)
         {
-            // A refused file comes back as null with a problem set; an accepted file always leaves
-            // problem as None.
-            problem = Ems24FileProblem.None;
-            if (file == null) { problem = Ems24FileProblem.WrongSize; return null; }
-            // A null name counts as empty, and lower-casing lets ".DTF" and ".MPC" match as well.
-            string name = (fileName ?? "").ToLowerInvariant();
-            var input = new Ems24Input { TdExtension = name.EndsWith(".dtf") || name.EndsWith(".mpc") };
+            switch (area)
+            {
+                case Ems24Area.Micro:
+                    return new string[] { ".mpc", ".dtf" };
+                case Ems24Area.Eeprom:
+                    return new string[] { ".e2p" };
+                default:
+                    return new string[] { ".mpc", ".e2p", ".dtf" };
+            }
+        }
+
+        /// <summary>
+        /// Only Eeprom reads the data area alone. Micro and All reads are both expected at
+        /// full-image size, so a Micro read is judged by the same length as All.
+        /// </summary>
+        public static int RawSize(Ems24Area area)
+        {
+            return area != Ems24Area.Eeprom ? AllSize : DataSize;
+        }
+
+        /// <summary>
+        /// Returns the bytes to save for one extension, or null when the extension does not apply
+        /// to the area or raw is not exactly RawSize long. The match ignores case because ext is
+        /// lowered first.
+        /// </summary>
+        public static byte[] Slice(Ems24Area area, byte[] raw, string ext)
+        {
+            if (raw == null || raw.Length != RawSize(area) || ext == null) return null;
+            ext = ext.ToLowerInvariant();
+
+            // For Eeprom only .e2p is accepted, and raw itself is returned rather than a copy.
+            if (area == Ems24Area.Eeprom) return ext == ".e2p" ? raw : null;
+
+            // The same array instance as raw is returned, so any change to the result also shows
+            // in raw.
+            if (ext == ".dtf") return raw;
+            if (ext == ".mpc")
+            {
+                // Example: the .mpc buffer is 8,667,136 bytes, with the first 8,650,752 copied
+                // from raw and the last 16,384 set to 0xFF.
+                byte[] mpc = new byte[MpcSize];
+                Array.Copy(raw, mpc, AllSize);
+                for (int i = AllSize; i < MpcSize; i++) mpc[i] = 0xFF;
+                return mpc;
+            }
+            // Only the All area yields a separate data-area file. A Micro read asked for .e2p
+            // falls through to null.
+            if (ext == ".e2p" && area == Ems24Area.All) return Part(raw, CodeSize, DataSize);
+            return null;
+        }
+
+        /// <summary>
+        /// Writes one verified file at basePath + ext per extension and returns the paths written.
+        /// Extensions that Slice rejects are skipped silently, and an empty list means raw had the
+        /// wrong length. A failed write or read-back throws out of the loop and leaves earlier
+        /// files in place.
+        /// </summary>
+        public static List<string> WriteSet(Ems24Area area, byte[] raw, string basePath, string[] exts = null)
+        {
+            List<string> written = new List<string>();
+            if (raw == null || raw.Length != RawSize(area)) return written;
+
+            foreach (string ext in exts ?? Extensions(area))
+            {
+                byte[] data = Slice(area, raw, ext);
+                if (data == null) continue;
+                string path = basePath + ext;
+                WriteChecked(path, data);
+                written.Add(path);
+            }
+            return written;
+        }
+
+        /// <summary>
+        /// Writes suffix-named copies instead of extension-named ones. Eeprom gives only _EEprom;
+        /// Micro gives _All and _IntFl (the first 8 MB); All also adds _EEprom, cut from offset
+        /// CodeSize. HintName and BaseName recognise the same suffixes, so these copies are later
+        /// picked up as hints.
+        /// </summary>
+        public static List<string> WriteKt200Copies(Ems24Area area, byte[] raw, string basePath)
+        {
+            List<string> written = new List<string>();
+            if (raw == null || raw.Length != RawSize(area)) return written;
+
+            if (area == Ems24Area.Eeprom)
+            {
+                WriteChecked(basePath + "_EEprom", raw);
+                written.Add(basePath + "_EEprom");
+                return written;
+            }
+
+            WriteChecked(basePath + "_All", raw);
+            written.Add(basePath + "_All");
+            WriteChecked(basePath + "_IntFl", Part(raw, 0, CodeSize));
+            written.Add(basePath + "_IntFl");
+            if (area == Ems24Area.All)
+            {
+                WriteChecked(basePath + "_EEprom", Part(raw, CodeSize, DataSize));
+                written.Add(basePath + "_EEprom");
+            }
+            return written;
+        }
+
+        /// <summary>
+        /// Creates or overwrites the file, then reads it back through ReadBack and throws
+        /// IOException if the content differs. A mismatch therefore still leaves the faulty file on
+        /// disk.
+        /// </summary>
+        public static void WriteChecked(string path, byte[] data)
+        {
+            if (data == null) throw new ArgumentNullException("data");
+
+            using (FileStream fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 65536, FileOptions.WriteThrough))
+            {
+                fs.Write(data, 0, data.Length);
+                // Flush(true) pushes the operating system's buffers to the device before the
+                // stream closes, so the data has been handed to the disk before the read-back
+                // below.
+                fs.Flush(true);
+            }
+
+            byte[] back = ReadBack(path);
+            if (!Same(back, data))
+                throw new IOException("the file read back through Windows is NOT identical to the data written (disk full or faulty?): " + path);
+        }
+
+        /// <summary>
+        /// Returns false instead of throwing on any error. The length on disk is checked first, so
+        /// a size mismatch is caught without loading the file.
+        /// </summary>
+        public static bool SameFile(string path, byte[] data)
+        {
+            try
+            {
+                if (data == null || !File.Exists(path) || new FileInfo(path).Length != data.Length) return false;
+                return Same(File.ReadAllBytes(path), data);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Names containing _PARTIAL_upto_ or _UNVERIFIED, or ending in .raw, are the ones Collect
+        /// excludes from hints. The match ignores case, and null is treated as an empty name.
+        /// </summary>
+        public static bool IsNotForWriting(string path)
+        {
+            string name = Path.GetFileName(path ?? "") ?? "";
+            return name.IndexOf("_PARTIAL_upto_", StringComparison.OrdinalIgnoreCase) >= 0
+                || name.IndexOf("_UNVERIFIED", StringComparison.OrdinalIgnoreCase) >= 0
+                || name.EndsWith(".raw", StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Shortens a count by one byte when it lands exactly on one of the four image sizes, so a
+        /// partial length can never equal a valid size. Any other count, including zero, is
+        /// returned unchanged. Example: 262,144 becomes 262,143.
+        /// </summary>
+        public static int PartialLength(int bytesRead)
+        {
+            switch (bytesRead)
+            {
+                case DataSize:
+                case CodeSize:
+                case AllSize:
+                case MpcSize:
+                    return bytesRead - 1;
+            }
+            return bytesRead;
+        }
+
+        /// <summary>
+        /// Builds a full image that is 0xFF wherever a part is missing or has the wrong length.
+        /// Code fills offsets 0 to CodeSize and Data fills from CodeSize onward, so a null input
+        /// yields an all-0xFF image.
+        /// </summary>
+        public static byte[] Candidate(Ems24Input input)
+        {
+            byte[] image = Ff(AllSize);
+            if (input != null && input.Code != null && input.Code.Length == CodeSize)
+                Array.Copy(input.Code, 0, image, 0, CodeSize);
+            if (input != null && input.Data != null && input.Data.Length == DataSize)
+                Array.Copy(input.Data, 0, image, CodeSize, DataSize);
+            return image;
+        }
+
+        /// <summary>
+        /// The serial is taken only when the boot block is at least 30 bytes long and the result is
+        /// not just question marks and spaces. Headers that parse are kept in the caller's order
+        /// and listed in Headers. Software, Upgrades, Chassis and Vin are then derived from that
+        /// filtered list.
+        /// </summary>
+        public static Ems24Identity IdentityFromBlocks(byte[] boot1k, IList<KeyValuePair<int, byte[]>> heads)
+        {
+            Ems24Identity id = new Ems24Identity();
+            if (boot1k != null && boot1k.Length >= 30)
+            {
+                string serial = Ems24Protocol.UnitSerial(boot1k);
+                if (serial.Trim('?', ' ').Length > 0) id.Serial = serial;
+            }
+            id.Hardware = Ems24Protocol.HardwareNumber(boot1k);
+
+            List<KeyValuePair<int, byte[]>> valid = new List<KeyValuePair<int, byte[]>>();
+            string software, second, third;
+            if (heads != null)
+            {
+                foreach (KeyValuePair<int, byte[]> head in heads)
+                {
+                    if (head.Value != null && Ems24Protocol.ParseHeader(head.Value, out software, out second, out third) != null)
+                    {
+                        valid.Add(head);
+                        // Each row holds the header address as six hex digits, the three parsed
+                        // fields and the header's f value.
+                        id.Headers.Add(new string[] { head.Key.ToString("X6"), software, second, third, Ems24Protocol.HeaderValue(head.Value, "f") });
+                    }
+                }
+            }
+
+            // Ranks run from 0 to 4 in order, so a lower-ranked header wins Software wherever it
+            // sits in heads. Headers whose rank is outside 0 to 4 never contribute a software
+            // number.
+            for (int rank = 0; rank <= 4; rank++)
+            {
+                foreach (KeyValuePair<int, byte[]> head in valid)
+                {
+                    if (Ems24Protocol.HeaderRank(Ems24Protocol.HeaderValue(head.Value, "f")) != rank) continue;
+                    Ems24Protocol.ParseHeader(head.Value, out software, out second, out third);
+                    if (string.IsNullOrEmpty(software)) continue;
+                    software = software.Trim();
+                    // The first non-empty trimmed number sets Software. Each later, different
+                    // number is added to Upgrades once.
+                    if (id.Software == null) id.Software = software;
+                    else if (software != id.Software && !id.Upgrades.Contains(software)) id.Upgrades.Add(software);
+                }
+            }
+
+            // Each field keeps the first non-null value across the valid headers in input order,
+            // regardless of rank.
+            foreach (KeyValuePair<int, byte[]> head in valid)
+            {
+                if (id.Chassis == null) id.Chassis = Ems24Protocol.ChassisNumber(head.Value);
+                if (id.Vin == null) id.Vin = Ems24Protocol.Vin(head.Value);
+            }
+            return id;
+        }
+
+        /// <summary>
+        /// Null or input shorter than CodeSize gives an empty identity. Header addresses are
+        /// controller addresses, and subtracting CodeSize maps the code area (starting at 0x800000)
+        /// to file offset 0. Part pads with 0xFF any 1 KB block that runs past the end of the
+        /// array.
+        /// </summary>
+        public static Ems24Identity IdentityFromImage(byte[] all)
+        {
+            if (all == null || all.Length < CodeSize) return new Ems24Identity();
+
+            List<KeyValuePair<int, byte[]>> heads = new List<KeyValuePair<int, byte[]>>();
+            HashSet<int> seen = new HashSet<int>();
+            bool found = false;
+            string software, second, third;
+            foreach (int addr in Ems24Protocol.SoftwareHeaderAddrs)
+            {
+                // Addresses listed more than once are read only once.
+                if (!seen.Add(addr)) continue;
+                byte[] head = Part(all, addr - CodeSize, 1024);
+                heads.Add(new KeyValuePair<int, byte[]>(addr, head));
+                if (Ems24Protocol.ParseHeader(head, out software, out second, out third) != null) found = true;
+            }
+
+            // When no listed address holds a parseable header, every 256 KB step from 0x800000 up
+            // to 0x1000000 is offered instead. That gives 32 candidates across the code area,
+            // skipping addresses already tried.
+            if (!found)
+            {
+                for (int addr = CodeSize; addr < 16777216; addr += DataSize)
+                {
+                    if (seen.Add(addr))
+                        heads.Add(new KeyValuePair<int, byte[]>(addr, Part(all, addr - CodeSize, 1024)));
+                }
+            }
+            // The boot block is the first 1 KB of the image, which is the start of the code area.
+            return IdentityFromBlocks(Part(all, 0, 1024), heads);
+        }
+
+        /// <summary>
+        /// Keeps only characters above space and replaces each character Windows forbids in file
+        /// names with an underscore; null gives an empty string. Example: " AB/12 " becomes AB_12.
+        /// </summary>
+        public static string FileName(string chassis)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (char ch in chassis ?? "")
+            {
+                if (ch > ' ')
+                    sb.Append(Array.IndexOf(Path.GetInvalidFileNameChars(), ch) >= 0 ? '_' : ch);
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// Tries the cleaned chassis number, then the software number, then EMS24_ plus the serial,
+        /// and finally ecu. Only the chassis step drops spaces; the fallbacks just have forbidden
+        /// characters replaced.
+        /// </summary>
+        public static string SuggestName(Ems24Identity id)
+        {
+            string name = FileName(id != null ? id.Chassis : null);
+            if (name.Length > 0) return name;
+
+            string fallback = id != null && !string.IsNullOrEmpty(id.Software) ? id.Software
+                : id != null && !string.IsNullOrEmpty(id.Serial) ? "EMS24_" + id.Serial : null;
+            if (fallback == null) return "ecu";
+            foreach (char ch in Path.GetInvalidFileNameChars()) fallback = fallback.Replace(ch, '_');
+            return fallback;
+        }
+
+        /// <summary>
+        /// Builds a tab-separated key/value sheet with CRLF line ends and writes it as UTF-8 with a
+        /// byte order mark, overwriting path. A null id is replaced by an empty one, so every key
+        /// still appears, with an empty value.
+        /// </summary>
+        public static void WriteInfo(string path, Ems24Area area, Ems24Identity id, string plate, string vin, string engineCode, string customer,
+                                     TimeSpan duration, DateTime when, IEnumerable<string> files, string appVersion, string readName = null)
+        {
+            CultureInfo inv = CultureInfo.InvariantCulture;
+            if (id == null) id = new Ems24Identity();
+            StringBuilder sb = new StringBuilder();
+            Action<string, string> add = (key, value) => sb.Append(key).Append(":\t").Append(value ?? "").Append("\r\n");
+
+            // Invariant culture keeps the date and time digits the same whatever the machine's
+            // regional settings.
+            add("Date", when.ToString("dd/MM/yyyy", inv));
+            add("Time", when.ToString("HH:mm:ss", inv));
+            add("Program", "ALVIRIO" + (string.IsNullOrEmpty(appVersion) ? "" : " " + appVersion));
+            add("ECU", "EMS2.4  (NXP MPC5777C)");
+            add("Mode", "BENCH MODE");
+            add("Read", readName ?? Title(area));
+            add("Duration of the operation", Hms(duration));
+            add("Hardware number", id.Hardware);
+            add("Software number", id.Software);
+            add("Software upgrade number", string.Join(" ", id.Upgrades.ToArray()));
+            add("Chassis number", id.Chassis);
+            string givenVin = (vin ?? "").Trim();
+            // A VIN entered by the caller takes precedence. The controller's own VIN gets a second
+            // line only when both exist and differ, ignoring case.
+            add("VIN", givenVin.Length > 0 ? givenVin : id.Vin);
+            if (givenVin.Length > 0 && id.Vin != null && !string.Equals(givenVin, id.Vin, StringComparison.OrdinalIgnoreCase))
+                add("VIN in the ECU", id.Vin);
+            add("ECU serial", id.Serial);
+            add("License plate", plate);
+            add("Engine code", engineCode);
+            add("Customer name", customer);
+
+            sb.Append("\r\n").Append("Files:\r\n");
+            if (files != null)
+            {
+                foreach (string file in files)
+                {
+                    long length = 0;
+                    // A file that cannot be inspected is listed with length 0 rather than stopping
+                    // the sheet.
+                    try { length = new FileInfo(file).Length; } catch { }
+                    sb.Append("  ").Append(Path.GetFileName(file)).Append("\t").Append(length.ToString(inv))
+                      .Append(" bytes (0x").Append(length.ToString("X", inv)).Append(")\r\n");
+                }
+            }
+
+            sb.Append("\r\n");
+            // Eeprom reads produce only .e2p, so they get the short legend. Every other area gets
+            // the full-image legend plus the warning line.
+            if (area == Ems24Area.Eeprom)
+            {
+                sb.Append(".e2p = data flash 256 KB (ECU 0x000000-0x03FFFF)\r\n");
+            }
+            else
+            {
+                sb.Append(".dtf = program flash 8 MB (ECU 0x800000-0xFFFFFF) + data flash 256 KB (ECU 0x000000-0x03FFFF)   .mpc = .dtf + 16 KB blank (FF), TransData's size   .e2p = data flash 256 KB\r\n");
+                sb.Append(NotForTransDataInfo).Append("\r\n");
+            }
+            File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
+        }
+
+        /// <summary>
+        /// Hours are not wrapped at 24, so 25 hours 3 minutes 4 seconds prints 25:03:04. A negative
+        /// span prints 00:00:00.
+        /// </summary>
+        public static string Hms(TimeSpan t)
+        {
+            if (t < TimeSpan.Zero) t = TimeSpan.Zero;
+            CultureInfo inv = CultureInfo.InvariantCulture;
+            return ((int)t.TotalHours).ToString("00", inv) + ":" + t.Minutes.ToString("00", inv) + ":" + t.Seconds.ToString("00", inv);
+        }
+
+        /// <summary>
+        /// Widens any of the four accepted file sizes to a full image and returns null for any
+        /// other length. A full-size file is returned as the same array, not a copy. A padded file
+        /// is accepted only if its whole 16 KB tail is 0xFF.
+        /// </summary>
+        public static byte[] HintImage(byte[] file)
+        {
+            if (file == null) return null;
             switch (file.Length)
             {
-                // AllSize: the full image as it is; the parts are cut out after the switch.
-                case 8650752:
-                    input.Kind = "full image (program 8 MB + EEPROM 256 KB)";
-                    break;
-                // MpcSize: accepted only if every byte of the 16 KB past AllSize is 0xFF, so the
-                // tail never carries data that would be dropped.
-                case 8667136:
+                case AllSize:
+                    return file;
+                case MpcSize:
                     for (int i = AllSize; i < MpcSize; i++)
-                        if (file[i] != 0xFF)
-                        { problem = Ems24FileProblem.MpcTailNotBlank; return null; }
-                    input.Kind = "full image in .mpc layout (program 8 MB + EEPROM 256 KB + a blank 16 KB tail)";
-                    break;
-                // CodeSize alone fits only a MICRO write. It returns early with Data left null, so
-                // that Prepare takes the EEPROM from the backup.
-                case 8388608:
-                    if (area != Ems24Area.Micro)
-                    { problem = Ems24FileProblem.CodeOnlyNeedsMicro; return null; }
-                    input.Kind = "program only (_IntFl, 8 MB)";
-                    input.Code = Slice(file, 0, CodeSize);
-                    return input;
-                // DataSize alone fits only an EEPROM write. Code stays null, and Prepare takes the
-                // program from the backup.
-                case 262144:
-                    if (area != Ems24Area.Eeprom)
-                    { problem = Ems24FileProblem.DataOnlyNeedsEeprom; return null; }
-                    input.Kind = "EEPROM only (_EEprom / .e2p, 256 KB)";
-                    input.Data = Slice(file, 0, DataSize);
-                    return input;
+                        if (file[i] != 0xFF) return null;
+                    return Part(file, 0, AllSize);
+                // A code-only file goes at offset 0 and a data-only file at offset CodeSize, with
+                // the missing area left 0xFF.
+                case CodeSize:
+                    {
+                        byte[] image = Ff(AllSize);
+                        Array.Copy(file, 0, image, 0, CodeSize);
+                        return image;
+                    }
+                case DataSize:
+                    {
+                        byte[] image = Ff(AllSize);
+                        Array.Copy(file, 0, image, CodeSize, DataSize);
+                        return image;
+                    }
                 default:
-                    problem = Ems24FileProblem.WrongSize;
                     return null;
             }
-            // For a full image only the parts the area writes are kept. EEPROM leaves Code null,
-            // MICRO leaves Data null, and any other area keeps both.
-            if (area != Ems24Area.Eeprom) input.Code = Slice(file, 0, CodeSize);
-            if (area != Ems24Area.Micro) input.Data = Slice(file, CodeSize, DataSize);
-            return input;
         }
 
         /// <summary>
-        /// length is used only in the WrongSize text, with invariant thousands separators (1000000
-        /// becomes "1,000,000"); None and unknown values give an empty string.
+        /// Uses the same suffix list as BaseName; a file must end with one of these suffixes to be
+        /// considered a saved read.
         /// </summary>
-        public static string ProblemText(Ems24FileProblem p, long length)
+        private static bool HintName(string name)
         {
-            switch (p)
-            {
-                case Ems24FileProblem.MpcTailNotBlank:
-                    return "This .mpc file has data after the EMS2.4 image (its last 16 KB is not blank). " +
-                        "It is not a known EMS2.4 file. Nothing was sent to the ECU.";
-                case Ems24FileProblem.CodeOnlyNeedsMicro:
-                    return "This file holds the program only (8,388,608 bytes = 0x800000, _IntFl). " +
-                        "Choose MICRO to write it. Nothing was sent to the ECU.";
-                case Ems24FileProblem.DataOnlyNeedsEeprom:
-                    return "This file holds the EEPROM only (262,144 bytes = 0x40000, _EEprom / .e2p). " +
-                        "Choose EEPROM to write it. Nothing was sent to the ECU.";
-                case Ems24FileProblem.WrongSize:
-                    return "This file has " + length.ToString("N0", CultureInfo.InvariantCulture) +
-                        " bytes. An EMS2.4 file has 8,650,752 bytes (0x840000: _All / .dtf), " +
-                        "8,667,136 bytes (0x844000: .mpc), 8,388,608 bytes (0x800000: _IntFl, MICRO only) " +
-                        "or 262,144 bytes (0x40000: _EEprom / .e2p, EEPROM only). Nothing was sent to the ECU.";
-                default:
-                    return "";
-            }
-        }
-
-        // --- which parts an input brings ---
-
-        static bool MarkerAt(byte[] b, int at)
-        {
-            // A range that would run past the array, a negative offset or a null array counts as
-            // no match instead of throwing, so callers can scan up to the ends.
-            if (b == null || at < 0 || at + TdMarker.Length > b.Length) return false;
-            for (int i = 0; i < TdMarker.Length; i++)
-                if (b[at + i] != TdMarker[i]) return false;
-            return true;
-        }
-
-        public static bool HasTdMarkerPair(byte[] code)
-        {
-            // Both identity areas, at 0 and at 0x40000, must start with the marker; a match in
-            // only one does not count here.
-            return MarkerAt(code, 0) && MarkerAt(code, RecordAt);
-        }
-
-        public static bool TdMarkerInIdentity(byte[] img)
-        {
-            if (img == null) return false;
-            // Each offset where the whole 16-byte marker still fits inside the range is tried; in
-            // the first range that is 0x0000 through 0x3FF0.
-            foreach (int[] r in IdentityRanges)
-                for (int a = r[0]; a + TdMarker.Length <= r[0] + r[1]; a++)
-                    if (MarkerAt(img, a)) return true;
+            string n = name ?? "";
+            foreach (string suffix in new string[] { ".dtf", ".mpc", ".e2p", "_All", "_IntFl", "_EEprom" })
+                if (n.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
 
-        /// <summary>Whether the file's program part is the TransData placeholder.</summary>
-        public static bool IsTdPlaceholder(Ems24Input input, out string reason)
+        private static bool HintSize(long len)
         {
-            reason = null;
-            // Only the program part is looked at; an input with no program part is never a
-            // placeholder.
-            if (input == null || input.Code == null) return false;
-            if (HasTdMarkerPair(input.Code))
+            return len == AllSize || len == MpcSize || len == CodeSize || len == DataSize;
+        }
+
+        /// <summary>
+        /// Walks dir and up to depth levels of subfolders, adding files that have a saved-read
+        /// suffix and an accepted size. seen holds lower-cased full paths, so a file reached
+        /// through two folder entries is added only once. An error in a folder silently ends the
+        /// walk of that folder, including its remaining subfolders.
+        /// </summary>
+        private static void Collect(string dir, int depth, List<FileInfo> into, HashSet<string> seen)
+        {
+            if (string.IsNullOrEmpty(dir)) return;
+            try
             {
-                reason = "the TransData identity placeholder starts both identity areas " +
-                    "(boot block and production record)";
-                return true;
-            }
-            // A .dtf or .mpc file without the marker pair still counts as a placeholder when its
-            // boot block fails any check in CheckBootBlock, and the failed checks go into the
-            // reason.
-            if (input.TdExtension)
-            {
-                var bootProblems = CheckBootBlock(input.Code);
-                if (bootProblems.Count > 0)
+                DirectoryInfo di = new DirectoryInfo(dir);
+                if (!di.Exists) return;
+
+                foreach (FileInfo fi in di.GetFiles())
                 {
-                    reason = "a TransData file (.dtf / .mpc) whose boot block is not a valid EMS2.4 " +
-                        "boot block (" + ProblemsText(bootProblems) + ")";
-                    return true;
+                    if (!HintName(fi.Name) || IsNotForWriting(fi.Name)) continue;
+                    long len;
+                    try { len = fi.Length; } catch { continue; }
+                    if (HintSize(len) && seen.Add(fi.FullName.ToLowerInvariant())) into.Add(fi);
+                }
+
+                if (depth > 0)
+                {
+                    foreach (DirectoryInfo sub in di.GetDirectories())
+                        Collect(sub.FullName, depth - 1, into, seen);
                 }
             }
-            return false;
-        }
-
-        static bool IsAlnum(byte b)
-        {
-            // ASCII 0-9, A-Z and a-z only; spaces, punctuation and 0x00 fail.
-            return (b >= '0' && b <= '9') || (b >= 'A' && b <= 'Z') || (b >= 'a' && b <= 'z');
-        }
-
-        /// <summary>Everything in the boot block that is worth checking before any erase:
-        /// boot word, entry, banner, serial, and the container CRC-32 pair at 0x3FC
-        /// (bytes 0x180-0x3FB) and 0xFFC (bytes 0x000-0xFFB) - checked only and never
-        /// repaired.</summary>
-        public static List<Ems24BootProblem> CheckBootBlock(byte[] img)
-        {
-            var problems = new List<Ems24BootProblem>();
-            // An image too short to reach the end of the production record (0x40800 bytes) is
-            // reported only as a bad boot word, with no other checks run.
-            if (img == null || img.Length < RecordAt + RecordSize)
-            { problems.Add(Ems24BootProblem.BootWord); return problems; }
-            // Each check adds at most one problem: the loops stop at the first bad byte.
-            for (int i = 0; i < BootWordBytes.Length; i++)
-                if (img[i] != BootWordBytes[i]) { problems.Add(Ems24BootProblem.BootWord); break; }
-            // Big-endian, so bytes 00 80 10 00 at offset 4 read as 0x00801000, which falls inside
-            // the allowed range.
-            uint entry = Be32(img, 4);
-            if (entry < 0x00800000 || entry > 0x00803FFF) problems.Add(Ems24BootProblem.Entry);
-            for (int i = 0; i < Banner.Length; i++)
-                if (img[BannerAt + i] != (byte)Banner[i]) { problems.Add(Ems24BootProblem.Banner); break; }
-            for (int i = SerialAt; i < SerialEnd; i++)
-                if (!IsAlnum(img[i])) { problems.Add(Ems24BootProblem.Serial); break; }
-            // The stored value is read big-endian and compared with the CRC computed over the same
-            // bytes. Neither value is ever rewritten.
-            if (Be32(img, CalibCrcAt) != Crc32(img, CalibStart, CalibCrcAt - CalibStart))
-                problems.Add(Ems24BootProblem.CalibCrc);
-            if (Be32(img, HeaderCrcAt) != Crc32(img, 0, HeaderCrcAt))
-                problems.Add(Ems24BootProblem.HeaderCrc);
-            // A placeholder anywhere inside either identity range also counts as a boot block
-            // problem.
-            if (TdMarkerInIdentity(img)) problems.Add(Ems24BootProblem.TdPlaceholder);
-            return problems;
-        }
-
-        /// <summary>Comparing the boot block with this ECU's own: the start address and
-        /// the boot code at 0x01000-0x03FFF must be the same, and every sector after the
-        /// boot code must be blank or the same as in the ECU. A different boot code
-        /// cannot be checked - it is never written.</summary>
-        public static List<Ems24BootProblem> CheckBootCode(byte[] img, byte[] ecu)
-        {
-            var problems = new List<Ems24BootProblem>();
-            // Both images need the whole 256 KB boot block; otherwise only BootCode is reported.
-            if (img == null || ecu == null || img.Length < BootBlockSize || ecu.Length < BootBlockSize)
-            { problems.Add(Ems24BootProblem.BootCode); return problems; }
-            // The start address at offset 4 and the 12 KB of boot code at 0x1000-0x3FFF must match
-            // the ECU exactly.
-            if (Be32(img, 4) != Be32(ecu, 4) ||
-                !Same(img, ecu, BootCodeStart, BootCodeEnd - BootCodeStart))
-                problems.Add(Ems24BootProblem.BootCode);
-            // The 120 sectors from 0x4000 to 0x3FFFF may each be blank (all 0xFF) or equal to the
-            // ECU. The first one that is neither ends the scan with a single problem.
-            for (int a = BootCodeEnd; a < BootBlockSize; a += Sector)
-                if (!AllFF(img, a, Sector) && !Same(img, ecu, a, Sector))
-                { problems.Add(Ems24BootProblem.BootBlockData); break; }
-            return problems;
-        }
-
-        /// <summary>Whether the production record at 0x40000 in the ECU is still blank
-        /// (never written, or a stopped write).</summary>
-        public static bool RecordBlank(byte[] all)
-        {
-            // A missing or short image also counts as blank, so such a backup is never taken to
-            // hold a production record.
-            return all == null || all.Length < RecordAt + RecordSize || AllFF(all, RecordAt, RecordSize);
-        }
-
-        /// <summary>Whether a problem lies in the boot block itself - all but a blank
-        /// production record.</summary>
-        public static bool IsBootProblem(Ems24BootProblem p)
-        {
-            // Describe uses this to choose between the boot block refusal text and the plain one.
-            return p != Ems24BootProblem.IdentityIncomplete;
-        }
-
-        public static string BootProblemText(Ems24BootProblem p)
-        {
-            switch (p)
+            catch (Exception)
             {
-                case Ems24BootProblem.BootWord:
-                    return "it does not start with the EMS2.4 boot word";
-                case Ems24BootProblem.Entry:
-                    return "its start address is outside the boot code";
-                case Ems24BootProblem.Banner:
-                    return "the boot code is missing";
-                case Ems24BootProblem.Serial:
-                    return "the unit serial is not letters and digits";
-                case Ems24BootProblem.CalibCrc:
-                    return "its first container checksum is wrong (damaged or edited file)";
-                case Ems24BootProblem.HeaderCrc:
-                    return "its second container checksum is wrong (damaged or edited file)";
-                case Ems24BootProblem.TdPlaceholder:
-                    return "the identity area holds the TransData placeholder, not real ECU data";
-                case Ems24BootProblem.BootCode:
-                    return "its boot code (or the start address into it) is not this ECU's own " +
-                        "boot code - a different boot code cannot be checked, so it is never written";
-                case Ems24BootProblem.BootBlockData:
-                    return "it holds unknown data after the boot code";
-                case Ems24BootProblem.IdentityIncomplete:
-                    return "this ECU's production record is blank in the backup (for example after " +
-                        "a stopped write) - first write the original backup of this ECU back, " +
-                        "then this TransData file";
-                default:
-                    // Any value without its own text falls back to its enum name.
-                    return p.ToString();
             }
         }
 
-        public static string ProblemsText(List<Ems24BootProblem> problems)
+        /// <summary>
+        /// Strips the first matching saved-read suffix, so AB_12.dtf, AB_12_All and AB_12_IntFl all
+        /// give AB_12 and count as files of one read. Any other name loses only its extension.
+        /// </summary>
+        private static string BaseName(string path)
         {
-            var parts = new List<string>();
-            foreach (Ems24BootProblem p in problems) parts.Add(BootProblemText(p));
-            // The texts are joined with "; ", and an empty list gives an empty string.
-            return string.Join("; ", parts.ToArray());
+            string name = Path.GetFileName(path ?? "") ?? "";
+            foreach (string suffix in new string[] { ".dtf", ".mpc", ".e2p", "_All", "_IntFl", "_EEprom" })
+                if (name.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)) return name.Substring(0, name.Length - suffix.Length);
+            return Path.GetFileNameWithoutExtension(name);
         }
 
-        /// <summary>The two container CRC lines for the plan log.</summary>
-        public static List<string> ContainerLines(byte[] img)
+        /// <summary>
+        /// Streams the file through SHA-256 so duplicates are found without loading every file. A
+        /// padded file is hashed only over its first AllSize bytes and its tail must be 0xFF, so a
+        /// .dtf and its matching .mpc get the same key. The kind prefix separates code, data and
+        /// full contents. Null means the file is unreadable, short or has a non-blank tail.
+        /// </summary>
+        private static string StreamKey(FileInfo fi)
         {
-            var lines = new List<string>();
-            // The CRCs are computed again here so the log can show the stored and computed values
-            // side by side. An image shorter than 0x1000 bytes gives no lines.
-            if (img == null || img.Length < ContainerHeader) return lines;
-            uint crc = Crc32(img, CalibStart, CalibCrcAt - CalibStart);
-            uint stored = Be32(img, CalibCrcAt);
-            uint crc2 = Crc32(img, 0, HeaderCrcAt);
-            uint stored2 = Be32(img, HeaderCrcAt);
-            lines.Add("container CRC-32 at 0x3FC (bytes 0x180..0x3FB): " + (stored == crc
-                ? "OK (0x" + stored.ToString("X8") + ")"
-                : "WRONG - stored 0x" + stored.ToString("X8") + ", computed 0x" + crc.ToString("X8") +
-                    " (checked only, never repaired)"));
-            lines.Add("container CRC-32 at 0xFFC (bytes 0x000..0xFFB): " + (stored2 == crc2
-                ? "OK (0x" + stored2.ToString("X8") + ")"
-                : "WRONG - stored 0x" + stored2.ToString("X8") + ", computed 0x" + crc2.ToString("X8") +
-                    " (checked only, never repaired)"));
-            return lines;
-        }
-
-        // --- the plan ---
-
-        /// <summary>What would be written: the whole file, except identity sectors
-        /// kept from the ECU where the file brings only a placeholder.</summary>
-        public static Ems24Plan Prepare(Ems24Input input, byte[] backup, Ems24Area area)
-        {
-            // The preconditions throw instead of adding to Problems, since without a whole backup
-            // of this ECU no plan can be built.
-            if (input == null) throw new ArgumentNullException("input");
-            if (backup == null || backup.Length != AllSize)
-                throw new ArgumentException("the backup must be a full EMS2.4 read of THIS ECU " +
-                    "(8,650,752 bytes = 0x840000)");
-            // The backup supplies the identity for placeholder files, so it must not be a
-            // placeholder itself.
-            if (TdMarkerInIdentity(backup))
-                throw new ArgumentException("the backup holds the TransData identity placeholder - " +
-                    "it is not a read of this ECU");
-            if (area != Ems24Area.Eeprom && (input.Code == null || input.Code.Length != CodeSize))
-                throw new ArgumentException("the file has no program part for " + AreaShort(area));
-            if (area != Ems24Area.Micro && (input.Data == null || input.Data.Length != DataSize))
-                throw new ArgumentException("the file has no EEPROM part for " + AreaShort(area));
-            var plan = new Ems24Plan { Area = area };
-            // A new array, so the plan never changes the input's parts or the backup.
-            var img = new byte[AllSize];
-            // The area not being written always comes from the ECU itself.
-            if (area == Ems24Area.Eeprom)
-                Array.Copy(backup, 0, img, 0, CodeSize);
-            else
-                Array.Copy(input.Code, 0, img, 0, CodeSize);
-            if (area == Ems24Area.Micro)
-                Array.Copy(backup, CodeSize, img, CodeSize, DataSize);
-            else
-                Array.Copy(input.Data, 0, img, CodeSize, DataSize);
-            string reason;
-            // Only a write that includes the program is checked for a placeholder; an EEPROM write
-            // takes the whole program from the backup anyway.
-            if (area != Ems24Area.Eeprom && IsTdPlaceholder(input, out reason))
+            try
             {
-                // Copies 0x0000-0x3FFF and 0x40000-0x407FF from the backup. The boot code then
-                // always equals this ECU's own code, and so does the production record.
-                foreach (int[] r in IdentityRanges)
-                    Array.Copy(backup, r[0], img, r[0], r[1]);
-                plan.TdPlaceholder = true;
-                plan.TdReason = reason;
-                plan.IdentityBytesReplaced = IdentityBytes;
-                // If the backup's record is blank, the copied identity is blank too, so the plan
-                // is refused until a full backup has been written back.
-                if (RecordBlank(backup)) plan.Problems.Add(Ems24BootProblem.IdentityIncomplete);
-            }
-            plan.Image = img;
-            // This compares the whole boot block, so a plan that only took its identity from the
-            // backup can still be unchanged here.
-            plan.BootBlockChanges = !Same(img, backup, 0, BootBlockSize);
-            foreach (int[] r in IdentityRanges)
-                if (!Same(img, backup, r[0], r[1])) plan.IdentityChanges = true;
-            plan.SerialBefore = Ems24Protocol.UnitSerial(backup);
-            plan.SerialAfter = Ems24Protocol.UnitSerial(img);
-            plan.HardwareBefore = Ems24Protocol.HardwareNumber(backup);
-            plan.HardwareAfter = Ems24Protocol.HardwareNumber(img);
-            int sectors;
-            // The block list and the sector count come from a single pass over the image and the
-            // backup.
-            plan.Blocks = DifferingBlocks(img, backup, out sectors);
-            plan.Sectors = sectors;
-            if (plan.BootBlockChanges)
-            {
-                // The boot block would be rewritten last: it must be a valid boot
-                // block BEFORE the first byte is erased - a broken boot block may
-                // never be written.
-                plan.Problems.AddRange(CheckBootBlock(img));
-                // The two check lists are merged without duplicates, so each problem is logged
-                // once.
-                foreach (Ems24BootProblem p in CheckBootCode(img, backup))
-                    if (!plan.Problems.Contains(p)) plan.Problems.Add(p);
-            }
-            // The record at 0x40000 lies outside the boot block, so a placeholder there is caught
-            // here even when the boot block is left unchanged.
-            if (TdMarkerInIdentity(img) && !plan.Problems.Contains(Ems24BootProblem.TdPlaceholder))
-                plan.Problems.Add(Ems24BootProblem.TdPlaceholder);
-            plan.Lines.AddRange(Describe(plan, input));
-            return plan;
-        }
-
-        /// <summary>Block numbers (NN) of the write protocol to erase for this image, in the
-        /// order they are erased; the boot block (NN = 0) always last. A block is erased
-        /// only if at least one of its sectors differs from the ECU; `sectors` is that
-        /// count. Blocks whose whole new content is $FF come after the blocks with
-        /// data.</summary>
-        public static List<int> DifferingBlocks(byte[] image, byte[] ecu, out int sectors)
-        {
-            var nums = new List<int>();
-            sectors = 0;
-            // The boot block is held back from the list and added only after the reordering, so it
-            // always comes last.
-            bool boot = false;
-            var blank = new HashSet<int>();
-            foreach (Ems24WriteProtocol.Block b in Ems24WriteProtocol.Blocks)
-            {
-                bool differs = false;
-                // Every 2 KB sector of a block is compared, not only up to the first difference,
-                // so sectors counts every differing sector.
-                for (int off = 0; off < b.Size; off += Sector)
-                    if (!Same(image, ecu, b.FileOffset + off, Sector))
-                    { differs = true; sectors++; }
-                if (differs)
+                long length = fi.Length;
+                long hashed = length == MpcSize ? AllSize : length;
+                using (SHA256 sha = SHA256.Create())
+                using (FileStream fs = new FileStream(fi.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, 65536))
                 {
-                    if (b.NN == 0) boot = true; else nums.Add(b.NN);
-                    // A block goes into this set when its whole new content is 0xFF, so writing it
-                    // only erases.
-                    if (IsBlank(image, b.FileOffset, b.Size)) blank.Add(b.NN);
+                    byte[] buf = new byte[65536];
+                    long pos = 0;
+                    while (pos < length)
+                    {
+                        int n = fs.Read(buf, 0, buf.Length);
+                        // A read that returns nothing before the expected length means the file
+                        // ended early, and the file is treated as unusable.
+                        if (n <= 0) return null;
+                        // take is the part of this buffer that still lies inside the hashed range.
+                        // With full 64 KB reads of a padded file, 132 buffers cover exactly
+                        // 8,650,752 bytes. The final 16 KB buffer gets take 0 and is only checked
+                        // for 0xFF.
+                        int take = (int)Math.Max(0L, Math.Min(n, hashed - pos));
+                        if (take > 0) sha.TransformBlock(buf, 0, take, null, 0);
+                        for (int i = take; i < n; i++)
+                            if (buf[i] != 0xFF) return null;
+                        pos += n;
+                    }
+                    sha.TransformFinalBlock(new byte[0], 0, 0);
+                    string kind = length == CodeSize ? "code" : length == DataSize ? "data" : "all";
+                    return kind + ":" + BitConverter.ToString(sha.Hash);
                 }
             }
-            // Blocks that get data are written first, the blocks that only become
-            // $FF after them, then the boot block.
-            DataBlocksFirst(nums, nn => blank.Contains(nn));
-            if (boot) nums.Add(0);
-            return nums;
-        }
-
-        /// <summary>Moves the erase-only blocks to the end, keeping each group's own
-        /// order - data blocks first, erase-only after.</summary>
-        public static void DataBlocksFirst(List<int> blocks, Func<int, bool> eraseOnly)
-        {
-            // With no list or no test the list is left as it is.
-            if (blocks == null || eraseOnly == null) return;
-            // A stable split: [2, 4, 6] with 4 erase-only becomes [2, 6, 4], and each group keeps
-            // its order.
-            var data = blocks.FindAll(b => !eraseOnly(b));
-            var tail = blocks.FindAll(b => eraseOnly(b));
-            blocks.Clear();
-            blocks.AddRange(data);
-            blocks.AddRange(tail);
-        }
-
-        static bool IsBlank(byte[] img, int off, int n)
-        {
-            for (int i = off; i < off + n; i++) if (img[i] != 0xFF) return false;
-            return true;
-        }
-
-        public static string AreaShort(Ems24Area a)
-        {
-            switch (a)
+            catch (Exception)
             {
-                case Ems24Area.Micro: return "MICRO";
-                case Ems24Area.Eeprom: return "EEPROM";
-                // Every area other than MICRO and EEPROM is shown as "ECU".
-                default: return "ECU";
+                return null;
             }
         }
 
-        /// <summary>The title of the write window for the area being written.</summary>
-        public static string AreaTitle(Ems24Area a)
+        /// <summary>
+        /// Gathers files from each folder using its matching depth (0 when depths is shorter),
+        /// orders them, caps the list at maxFiles and returns up to maxHints distinct full images
+        /// labelled by file name. maxHints of zero or less gives an empty list, and maxFiles of
+        /// zero or less means no cap. note may be null.
+        /// </summary>
+        public static List<KeyValuePair<string, byte[]>> CollectHints(IList<string> folders, IList<int> depths, string filePath, Ems24Area area,
+                                                                    int maxHints, int maxFiles, Action<string> note)
         {
-            switch (a)
+            List<KeyValuePair<string, byte[]>> hints = new List<KeyValuePair<string, byte[]>>();
+            if (note == null) note = s => { };
+
+            List<FileInfo> found = new List<FileInfo>();
+            HashSet<string> seen = new HashSet<string>();
+            if (folders != null)
             {
-                case Ems24Area.Micro: return "MICRO (program 8 MB; the ECU keeps its own EEPROM)";
-                case Ems24Area.Eeprom: return "EEPROM (data flash 256 KB; the program is never erased)";
-                default: return "ECU (program 8 MB + EEPROM 256 KB)";
+                for (int i = 0; i < folders.Count; i++)
+                    Collect(folders[i], depths != null && i < depths.Count ? depths[i] : 0, found, seen);
             }
+
+            string self = null;
+            string selfDir = null;
+            string selfBase = null;
+            try
+            {
+                if (!string.IsNullOrEmpty(filePath))
+                {
+                    self = Path.GetFullPath(filePath).ToLowerInvariant();
+                    selfDir = (Path.GetDirectoryName(Path.GetFullPath(filePath)) ?? "").ToLowerInvariant();
+                    selfBase = BaseName(filePath).ToLowerInvariant();
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            // Only for the All area is the file being worked on removed from its own hints; for
+            // other areas it stays in the list.
+            if (area == Ems24Area.All && self != null)
+                found.RemoveAll(f => f.FullName.ToLowerInvariant() == self);
+
+            // A sibling is in the same folder as filePath and shares its base name, meaning
+            // another saved form of the same read. Siblings go first, in the order Collect found
+            // them.
+            Func<FileInfo, bool> sibling = f =>
+                selfDir != null
+                && (f.DirectoryName ?? "").ToLowerInvariant() == selfDir
+                && BaseName(f.Name).ToLowerInvariant() == selfBase;
+
+            List<FileInfo> ordered = new List<FileInfo>();
+            ordered.AddRange(found.FindAll(f => sibling(f)));
+            List<FileInfo> others = found.FindAll(f => !sibling(f));
+            // The remaining files sort newest first by last write time. Ties fall back to ordinal
+            // path order so the result does not depend on enumeration order, and files whose time
+            // cannot be read sort last.
+            others.Sort((x, y) =>
+            {
+                DateTime tx;
+                try { tx = x.LastWriteTimeUtc; } catch { tx = DateTime.MinValue; }
+                DateTime ty;
+                try { ty = y.LastWriteTimeUtc; } catch { ty = DateTime.MinValue; }
+                int cmp = ty.CompareTo(tx);
+                return cmp == 0 ? string.CompareOrdinal(x.FullName, y.FullName) : cmp;
+            });
+            ordered.AddRange(others);
+            // The cap applies after ordering, so siblings and the newest files are the ones kept.
+            if (maxFiles > 0 && ordered.Count > maxFiles) ordered.RemoveRange(maxFiles, ordered.Count - maxFiles);
+
+            HashSet<string> keys = new HashSet<string>();
+            foreach (FileInfo fi in ordered)
+            {
+                if (hints.Count >= maxHints) break;
+                // The content key is checked before the whole file is loaded, so a duplicate costs
+                // one hashing pass and is skipped without a note. An unusable file is noted but
+                // does not count toward maxHints.
+                string key = StreamKey(fi);
+                if (key == null)
+                {
+                    note("  (saved read not usable: " + fi.Name + ")");
+                }
+                else if (keys.Add(key))
+                {
+                    byte[] image;
+                    try { image = HintImage(File.ReadAllBytes(fi.FullName)); }
+                    catch (Exception) { image = null; }
+                    if (image == null) note("  (saved read not usable: " + fi.Name + ")");
+                    else hints.Add(new KeyValuePair<string, byte[]>(fi.Name, image));
+                }
+            }
+            return hints;
         }
 
-        static string BlockList(List<int> blocks)
+        /// <summary>
+        /// Files ending in .dtf or .mpc, in any case, are the ones passed to IsTdPlaceholder with
+        /// TdExtension set.
+        /// </summary>
+        private static bool IsTdName(string n)
         {
-            var parts = new List<string>();
-            // Two upper-case hex digits each, so [0x1A, 0] is shown as "1A 00".
-            foreach (int nn in blocks) parts.Add(nn.ToString("X2"));
-            return string.Join(" ", parts.ToArray());
+            n = (n ?? "").ToLowerInvariant();
+            return n.EndsWith(".dtf") || n.EndsWith(".mpc");
         }
 
-        static List<string> Describe(Ems24Plan p, Ems24Input input)
+        /// <summary>
+        /// Convenience overload that discards the two flags.
+        /// </summary>
+        public static List<string> CompareLines(byte[] a, string nameA, byte[] b, string nameB)
         {
-            var lines = new List<string>();
-            // The log header: what was asked + what the file is.
-            lines.Add("=== EMS2.4 WRITE PLAN: " + (input.WriteTitle ?? AreaTitle(p.Area)) + " ===");
-            if (input.Kind != null)
-                lines.Add("  File type: " + input.Kind);
-            lines.Add("  Written from the file: " +
-                (p.Area == Ems24Area.Eeprom ? "EEPROM 256 KB" : p.Area == Ems24Area.Micro ? "program 8 MB" : "program 8 MB + EEPROM 256 KB"));
-            // Lists what the backup supplied: the part the area does not write, plus the identity
-            // when a placeholder was replaced.
-            string fromBackup = p.Area == Ems24Area.Eeprom
-                ? "its program (8 MB) and its identity"
-                : p.Area == Ems24Area.Micro
-                    ? (p.TdPlaceholder ? "its EEPROM (256 KB) and its identity" : "its EEPROM (256 KB)")
-                    : (p.TdPlaceholder ? "its identity" : "nothing - the whole file is written");
-            lines.Add("  Kept from this ECU: " + fromBackup);
-            if (p.TdPlaceholder)
+            bool differs, anyCompared;
+            return CompareLines(a, nameA, b, nameB, out differs, out anyCompared);
+        }
+
+        /// <summary>
+        /// Widens both files with HintImage, then walks every block in Ems24WriteProtocol.Blocks in
+        /// 2 KB sectors, counting differing sectors and blocks separately for code and data. If
+        /// either file has an unaccepted size, only the rejection lines are returned, with differs
+        /// true and anyCompared false.
+        /// </summary>
+        public static List<string> CompareLines(byte[] a, string nameA, byte[] b, string nameB, out bool differs, out bool anyCompared)
+        {
+            List<string> lines = new List<string>();
+            differs = true;
+            anyCompared = false;
+            byte[] imageA = HintImage(a);
+            byte[] imageB = HintImage(b);
+            if (imageA == null || imageB == null)
             {
-                lines.Add("  TransData file: its identity area is only a placeholder - " +
-                    "this ECU's own identity is kept (9 sectors, 18 KB).");
-                lines.Add("    (" + p.TdReason + "; file 0x000000-0x003FFF and 0x040000-0x0407FF taken from the backup)");
+                if (imageA == null) lines.Add("  not an EMS2.4 file (size or .mpc tail): " + Path.GetFileName(nameA ?? ""));
+                if (imageB == null) lines.Add("  not an EMS2.4 file (size or .mpc tail): " + Path.GetFileName(nameB ?? ""));
+                return lines;
             }
-            // The identity is called this ECU's own only when both identity ranges are unchanged.
-            // A serial that changes means the file holds another unit's identity.
-            string identityNote = !p.IdentityChanges
-                ? " - this ECU's own"
-                : (p.SerialAfter != p.SerialBefore
-                    ? " - from the file, ANOTHER unit (this ECU had serial " + p.SerialBefore + ")"
-                    : " - from the file");
-            lines.Add("  Identity after the write: serial " + p.SerialAfter + identityNote);
-            // The hardware line appears when either image has a number; "(none)" and "none" fill
-            // in for the side that is null.
-            if (p.HardwareAfter != null || p.HardwareBefore != null)
-                lines.Add("  Hardware number after the write: " + (p.HardwareAfter ?? "(none)") +
-                    (p.HardwareAfter != p.HardwareBefore
-                        ? " (this ECU had " + (p.HardwareBefore ?? "none") + ")" : ""));
-            lines.Add("  Boot block: " + (p.Area == Ems24Area.Eeprom ? "not touched (an EEPROM write never erases the program)"
-                : (p.BootBlockChanges ? "rewritten LAST (it differs from this ECU)" : "not touched (the same as in this ECU)")));
-            // 4224 is AllSize divided by the 0x800 sector size.
-            lines.Add("  Blocks to write: " + p.Blocks.Count + " of 36 (" + p.Sectors + " of 4224 sectors differ from the backup)");
-            if (p.Blocks.Count > 0)
-                lines.Add("    (blocks in write order: " + BlockList(p.Blocks) + ")");
-            // Both container CRC lines are shown for every plan, even when the boot block is not
-            // written.
-            foreach (string line in ContainerLines(p.Image))
-                lines.Add("    (" + line + ")");
-            if (!p.Ok)
+
+            // Any size other than DataSize carries code and any size other than CodeSize carries
+            // data, so full and padded files count as both. An area is compared only when both
+            // files hold it.
+            bool codeA = a.Length != DataSize;
+            bool codeB = b.Length != DataSize;
+            bool dataA = a.Length != CodeSize;
+            bool dataB = b.Length != CodeSize;
+            int codeSectors = 0, codeBlocks = 0, dataSectors = 0, dataBlocks = 0;
+            bool onlyIdentity = true;
+
+            foreach (Ems24WriteProtocol.Block block in Ems24WriteProtocol.Blocks)
             {
-                // Any boot block problem changes the refusal text to say the ECU could be left
-                // unable to start; IdentityIncomplete alone gives the plain text.
-                bool boot = p.Problems.Exists(IsBootProblem);
-                lines.Add("!!! REFUSED before anything was sent to the ECU" +
-                    (boot ? ": the result would not be a valid EMS2.4 boot block." : ":"));
-                foreach (Ems24BootProblem prob in p.Problems)
-                    lines.Add("!!!   - " + BootProblemText(prob));
-                lines.Add(boot
-                    ? "!!! Writing it would leave the ECU unable to start. NOTHING was erased or written."
-                    : "!!! NOTHING was erased or written.");
+                // Blocks whose NN is below 32 are counted as code and the rest as data.
+                bool isCode = block.NN < 32;
+                if (isCode ? !(codeA && codeB) : !(dataA && dataB)) continue;
+
+                bool blockDiffers = false;
+                for (int s = 0; s < block.Size; s += Sector)
+                {
+                    int offset = block.FileOffset + s;
+                    if (SameRange(imageA, imageB, offset, Sector)) continue;
+                    blockDiffers = true;
+                    if (isCode) codeSectors++; else dataSectors++;
+                    // onlyIdentity becomes false as soon as one differing sector starts outside
+                    // every identity range. It stays true when nothing differs.
+                    if (!InIdentity(offset)) onlyIdentity = false;
+                }
+                if (blockDiffers)
+                {
+                    if (isCode) codeBlocks++; else dataBlocks++;
+                }
             }
+
+            bool placeholderA = false;
+            bool placeholderB = false;
+            // The placeholder check runs only when both files hold both areas, the data area is
+            // identical and every differing code sector lies inside the identity ranges.
+            if (codeA && codeB && codeSectors > 0 && onlyIdentity && dataA && dataB && dataSectors == 0)
+            {
+                string reason;
+                placeholderA = Ems24Scope.IsTdPlaceholder(new Ems24Input { Code = Part(imageA, 0, CodeSize), TdExtension = IsTdName(nameA) }, out reason);
+                placeholderB = Ems24Scope.IsTdPlaceholder(new Ems24Input { Code = Part(imageB, 0, CodeSize), TdExtension = IsTdName(nameB) }, out reason);
+            }
+
+            // A single line replaces the area report only when exactly one of the two files is
+            // judged a placeholder. Two placeholders, or none, get the normal per-area counts.
+            if (placeholderA != placeholderB)
+            {
+                lines.Add("  Only the 9 identity sectors differ: one file is a TransData file of the same ECU (placeholder) - program and EEPROM are identical.");
+            }
+            else
+            {
+                // Example: 3 differing code sectors in 2 blocks reads "3 sector(s) (6 KB) differ
+                // in 2 of 32 blocks".
+                if (codeA && codeB)
+                    lines.Add(codeSectors == 0 ? "  program flash: identical"
+                        : "  program flash: " + codeSectors + " sector(s) (" + codeSectors * 2 + " KB) differ in " + codeBlocks + " of 32 blocks");
+                else
+                    lines.Add("  program flash: not in both files");
+
+                if (dataA && dataB)
+                    lines.Add(dataSectors == 0 ? "  EEPROM: identical"
+                        : "  EEPROM: " + dataSectors + " sector(s) (" + dataSectors * 2 + " KB) differ in " + dataBlocks + " of 4 blocks");
+                else
+                    lines.Add("  EEPROM: not in both files");
+            }
+
+            // This is reached only after HintImage has accepted the padded file, which requires
+            // its tail to be 0xFF, so the tail is blank here.
+            if (a.Length == MpcSize || b.Length == MpcSize) lines.Add("  .mpc tail (16 KB): blank");
+
+            // differs is based only on the sector counts, so a placeholder pair still reports
+            // differs true.
+            anyCompared = (codeA && codeB) || (dataA && dataB);
+            differs = codeSectors > 0 || dataSectors > 0;
             return lines;
         }
 
         /// <summary>
-        /// No bounds checks: Normalize checks the file length before every slice.
+        /// Turns the controller addresses of sectors that failed verification into a verdict; a
+        /// null or empty list means a full match. Each address is mapped to a file offset to test
+        /// the identity ranges and the code/data split. It is also mapped to its containing block,
+        /// so each block is counted only once.
         /// </summary>
-        static byte[] Slice(byte[] b, int off, int len)
+        public static List<string> VerifyResultLines(IList<int> diffEcu, int totalSectors, bool tdFile, bool codeCompared)
         {
-            var part = new byte[len];
-            Array.Copy(b, off, part, 0, len);
+            List<string> lines = new List<string>();
+            if (diffEcu == null || diffEcu.Count == 0)
+            {
+                lines.Add("=== VERIFY OK: the ECU equals the file (" + totalSectors + " sectors). ===");
+                return lines;
+            }
+
+            bool onlyIdentity = true;
+            bool onlyData = true;
+            HashSet<int> blocks = new HashSet<int>();
+            foreach (int ecuAddr in diffEcu)
+            {
+                int offset = Ems24WriteProtocol.FileOffset(ecuAddr);
+                if (!InIdentity(offset)) onlyIdentity = false;
+                // Offsets below CodeSize lie in the code area, so one such sector means the
+                // difference is not confined to the data area.
+                if (offset < CodeSize) onlyData = false;
+                foreach (Ems24WriteProtocol.Block block in Ems24WriteProtocol.Blocks)
+                {
+                    if (ecuAddr >= block.EcuBase && ecuAddr < block.EcuBase + block.Size)
+                    {
+                        blocks.Add(block.NN);
+                        break;
+                    }
+                }
+            }
+
+            // For a file flagged tdFile, differences confined to the identity ranges are reported
+            // as a match.
+            if (tdFile && onlyIdentity)
+            {
+                lines.Add("=== MATCH except the 9 identity sectors: the file is a TransData file (placeholder) - this ECU keeps its real identity there. ===");
+                return lines;
+            }
+
+            lines.Add("=== DIFFERENT: " + diffEcu.Count + " sector(s) (" + diffEcu.Count * 2 + " KB) in " + blocks.Count + " of 36 blocks differ from the file. ===");
+            // The data-only note is added only when code was compared; otherwise a data-only
+            // difference gets just the count line.
+            if (onlyData && codeCompared)
+                lines.Add("    Only the EEPROM (data blocks 0x20-0x23) differs - normal after the ECU has run.");
+            return lines;
+        }
+
+        /// <summary>
+        /// Each IdentityRanges entry is read as a file offset and a length, with the end excluded.
+        /// </summary>
+        private static bool InIdentity(int fileOffset)
+        {
+            foreach (int[] range in Ems24Scope.IdentityRanges)
+                if (fileOffset >= range[0] && fileOffset < range[0] + range[1]) return true;
+            return false;
+        }
+
+        /// <summary>
+        /// Copies len bytes from off and fills with 0xFF whatever lies past the end of source, so a
+        /// block read near the end of a shorter image still has full length. Example: with a
+        /// 1,000-byte source, off 900 and len 1,024, it copies 100 bytes and pads 924.
+        /// </summary>
+        private static byte[] Part(byte[] source, int off, int len)
+        {
+            byte[] part = new byte[len];
+            int count = Math.Max(0, Math.Min(len, source.Length - off));
+            for (int i = count; i < len; i++) part[i] = 0xFF;
+            if (count > 0) Array.Copy(source, off, part, 0, count);
             return part;
         }
 
-        static bool AllFF(byte[] b, int off, int len)
+        private static byte[] Ff(int n)
         {
-            for (int i = off; i < off + len; i++) if (b[i] != 0xFF) return false;
+            byte[] buf = new byte[n];
+            for (int i = 0; i < n; i++) buf[i] = 0xFF;
+            return buf;
+        }
+
+        /// <summary>
+        /// Null on either side counts as unequal, even when both are null.
+        /// </summary>
+        private static bool Same(byte[] x, byte[] y)
+        {
+            if (x == null || y == null || x.Length != y.Length) return false;
+            for (int i = 0; i < x.Length; i++)
+                if (x[i] != y[i]) return false;
             return true;
         }
 
         /// <summary>
-        /// Compares only the given range. Callers first make sure both arrays reach off + len.
+        /// No bounds check: both arrays must hold at least off + len bytes, or the indexing throws.
         /// </summary>
-        static bool Same(byte[] a, byte[] b, int off, int len)
+        private static bool SameRange(byte[] x, byte[] y, int off, int len)
         {
-            for (int i = off; i < off + len; i++) if (a[i] != b[i]) return false;
-            return true;
-        }
-
-        /// <summary>
-        /// Reads four bytes most significant first: bytes 12 34 56 78 give 0x12345678.
-        /// </summary>
-        static uint Be32(byte[] d, int o)
-        {
-            return ((uint)d[o] << 24) | ((uint)d[o + 1] << 16) | ((uint)d[o + 2] << 8) | d[o + 3];
-        }
-
-        /// <summary>
-        /// The common reflected CRC-32 (polynomial 0xEDB88320, starting at and finally XOR-ed with
-        /// all ones), worked bit by bit without a table. The ASCII text "123456789" gives
-        /// 0xCBF43926, and zero bytes give 0.
-        /// </summary>
-        public static uint Crc32(byte[] d, int off, int len)
-        {
-            uint crc = 0xFFFFFFFF;
             for (int i = off; i < off + len; i++)
-            {
-                crc ^= d[i];
-                for (int k = 0; k < 8; k++)
-                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
-            }
-            return crc ^ 0xFFFFFFFF;
+                if (x[i] != y[i]) return false;
+            return true;
         }
+
+        /// <summary>
+        /// Read-back used by WriteChecked. Because it is a settable static field, replacing it
+        /// changes verification for every caller in the process.
+        /// </summary>
+        internal static Func<string, byte[]> ReadBack = File.ReadAllBytes;
     }
 }
