@@ -74,9 +74,9 @@ namespace Welvetro
 						resync();
 						// A missing checksum leaves eq false but confirms nothing, so the check
 						// ends as not complete instead of failing.
-						byte[] equiv = ecuDigest(ecu);
-						bool eq = (equiv != null && Ems24WriteProtocol.SameBytes(equiv, Ems24Protocol.ComputeSectorDigest(expected, o)));
-						if (equiv != null && !eq)
+						byte[] digest = ecuDigest(ecu);
+						bool eq = (digest != null && Ems24WriteProtocol.SameBytes(digest, Ems24Protocol.ComputeSectorDigest(expected, o)));
+						if (digest != null && !eq)
 						{
 							// A first checksum that differs is asked for once more. If the second
 							// one also differs or is missing, the difference counts as confirmed.
@@ -84,7 +84,7 @@ namespace Welvetro
 							byte[] again = ecuDigest(ecu);
 							eq = (again != null && Ems24WriteProtocol.SameBytes(again, Ems24Protocol.ComputeSectorDigest(expected, o)));
 						}
-						if (equiv != null && !eq)
+						if (digest != null && !eq)
 						{
 							log("BYTE CHECK FAILED: one written sector differs from the file (the ECU's own checksum confirms it). Write again - your backup is saved.");
 							bool boot = (ecu >= 0x800000 && ecu < 0x840000);

@@ -275,17 +275,17 @@ namespace Welvetro
             id.Hardware = Ems24Protocol.HardwareNumber(boot1k);
 
             List<KeyValuePair<int, byte[]>> valid = new List<KeyValuePair<int, byte[]>>();
-            string software, second, third;
+            string software, calibration, date;
             if (heads != null)
             {
                 foreach (KeyValuePair<int, byte[]> head in heads)
                 {
-                    if (head.Value != null && Ems24Protocol.ParseHeader(head.Value, out software, out second, out third) != null)
+                    if (head.Value != null && Ems24Protocol.ParseHeader(head.Value, out software, out calibration, out date) != null)
                     {
                         valid.Add(head);
                         // Each row holds the header address as six hex digits, the three parsed
                         // fields and the header's f value.
-                        id.Headers.Add(new string[] { head.Key.ToString("X6"), software, second, third, Ems24Protocol.HeaderValue(head.Value, "f") });
+                        id.Headers.Add(new string[] { head.Key.ToString("X6"), software, calibration, date, Ems24Protocol.HeaderValue(head.Value, "f") });
                     }
                 }
             }
@@ -298,7 +298,7 @@ namespace Welvetro
                 foreach (KeyValuePair<int, byte[]> head in valid)
                 {
                     if (Ems24Protocol.HeaderRank(Ems24Protocol.HeaderValue(head.Value, "f")) != rank) continue;
-                    Ems24Protocol.ParseHeader(head.Value, out software, out second, out third);
+                    Ems24Protocol.ParseHeader(head.Value, out software, out calibration, out date);
                     if (string.IsNullOrEmpty(software)) continue;
                     software = software.Trim();
                     // The first non-empty trimmed number sets Software. Each later, different
@@ -331,14 +331,14 @@ namespace Welvetro
             List<KeyValuePair<int, byte[]>> heads = new List<KeyValuePair<int, byte[]>>();
             HashSet<int> seen = new HashSet<int>();
             bool found = false;
-            string software, second, third;
+            string software, calibration, date;
             foreach (int addr in Ems24Protocol.SoftwareHeaderAddrs)
             {
                 // Addresses listed more than once are read only once.
                 if (!seen.Add(addr)) continue;
                 byte[] head = Part(all, addr - CodeSize, 1024);
                 heads.Add(new KeyValuePair<int, byte[]>(addr, head));
-                if (Ems24Protocol.ParseHeader(head, out software, out second, out third) != null) found = true;
+                if (Ems24Protocol.ParseHeader(head, out software, out calibration, out date) != null) found = true;
             }
 
             // When no listed address holds a parseable header, every 256 KB step from 0x800000 up

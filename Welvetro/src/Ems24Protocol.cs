@@ -62,11 +62,11 @@ namespace Welvetro
 
         /// <summary>The header text when head starts with "v=1;", else null; the software (b=),
         /// calibration (a=) and date (d=) fields come out.</summary>
-        public static string ParseHeader(byte[] head, out string software, out string second, out string third)
+        public static string ParseHeader(byte[] head, out string software, out string calibration, out string date)
         {
             software = HeaderValue(head, "b");
-            second = HeaderValue(head, "a");
-            third = HeaderValue(head, "d");
+            calibration = HeaderValue(head, "a");
+            date = HeaderValue(head, "d");
             return Header(head);
         }
 

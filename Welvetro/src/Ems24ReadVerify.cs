@@ -68,13 +68,13 @@ namespace Welvetro
 				for (int k = 0; k < n; k += Sec)
 				{
 					if (checkCancel != null) checkCancel();
-					int off = o + k, es = start + k;
+					int off = o + k, imgOff = start + k;
 					if (step != null && BlockStarts.Contains(off))
 						try { step("Verifying", (uint)off); } catch { }
 					// A null checksum counts as a mismatch, so it is retried too. gotAnswer
 					// remembers whether any reply ever came, and that picks the final message.
 					byte[] d = ecuDigest(off);
-					bool ok = d != null && Same(d, Ems24Protocol.ComputeSectorDigest(buf, es));
+					bool ok = d != null && Same(d, Ems24Protocol.ComputeSectorDigest(buf, imgOff));
 					bool gotAnswer = (d != null);
 					for (int attempt = 1; attempt <= 3 && !ok; attempt++)
 					{
@@ -86,15 +86,15 @@ namespace Welvetro
 						gotAnswer = true;
 						// A fresh checksum that now matches the image means the earlier answer was
 						// wrong, so the image is kept as it is.
-						if (Same(d2, Ems24Protocol.ComputeSectorDigest(buf, es))) { ok = true; break; }
+						if (Same(d2, Ems24Protocol.ComputeSectorDigest(buf, imgOff))) { ok = true; break; }
 						byte[] s2 = readSector(off);
 						// Copy only a sector whose bytes match the ECU's checksum.
 						if (s2 != null && s2.Length == Sec && Same(d2, Ems24Protocol.ComputeSectorDigest(s2, 0)))
 						{
-							if (!FaultSkipCopy) Array.Copy(s2, 0, buf, es, Sec);
+							if (!FaultSkipCopy) Array.Copy(s2, 0, buf, imgOff, Sec);
 							// Recomputed from buf, so with FaultSkipCopy set the sector stays
 							// unequal and the next attempt runs.
-							ok = Same(d2, Ems24Protocol.ComputeSectorDigest(buf, es));
+							ok = Same(d2, Ems24Protocol.ComputeSectorDigest(buf, imgOff));
 						}
 					}
 					if (!ok)

@@ -191,7 +191,7 @@ namespace Welvetro
             const int total = 4224;
             int done = 0;
             // Every sector's ECU digest, kept for LastEcuDigests.
-            var ecusDigests = new byte[total][];
+            var ecuDigests = new byte[total][];
             // Digests are stored by file offset / 2048, not by ECU address, so LastEcuDigests
             // lines up with the image; differences are still reported as ECU addresses.
             foreach (var b in Ems24WriteProtocol.Blocks)
@@ -202,7 +202,7 @@ namespace Welvetro
                     // SectorDigestRetry throws after DigestTries failed tries, which ends the
                     // whole comparison with no partial result.
                     var ecu = SectorDigestRetry(b.EcuBase + o);
-                    ecusDigests[(b.FileOffset + o) / 2048] = ecu;
+                    ecuDigests[(b.FileOffset + o) / 2048] = ecu;
                     if (!Ems24WriteProtocol.SameBytes(ecu, Ems24Protocol.ComputeSectorDigest(image, b.FileOffset + o)))
                         diff.Add(b.EcuBase + o);
                     // Progress is reported on every 64th sector: after 64 sectors 64 × 100 / 4224
@@ -213,7 +213,7 @@ namespace Welvetro
             _progress.Invoke(100);
             // Published only after the full pass, so a comparison that throws leaves the previous
             // digests in place.
-            LastEcuDigests = ecusDigests;
+            LastEcuDigests = ecuDigests;
             return diff;
         }
 
@@ -292,9 +292,9 @@ namespace Welvetro
         {
             // Both constants describe the whole flash: 4224 sectors of 2048 bytes make 8650752
             // bytes.
-            const int total = 4224, tbl = 8650752;
+            const int total = 4224, totalBytes = 8650752;
             // A wrong-sized image is refused before any ECU traffic.
-            if (candidate == null || candidate.Length != tbl)
+            if (candidate == null || candidate.Length != totalBytes)
                 throw new Ems24WriteException("EMS2.4 QUICK BACKUP: internal - the file image is not 0x840000 bytes - NOTHING was erased or written");
             _log.Invoke("QUICK BACKUP 1/3: ECU checksum of all " + total + @" sectors (read-only, about 20 s) ...");
             // Step 1 reads all ECU digests, read-only; a Stop press ends the backup here with
@@ -307,11 +307,11 @@ namespace Welvetro
             foreach (var b in Ems24WriteProtocol.Blocks)
                 for (int o = 0; o < b.Size; o += 2048)
                 {
-                    int log = b.FileOffset + o;
-                    if (!Ems24WriteProtocol.SameBytes(ecus[log / 2048], Ems24Protocol.ComputeSectorDigest(candidate, log)))
+                    int fileOff = b.FileOffset + o;
+                    if (!Ems24WriteProtocol.SameBytes(ecus[fileOff / 2048], Ems24Protocol.ComputeSectorDigest(candidate, fileOff)))
                     {
                         diff.Add(b.EcuBase + o);
-                        needFile.Add(log);
+                        needFile.Add(fileOff);
                     }
                 }
             _log.Invoke("  " + diff.Count + " of " + total + " sector(s) are not already proven by the file - they come from your saved reads (when the ECU's own checksum proves them) or are read from the ECU.");
@@ -322,24 +322,24 @@ namespace Welvetro
             int bySaved = 0;
             // One counter per saved read, used only to log where sectors came from.
             var partsUsed = new int[hints == null ? 0 : hints.Count];
-            foreach (int log in needFile)
+            foreach (int fileOff in needFile)
             {
                 CheckCancel();
-                bool def = false;
+                bool found = false;
                 // Saved reads are tried in list order, and the first whose sector digest equals
                 // the ECU digest supplies the sector; null or wrong-sized reads are skipped.
-                for (int k = 0; hints != null && k < hints.Count && !def; k++)
+                for (int k = 0; hints != null && k < hints.Count && !found; k++)
                 {
                     var hint = hints[k].Value;
-                    if (hint == null || hint.Length != tbl) continue;
-                    if (Ems24WriteProtocol.SameBytes(Ems24Protocol.ComputeSectorDigest(hint, log), ecus[log / 2048]))
+                    if (hint == null || hint.Length != totalBytes) continue;
+                    if (Ems24WriteProtocol.SameBytes(Ems24Protocol.ComputeSectorDigest(hint, fileOff), ecus[fileOff / 2048]))
                     {
-                        Array.Copy(hint, log, backup, log, 2048);
-                        def = true; bySaved++; partsUsed[k]++;
+                        Array.Copy(hint, fileOff, backup, fileOff, 2048);
+                        found = true; bySaved++; partsUsed[k]++;
                     }
                 }
                 // A sector that no saved read proves must be read from the ECU.
-                if (!def) left.Add(log);
+                if (!found) left.Add(fileOff);
             }
             SectorsFromHints = bySaved;
             if (bySaved > 0)
@@ -352,16 +352,16 @@ namespace Welvetro
             int kb = left.Count * 2;
             _log.Invoke("QUICK BACKUP 2/3: reading ONLY " + left.Count + " sector(s) = " + kb + " KB from the ECU (at most about " + Math.Max(1, kb / 20) + " s); every other sector already equals the file or your saved read (proven by the ECU's own checksum) ...");
             int readn = 0, blockbase = -1;
-            foreach (int log in left)
+            foreach (int fileOff in left)
             {
                 CheckCancel();
                 // File offsets below 0x800000 lie at ECU 0x800000 + offset and the rest at offset
                 // − 0x800000: file 0x001000 is ECU 0x801000, and file 0x800800 is ECU 0x000800.
-                int ecu = log < 0x800000 ? 0x800000 + log : log - 0x800000;
+                int ecu = fileOff < 0x800000 ? 0x800000 + fileOff : fileOff - 0x800000;
                 int b0 = BlockBaseOf(ecu);
                 // The step display changes only when the read moves into another block.
                 if (b0 != blockbase) { blockbase = b0; Step("Reading", b0); }
-                var want = ecus[log / 2048];
+                var want = ecus[fileOff / 2048];
                 bool ok = false;
                 // Up to three reads. From the second on, the ECU digest is also fetched again, so
                 // one bad digest reply cannot keep failing a good read.
@@ -390,10 +390,10 @@ namespace Welvetro
                     if (got != null && got.Length == 2048
                         && Ems24WriteProtocol.SameBytes(Ems24Protocol.ComputeSectorDigest(got, 0), want))
                     {
-                        Array.Copy(got, 0, backup, log, 2048);
+                        Array.Copy(got, 0, backup, fileOff, 2048);
                         // Stores the digest that was actually matched, which the final check below
                         // compares against.
-                        ecus[log / 2048] = want; ok = true;
+                        ecus[fileOff / 2048] = want; ok = true;
                     }
                 }
                 if (!ok) throw new Ems24WriteException("EMS2.4 QUICK BACKUP: sector 0x" + ecu.ToString("X6") + " could not be read correctly (3 tries) - NOTHING was erased or written");
@@ -407,7 +407,7 @@ namespace Welvetro
             SectorsRead = left.Count;
             // A final pass over all 4224 sectors of the assembled backup: any sector that does not
             // equal the ECU digest aborts before the backup is returned.
-            for (int o = 0; o < tbl; o += 2048)
+            for (int o = 0; o < totalBytes; o += 2048)
                 if (!Ems24WriteProtocol.SameBytes(Ems24Protocol.ComputeSectorDigest(backup, o), ecus[o / 2048]))
                     throw new Ems24WriteException("EMS2.4 QUICK BACKUP: internal check failed at sector 0x" + (o < 0x800000 ? 0x800000 + o : o - 0x800000).ToString("X6") + " - NOTHING was erased or written");
             _log.Invoke("  backup checked: all " + total + " sectors equal the ECU's own checksum");
@@ -810,9 +810,9 @@ namespace Welvetro
                 _link.Send(Ems24WriteProtocol.PollReady());
                 // A missing poll reply is an error at once; only a reply that is not ready leads
                 // to another poll.
-                byte[] pool = Recv(Ems24WriteProtocol.IsPollReply, _ackMs);
-                if (pool == null) throw new Ems24WriteException("no 88 poll reply for block 0x" + nn.ToString("X2"));
-                if (Ems24WriteProtocol.PollIsReady(pool)) ready = true; else System.Threading.Thread.Sleep(150);
+                byte[] reply = Recv(Ems24WriteProtocol.IsPollReply, _ackMs);
+                if (reply == null) throw new Ems24WriteException("no 88 poll reply for block 0x" + nn.ToString("X2"));
+                if (Ems24WriteProtocol.PollIsReady(reply)) ready = true; else System.Threading.Thread.Sleep(150);
             }
             if (!ready) throw new Ems24WriteException("block 0x" + nn.ToString("X2") + " never became ready (88 01)");
 
@@ -916,19 +916,19 @@ namespace Welvetro
                 {
                     CheckCancel();
                     int ecuAddr = b.EcuBase + o;
-                    int log = b.FileOffset + o;
+                    int fileOff = b.FileOffset + o;
                     var ecu = SectorDigestRetry(ecuAddr);
                     // The boot block's digests are kept, indexed by sector within the block, for
                     // the boot check below.
                     if (b.NN == 0) ecuBoot[o / 2048] = ecu;
-                    if (!Ems24WriteProtocol.SameBytes(ecu, Ems24Protocol.ComputeSectorDigest(image, log)))
+                    if (!Ems24WriteProtocol.SameBytes(ecu, Ems24Protocol.ComputeSectorDigest(image, fileOff)))
                     {
                         anyDiff = true;
                         differ++;
                     }
                     // The backup is compared with the ECU over the whole flash, and only the first
                     // mismatch is kept.
-                    if (backup != null && bootDiff < 0 && !Ems24WriteProtocol.SameBytes(ecu, Ems24Protocol.ComputeSectorDigest(backup, log))) bootDiff = ecuAddr;
+                    if (backup != null && bootDiff < 0 && !Ems24WriteProtocol.SameBytes(ecu, Ems24Protocol.ComputeSectorDigest(backup, fileOff))) bootDiff = ecuAddr;
                     // The comparison fills 0 to 10 percent (done × 10 / 4224), and WriteBlocks
                     // then reports from 10 to 99.
                     if ((++done & 63) == 0) _progress.Invoke(done * 10 / total);
@@ -1029,13 +1029,13 @@ namespace Welvetro
                         int touched = 0;
                         for (int o = 0; o < b.Size; o += 512)
                         {
-                            int log = b.FileOffset + o;
+                            int fileOff = b.FileOffset + o;
                             // All-0xFF pieces are skipped, but verification still compares each
                             // whole sector, 0xFF bytes included, with the file.
-                            if (AllFF(image, log, 512)) continue;
+                            if (AllFF(image, fileOff, 512)) continue;
                             if (touched == 0) Step("Writing", b.EcuBase);
                             var data = new byte[512];
-                            Array.Copy(image, log, data, 0, data.Length);
+                            Array.Copy(image, fileOff, data, 0, data.Length);
                             ProgramBlock(b.EcuBase + o, data);
                             touched++;
                             flashed++;
