@@ -79,7 +79,7 @@ namespace Welvetro
                 // block, the only sizes Ems22Format.WriteSet accepts; a throw here leaves ok
                 // false.
                 if (r == null || r.Dtf == null || r.Shadow == null) throw new InvalidOperationException("EMS2.2: the read ended without data. No file was written.");
-                if (r.Dtf.Length != Ems22Format.DtfSize || r.Shadow.Length != 0x400) throw new InvalidOperationException("EMS2.2: the read has an unexpected size (" + r.Dtf.Length + " + " + r.Shadow.Length + " bytes). No file was written.");
+                if (r.Dtf.Length != Ems22Format.DtfSize || r.Shadow.Length != Ems22Format.ShadowSize) throw new InvalidOperationException("EMS2.2: the read has an unexpected size (" + r.Dtf.Length + " + " + r.Shadow.Length + " bytes). No file was written.");
                 // A result without its own identity takes the one from Start.
                 if (r.Id == null) r.Id = id;
                 ok = true;
@@ -136,13 +136,13 @@ namespace Welvetro
         public static string DefaultOutPath(Ems22Identity id, DateTime now)
         {
             var name = Ems22Format.SuggestName(id, now);
-            var idDir = EcuFamily.Ems22.ReadsFolder;
+            var readsDir = EcuFamily.Ems22.ReadsFolder;
             // Example: when "name" exists the next try is "name-2", then "name-3"; a file with
             // that name blocks the number too, and the loop ends at the first free one.
             for (int n = 1; ; n++)
             {
                 var d = name + (n == 1 ? "" : "-" + n.ToString(CultureInfo.InvariantCulture));
-                var dir = Path.Combine(idDir, d);
+                var dir = Path.Combine(readsDir, d);
                 // The base path repeats the folder name inside it, such as name-2\name-2, and the
                 // extensions are added to that.
                 if (!Directory.Exists(dir) && !File.Exists(dir)) return Path.Combine(dir, d);

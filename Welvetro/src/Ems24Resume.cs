@@ -37,7 +37,7 @@ namespace Welvetro
 			for (int i = 0; i < BootWord.Length; i++) if (sec[i] != BootWord[i]) return "the sector read is not the start of an EMS2.4 boot block";
 			// Bytes 8 to 29 must all be ASCII letters or digits. Any other byte, including a zero,
 			// refuses the resume.
-			for (int i = 8; i < 30; i++)
+			for (int i = Ems24Scope.SerialAt; i < Ems24Scope.SerialEnd; i++)
 			{
 				byte c = sec[i];
 				bool ok = (c >= 48 && c <= 57) || (c >= 65 && c <= 90) || (c >= 97 && c <= 122);

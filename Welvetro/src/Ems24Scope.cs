@@ -123,7 +123,6 @@ namespace Welvetro
         public const int BootBlockSize = 0x40000;
         /// <summary>
         /// The inclusive range that the big-endian start address at offset 4 must fall in.
-        /// CheckBootBlock repeats these same values as literals.
         /// </summary>
         public const uint EntryMin = 0x00800000;
         public const uint EntryMax = 0x00803FFF;
@@ -171,7 +170,7 @@ namespace Welvetro
         public static readonly int[][] IdentityRanges =
         {
             new[] { 0x0000, BootCodeEnd },
-            new[] { 0x40000, 0x800 }
+            new[] { RecordAt, RecordSize }
         };
 
         /// <summary>The marker of the TransData identity placeholder.</summary>
@@ -203,12 +202,12 @@ namespace Welvetro
             switch (file.Length)
             {
                 // AllSize: the full image as it is; the parts are cut out after the switch.
-                case 8650752:
+                case AllSize:
                     input.Kind = "full image (program 8 MB + EEPROM 256 KB)";
                     break;
                 // MpcSize: accepted only if every byte of the 16 KB past AllSize is 0xFF, so the
                 // tail never carries data that would be dropped.
-                case 8667136:
+                case MpcSize:
                     for (int i = AllSize; i < MpcSize; i++)
                         if (file[i] != 0xFF)
                         { problem = Ems24FileProblem.MpcTailNotBlank; return null; }
@@ -216,7 +215,7 @@ namespace Welvetro
                     break;
                 // CodeSize alone fits only a MICRO write. It returns early with Data left null, so
                 // that Prepare takes the EEPROM from the backup.
-                case 8388608:
+                case CodeSize:
                     if (area != Ems24Area.Micro)
                     { problem = Ems24FileProblem.CodeOnlyNeedsMicro; return null; }
                     input.Kind = "program only (_IntFl, 8 MB)";
@@ -224,7 +223,7 @@ namespace Welvetro
                     return input;
                 // DataSize alone fits only an EEPROM write. Code stays null, and Prepare takes the
                 // program from the backup.
-                case 262144:
+                case DataSize:
                     if (area != Ems24Area.Eeprom)
                     { problem = Ems24FileProblem.DataOnlyNeedsEeprom; return null; }
                     input.Kind = "EEPROM only (_EEprom / .e2p, 256 KB)";
@@ -350,7 +349,7 @@ namespace Welvetro
             // Big-endian, so bytes 00 80 10 00 at offset 4 read as 0x00801000, which falls inside
             // the allowed range.
             uint entry = Be32(img, 4);
-            if (entry < 0x00800000 || entry > 0x00803FFF) problems.Add(Ems24BootProblem.Entry);
+            if (entry < EntryMin || entry > EntryMax) problems.Add(Ems24BootProblem.Entry);
             for (int i = 0; i < Banner.Length; i++)
                 if (img[BannerAt + i] != (byte)Banner[i]) { problems.Add(Ems24BootProblem.Banner); break; }
             for (int i = SerialAt; i < SerialEnd; i++)
